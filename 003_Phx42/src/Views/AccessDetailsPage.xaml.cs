@@ -1,0 +1,15 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Phx42.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class AccessDetailsPage : ContentPage
+    {
+        public AccessDetailsPage()
+        {
+            // Bindings resolve against the view model that Prism autowires from the XAML.
+            InitializeComponent();
+        }
+    }
+}
