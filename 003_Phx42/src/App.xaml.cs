@@ -1,8 +1,5 @@
 using Prism;
 using Prism.Ioc;
-using Phx42.Services.Database;
-using Phx42.Services.Drivers;
-using Phx42.Services.Logging;
 using Phx42.ViewModels;
 using Phx42.Views;
 using Prism.Navigation;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cyvotro.Common.Devices.Services;
-using Cyvotro.Common.Extensions;
 using Cyvotro.Common.Extensions.Reflection;
 
 namespace Phx42.ViewModels

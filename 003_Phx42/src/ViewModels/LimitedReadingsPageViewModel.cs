@@ -9,7 +9,6 @@ using Phx42.Resources;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Services;
-using Phx42.Helpers;
 using Phx42.Models;
 using Phx42.Services;
 using Phx42.Views;

@@ -9,7 +9,6 @@ using Cyvotro.Common.IO;
 using Cyvotro.Common.Services;
 using Newtonsoft.Json;
 using Phx42.Commands;
-using Phx42.CustomControls;
 using Phx42.Models;
 using Phx42.PageDialogs;
 using Phx42.Processes;

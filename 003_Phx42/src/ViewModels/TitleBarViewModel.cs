@@ -3,13 +3,10 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using Cyvotro.Common;
-using Cyvotro.Common.Devices.Collections;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Extensions.Enumerable;
 using Cyvotro.Common.IO;
-using Cyvotro.Common.Models;
 using Cyvotro.Common.Services;
-using Cyvotro.Common.ViewModels;
 
 using Phx42.Models;
 using Phx42.Resources;

@@ -213,7 +213,7 @@ namespace Phx42.ViewModels.SurveyComponents
             // saves but stays on this page.
             switch (StaticData.SurveyCompType)
             {
-                case SurveyCompType.Standard:
+                case SurveyCompType.Normal:
                     await navigationService.NavigateAsync(KnownUris.LogReading, parameters);
                     break;
                 case SurveyCompType.FifteenSec:

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;

@@ -10,7 +10,6 @@ using Cyvotro.Common.IO;
 using Cyvotro.Common.Services;
 using Phx42.Commands;
 using Phx42.Models;
-using Phx42.PageNames;
 using Phx42.Repositories;
 using Phx42.Resources;
 using Prism.Commands;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Cyvotro.Common.IO;
-using Phx42.PageNames;
 using Prism.Commands;
 using Prism.Navigation;
 

@@ -1,0 +1,8 @@
+using Phx42.Models;
+
+namespace Phx42.Repositories
+{
+    public interface ISettingsRepository : IBaseRepository<Settings>
+    {
+    }
+}
