@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Phx42.Resources;
 
 namespace Phx42.Services
@@ -9,7 +10,7 @@ namespace Phx42.Services
         {
             // Looks up an AppResources property named exactly like the text; an unmatched name
             // returns the text unchanged.
-            var propertyInfo = typeof(AppResources).GetProperties().FirstOrDefault(p => p.Name == text);
+            var propertyInfo = typeof(AppResources).GetProperties(BindingFlags.Static | BindingFlags.NonPublic).FirstOrDefault(p => p.Name == text);
             if (propertyInfo != null)
                 return propertyInfo.GetValue(null) as string;
             return text;

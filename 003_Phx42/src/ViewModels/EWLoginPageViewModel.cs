@@ -32,7 +32,11 @@ namespace Phx42.ViewModels
         public bool CanLogin
         {
             get => canLogin;
-            protected set => SetProperty(ref canLogin, value);
+            protected set
+            {
+                SetProperty(ref canLogin, value);
+                LoginCommand?.RaiseCanExecuteChanged();
+            }
         }
 
         string emailAddress;

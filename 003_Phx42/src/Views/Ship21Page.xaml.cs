@@ -17,7 +17,7 @@ namespace Phx42.Views {
         void TgrOnTapped(object sender, EventArgs e){
             count++;
             if (count >= 10){
-                var vm = BindingContext as ShipPageViewModel;
+                var vm = BindingContext as Ship21PageViewModel;
                 vm.StoreToggleVisible = true;
             }
         }

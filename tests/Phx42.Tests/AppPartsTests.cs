@@ -1,0 +1,37 @@
+using System;
+using System.Threading.Tasks;
+using Phx42.Commands;
+using Phx42.Services;
+using Xunit;
+
+namespace Phx42.Tests
+{
+    public class AppPartsTests
+    {
+        [Fact]
+        public async Task AsyncCommandFollowsItsCanExecuteAndKeepsAFailureInside()
+        {
+            var allowed = false;
+            var raised = 0;
+            var ran = false;
+            var command = new AsyncCommand(() => { ran = true; throw new InvalidOperationException("device gone"); }, () => allowed);
+            command.CanExecuteChanged += (s, e) => raised++;
+
+            Assert.False(command.CanExecute(null));
+            allowed = true;
+            command.RaiseCanExecuteChanged();
+            Assert.Equal(1, raised);
+            Assert.True(command.CanExecute(null));
+
+            await command.Execute();
+            Assert.True(ran);
+        }
+
+        [Fact]
+        public void TranslatorFindsTheAppResourcesAndLeavesUnknownTextAlone()
+        {
+            Assert.Equal("Select Site", Translator.Translate("SelectSite"));
+            Assert.Equal("NoSuchKey", Translator.Translate("NoSuchKey"));
+        }
+    }
+}
