@@ -50,6 +50,7 @@ public static class SupportPortal
 
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        builder.Logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
         var app = builder.Build();
         var gate = new SemaphoreSlim(1);
         // One request at a time. Credentials, when sent, must be right; the user they name is kept

@@ -3,8 +3,11 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 using Phx42.Droid;
+using Phx42.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+
+[assembly: ExportRenderer(typeof(MultiLineButton), typeof(MultiLineButtonRenderer))]
 
 namespace Phx42.Droid
 {

@@ -8,5 +8,14 @@ namespace Phx42.Droid
         static Resource() {
             global::Android.Runtime.ResourceIdManager.UpdateIdValues();
         }
+
+        public partial class Layout {
+
+            // aapt resource value: 0x7F020000
+            public const int Tabbar = 2130837504;
+
+            // aapt resource value: 0x7F020001
+            public const int Toolbar = 2130837505;
+        }
     }
 }

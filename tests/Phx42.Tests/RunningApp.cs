@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Headless;
+using Xunit;
+
+namespace Phx42.Tests
+{
+    /// <summary>
+    /// The program as a user starts it: the portal stand-in on 127.0.0.1, then the Android
+    /// stand-in, which starts the launcher activity. The Android stand-in keeps its state per
+    /// process, so the program starts once and every job test begins on the discovery page.
+    /// </summary>
+    public static class RunningApp
+    {
+        private static readonly object StartLock = new object();
+        private static bool started;
+
+        public static string DataDir { get; private set; }
+
+        public static string PortalUrl { get; private set; }
+
+        public static void Start()
+        {
+            lock (StartLock)
+            {
+                if (started)
+                {
+                    return;
+                }
+
+                var root = Directory.CreateTempSubdirectory("phx42-tests").FullName;
+                DataDir = Path.Combine(root, "storage");
+                Environment.SetEnvironmentVariable("PHX42_DATA_DIR", DataDir);
+                Environment.SetEnvironmentVariable("PHX42_APP_DIR", Path.Combine(root, "app"));
+                Environment.SetEnvironmentVariable("PHX42_GPS", "40.0,-105.0");
+                var port = PortalTests.FreePort();
+                SupportPortal.Build(port).StartAsync().GetAwaiter().GetResult();
+                PortalUrl = $"http://127.0.0.1:{port}";
+                Environment.SetEnvironmentVariable("PHX42_PORTAL_URL", PortalUrl);
+                Launcher.Start(typeof(Phx42.Droid.MainActivity).Assembly);
+                started = true;
+            }
+
+            Do("wait phx42-SIM10");
+        }
+
+        /// <summary>
+        /// Runs one text-screen command and gives its reply with the screen after it.
+        /// </summary>
+        public static string Do(string command)
+        {
+            var reply = TextScreen.Do(command);
+            Assert.Null(UiThread.Crash);
+            return reply;
+        }
+
+        /// <summary>
+        /// Starts the program, or opens its main activity again as the user does from the
+        /// launcher, so a job test begins on a fresh discovery page.
+        /// </summary>
+        public static string Home()
+        {
+            if (!started)
+            {
+                Start();
+                return Do("show");
+            }
+
+            var before = UiThread.Invoke(() => Xamarin.Forms.Application.Current);
+            UiThread.Post(() => Android.App.Application.Context.StartActivity(typeof(Phx42.Droid.MainActivity)));
+            var deadline = DateTime.Now.AddSeconds(30);
+            while (UiThread.Invoke(() => Xamarin.Forms.Application.Current) == before && DateTime.Now < deadline)
+            {
+                Task.Delay(50).Wait();
+            }
+
+            return Do("wait phx42-SIM10");
+        }
+    }
+}
