@@ -421,6 +421,8 @@ namespace Headless
         {
             var tools = page.ToolbarItems.Select(item => Mark(new Target { Label = item.Text, Element = page, Tap = () => ((IMenuItemController)item).Activate() }) + item.Text).ToList();
             if (tools.Count > 0) text.AppendLine("toolbar: " + string.Join("  ", tools));
+            var titleView = NavigationPage.GetTitleView(page);
+            if (titleView != null) foreach (var line in Lines(titleView)) text.AppendLine("title bar: " + line);
             if (page.IsBusy) text.AppendLine("(busy)");
             foreach (var line in Lines(page)) text.AppendLine(line);
         }
