@@ -65,14 +65,21 @@ namespace Phx42.PageDialogs
         /// </summary>
         public void ShowUpdatableDialog(UpdatableDialogViewModel viewModel)
         {
-            var page = new PopupPage { Content = new UpdatableDialogView { BindingContext = viewModel } };
+            PopupPage page = null;
             viewModel.InvokeOnMainThread = Device.BeginInvokeOnMainThread;
-            viewModel.CloseCommand = new Command(() => Device.BeginInvokeOnMainThread(() => PopupNavigation.Instance.RemovePageAsync(page)));
+            viewModel.CloseCommand = new Command(() => Device.BeginInvokeOnMainThread(() =>
+            {
+                if (page != null)
+                {
+                    PopupNavigation.Instance.RemovePageAsync(page);
+                }
+            }));
             currentDialog = viewModel;
             Device.BeginInvokeOnMainThread(() =>
             {
                 if (!viewModel.IsClosed)
                 {
+                    page = new PopupPage { Content = new UpdatableDialogView { BindingContext = viewModel } };
                     PopupNavigation.Instance.PushAsync(page);
                 }
             });
