@@ -56,9 +56,10 @@ namespace Android.Content
         public Java.Lang.Object GetSystemService(string name) =>
             name == LocationService ? new Android.Locations.LocationManager() : name == WifiService ? (Java.Lang.Object)new Android.Net.Wifi.WifiManager() : null;
 
-        /// <summary>Below API 23 permissions are granted at install; from it, once a request was answered yes.</summary>
+        /// <summary>Below API 23 permissions are granted at install; from it, once a request was answered yes
+        /// and while the user's answer (PHX42_PERMISSIONS) stays yes.</summary>
         public Permission CheckSelfPermission(string permission) =>
-            HostSettings.SdkInt < 23 || Granted.Contains(permission) ? Permission.Granted : Permission.Denied;
+            HostSettings.SdkInt < 23 || HostSettings.GrantPermissions && Granted.Contains(permission) ? Permission.Granted : Permission.Denied;
 
         /// <summary>Creates the activity the intent names and calls its OnCreate, after the current work;
         /// an intent to view a URI shows on the text screen.</summary>
