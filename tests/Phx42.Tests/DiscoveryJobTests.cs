@@ -1,0 +1,199 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Cyvotro.Common.Devices.Services;
+using Cyvotro.Common.Services;
+using DryIoc;
+using Newtonsoft.Json.Linq;
+using Phx42.Models;
+using Phx42.Services;
+using SQLite;
+using Xunit;
+
+namespace Phx42.Tests
+{
+    /// <summary>
+    /// Finding and connecting to an analyzer, live readings and the alarm, disconnecting, and the
+    /// hidden settings page, on the simulated units and the portal stand-in.
+    /// </summary>
+    public class DiscoveryJobTests : IDisposable
+    {
+        static readonly HttpClient http = new HttpClient();
+
+        /// <summary>
+        /// The simulated units poll until told to stop, and every reading is news for the main
+        /// thread, so the unit a test connected stops polling after it.
+        /// </summary>
+        public void Dispose()
+        {
+            (StaticData.CurrentDevice as IPhx42DeviceService)?.StopPollingData();
+            (StaticData.CurrentDevice as MockPhx21DeviceService)?.StopPollingData();
+        }
+
+        static SQLiteConnection Db() => new SQLiteConnection(StaticData.Container.Resolve<DatabaseSettings>().DatabasePath);
+
+        /// <summary>The unit as the portal holds it, once until holds or after about 10 s.</summary>
+        static JObject PortalUnit(string serial, Func<JObject, bool> until)
+        {
+            for (var i = 0; ; i++)
+            {
+                var unit = JObject.Parse(http.GetStringAsync($"{RunningApp.PortalUrl}/api/units/{serial}").Result);
+                if (until(unit) || i == 40) return unit;
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>Notices show once, so the text is looked for in the reply before waiting for it.</summary>
+        static string Until(string command, string text)
+        {
+            var screen = RunningApp.Do(command);
+            return screen.Contains(text) ? screen : RunningApp.Do("wait " + text);
+        }
+
+        static string Connect(string unit)
+        {
+            RunningApp.Do("tap " + unit);
+            RunningApp.Do("tap Connect");
+            return RunningApp.Do("wait LimitedReadingsPage");
+        }
+
+        [Fact]
+        public void FindAndConnectToAPhx42StoresItsPortalSettingsAndReportsBack()
+        {
+            var screen = RunningApp.Home();
+            Assert.Contains("(Connect) disabled", screen);
+            var seen = Db().Table<Phx42LastSeen>().ToArray().Select(s => s.SerialId).ToArray();
+            Assert.Contains("phx42-NewSerial0001", seen);
+            Assert.DoesNotContain("phx21-1000", seen);
+            Assert.DoesNotContain("phx42-SIM10", seen);
+
+            Assert.Contains("(empty list)", RunningApp.Do("tap Refresh"));
+            RunningApp.Do("wait phx42-SIM10");
+            screen = Connect("phx42-0004");
+            Assert.Contains("=== LimitedReadingsPage ===", screen);
+            Assert.Contains("phx42-0004", screen);
+            Assert.NotNull(Db().Find<UnitSettings>("phx42-0004"));
+            Assert.NotNull(Db().Find<ProductSettings>(1));
+
+            var unit = PortalUnit("phx42-0004", u => u["LastSeen"] != null && u["Mac"].Type != JTokenType.Null
+                && u["P2InH"] != null && (string)u["Firmware"] == "4.0");
+            Assert.Equal("phx42-0004", (string)unit["LastSeen"]["SerialId"]);
+            Assert.Equal(40.0, (double)unit["LastSeen"]["Latitude"]);
+            Assert.Equal("6789", (string)unit["Mac"]);
+            Assert.Equal(0m, (decimal)unit["P2InH"]);
+            Assert.Equal("4.0", (string)unit["Firmware"]);
+        }
+
+        [Fact]
+        public void APhx21GoesStraightToReadingsAndIgnitesAndUnignites()
+        {
+            RunningApp.Home();
+            var screen = Connect("phx21-1000");
+            Assert.Contains("PPM  N/A", screen);
+            Assert.Null(Db().Find<UnitSettings>("phx21-1000"));
+            RunningApp.Do("tap Ignite");
+            Assert.Contains("PPM  111", RunningApp.Do("wait Unignite"));
+            RunningApp.Do("tap Unignite");
+            Assert.Contains("PPM  N/A", RunningApp.Do("wait (Ignite)"));
+        }
+
+        [Fact]
+        public void LiveReadingsFollowTheUnitTheAlarmAndTheResponseFactorUntilTheUnitDrops()
+        {
+            RunningApp.Home();
+            var screen = Connect("phx42-0001");
+            foreach (var reading in new[] { "PPM  1.23", "H2 status  Standby", "PSI", "Charging Status  Discharging", "Battery Level  Full" })
+            {
+                Assert.Contains(reading, screen);
+            }
+            Assert.DoesNotContain("(Sleep)", screen);
+            for (var i = 0; i < 5; i++)
+            {
+                screen = RunningApp.Do("tap PPM");
+            }
+            Assert.Contains("(Sleep) disabled", screen);
+            screen = RunningApp.Do("tap Ignite");
+            Assert.Contains("(Ignite) disabled", screen);
+            Assert.Contains("(Sleep)  [", screen);
+            Assert.Contains("(Off) disabled", screen);
+
+            try
+            {
+                RunningApp.Do("tap hamburger");
+                RunningApp.Do("tap Settings");
+                RunningApp.Do("type 1 1");
+                RunningApp.Do("type 2 2");
+                Assert.Contains("PPM  2.47", Until("tap Save", "alarm sounding"));
+                RunningApp.Do("tap hamburger");
+                RunningApp.Do("tap Settings");
+                RunningApp.Do("type 1 1000");
+                RunningApp.Do("type 2 1");
+                Assert.Contains("PPM  1.23", Until("tap Save", "alarm stopped"));
+            }
+            finally
+            {
+                Db().Execute("update Settings set PpmAlarm = ?, ResponseFactor = ?", 1000, 1m);
+            }
+
+            Task.Run(() => ((IDeviceService)StaticData.CurrentDevice).Disconnect());
+            RunningApp.Do("wait phx42-0001 disconnected.");
+            Assert.Contains("=== DeviceDiscoveryPage ===", RunningApp.Do("answer OK"));
+        }
+
+        [Fact]
+        public void DisconnectFromTheMenuReturnsToDiscovery()
+        {
+            RunningApp.Home();
+            Connect("phx42-0002");
+            RunningApp.Do("tap hamburger");
+            RunningApp.Do("tap Disconnect");
+            var screen = RunningApp.Do("wait phx42-0002 disconnected.");
+            Assert.Contains("=== DeviceDiscoveryPage ===", screen);
+            Assert.Contains("phx42-0002 disconnected.", screen);
+            RunningApp.Do("answer OK");
+        }
+
+        [Fact]
+        public void TheHiddenSettingsPageStoresPortalSettingsThatAConnectWithoutThePortalUses()
+        {
+            RunningApp.Home();
+            Db().Execute("delete from UnitSettings where Phx42SerialNumber = ?", "phx42-0003");
+            for (var i = 0; i < 8; i++)
+            {
+                RunningApp.Do("tap Connect To");
+            }
+            RunningApp.Do("tap Get Product Settings");
+            Assert.Contains("Retrieved Product Settings", RunningApp.Do("wait Retrieved"));
+            RunningApp.Do("answer OK");
+            RunningApp.Do("type 2 phx42-0003");
+            RunningApp.Do("tap Get Unit Settings");
+            Assert.Contains("Retrieved data for phx42-0003", RunningApp.Do("wait Retrieved"));
+            RunningApp.Do("answer OK");
+            Assert.NotNull(Db().Find<UnitSettings>("phx42-0003"));
+            RunningApp.Do("type 2 phx42-9999");
+            RunningApp.Do("tap Get Unit Settings");
+            Assert.Contains("Error getting data for phx42-9999.", RunningApp.Do("wait Error"));
+            RunningApp.Do("answer OK");
+
+            RunningApp.Home($"http://127.0.0.1:{PortalTests.FreePort()}");
+            var screen = Connect("phx42-0003");
+            Assert.Contains("=== LimitedReadingsPage ===", screen);
+            Assert.Contains("phx42-0003", screen);
+        }
+
+        [Fact]
+        public void WithoutThePortalAUnitWithNoStoredSettingsNeedsTheInternetAndIsDisconnected()
+        {
+            RunningApp.Home($"http://127.0.0.1:{PortalTests.FreePort()}");
+            Db().Execute("delete from UnitSettings where Phx42SerialNumber = ?", "phx42-6050");
+            RunningApp.Do("tap phx42-6050");
+            RunningApp.Do("tap Connect");
+            var screen = RunningApp.Do("wait Need an Internet connection");
+            Assert.Contains("Need an Internet connection with access to", screen);
+            RunningApp.Do("answer OK");
+            Assert.Contains("Disconnected", RunningApp.Do("wait Disconnected"));
+        }
+    }
+}
