@@ -60,9 +60,11 @@ namespace Headless
 
         public static bool HasQuit { get; internal set; }
 
+        // MessagingCenter holds its subscribers weakly, so the subscriber lives as long as the screen.
+        static readonly object subscriber = new object();
+
         internal static void Subscribe()
         {
-            var subscriber = new object();
             MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, a) => Show(new Dialog
             {
                 Kind = "alert", Title = a.Title, Message = a.Message,
