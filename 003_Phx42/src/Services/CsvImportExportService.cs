@@ -30,7 +30,7 @@ namespace Phx42.Services
 			{"Equipment","Type"},
 			{"Type","SubType"},
 			{"Size","Size"},
-			{"Leaking Part","Leakingpart"},
+			{"Leaking Part","EmissionPoint"},
 			{"Area","Area"}
 		};
 
@@ -184,7 +184,7 @@ namespace Phx42.Services
 						time = token;
 					}
 					// Runs for every matched header, including ones already handled above. For
-					// example, "Leaking Part" fills both the inspection and the Leakingpart
+					// example, "Leaking Part" fills both the inspection and the EmissionPoint
 					// picklist.
 					if (propTranslateDict.Keys.Contains(header))
 					{

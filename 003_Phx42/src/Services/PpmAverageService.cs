@@ -49,6 +49,8 @@ namespace Phx42.Services
         public void StartAveraging(IPhxDeviceService phxDeviceService)
         {
             this.phxDeviceService = phxDeviceService;
+            // The survey page starts averaging on every visit; one handler counts each poll once.
+            intervalPoller.Polled -= IntervalPollerOnPolled;
             intervalPoller.Polled += IntervalPollerOnPolled;
         }
 
