@@ -139,7 +139,7 @@ namespace Headless
         {
             var until = DateTime.UtcNow.AddSeconds(3);
             Thread.Sleep(50);
-            while (DateTime.UtcNow < until && UiThread.Crash == null && !UiThread.IsIdleFor(TimeSpan.FromMilliseconds(250))) Thread.Sleep(20);
+            while (DateTime.UtcNow < until && UiThread.Crash == null && !UiThread.IsIdleFor(TimeSpan.FromMilliseconds(150))) Thread.Sleep(20);
         }
 
         static string Wait(string rest)
