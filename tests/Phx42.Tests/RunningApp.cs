@@ -67,6 +67,8 @@ namespace Phx42.Tests
                 return Do("show");
             }
 
+            // Each opening makes the app's portal client afresh from the setting (which other tests change).
+            Environment.SetEnvironmentVariable("PHX42_PORTAL_URL", PortalUrl);
             var before = UiThread.Invoke(() => Xamarin.Forms.Application.Current);
             UiThread.Post(() => Android.App.Application.Context.StartActivity(typeof(Phx42.Droid.MainActivity)));
             var deadline = DateTime.Now.AddSeconds(30);

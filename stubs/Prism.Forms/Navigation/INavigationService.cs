@@ -104,6 +104,7 @@ namespace Prism.Navigation
     internal class PageNavigationService : INavigationService
     {
         private readonly Element element;
+        private static bool goingBack;
 
         internal PageNavigationService(Element element)
         {
@@ -191,7 +192,10 @@ namespace Prism.Navigation
                 var modal = Application.Current.MainPage.Navigation;
                 Page left;
                 if (page?.Parent is NavigationPage navigation && navigation.Navigation.NavigationStack.Count > 1)
-                    left = await navigation.PopAsync();
+                {
+                    goingBack = true;
+                    try { left = await navigation.PopAsync(); } finally { goingBack = false; }
+                }
                 else if (modal.ModalStack.Count > 0)
                     left = await modal.PopModalAsync();
                 else
@@ -207,11 +211,20 @@ namespace Prism.Navigation
         }
 
         /// <summary>
-        /// A page not wired by its XAML gets its view model here.
+        /// A page not wired by its XAML gets its view model here. A page the user pops from a
+        /// navigation page (back, up) gets OnNavigatedFrom and the page then on show OnNavigatedTo.
         /// </summary>
         private static Page CreatePage(Type type)
         {
             var page = PageUtilities.Create<Page>(type);
+            if (page is NavigationPage navigationPage)
+                navigationPage.Popped += (sender, e) =>
+                {
+                    if (goingBack)
+                        return;
+                    PageUtilities.OnNavigatedFrom(e.Page, new NavigationParameters());
+                    PageUtilities.OnNavigatedTo(PageUtilities.GetCurrentPage(), new NavigationParameters());
+                };
             if (ViewModelLocator.GetAutowireViewModel(page) == null)
                 ViewModelLocator.SetAutowireViewModel(page, true);
             return page;

@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Cyvotro.Common.IO;
+using DryIoc;
+using Headless;
+using Newtonsoft.Json.Linq;
+using Phx42.ViewModels;
+using Xunit;
+
+namespace Phx42.Tests
+{
+    public class DeviceJobTests
+    {
+        private static string Connect(string unit)
+        {
+            RunningApp.Home();
+            RunningApp.Do("tap " + unit);
+            RunningApp.Do("tap Connect");
+            RunningApp.Do("wait LimitedReadingsPage");
+            return RunningApp.Do("up");
+        }
+
+        /// <summary>The unit's settings on the portal, once the field reads as wanted (the app may send it in the background).</summary>
+        private static JObject PortalUnit(string serial, Func<JObject, bool> sent)
+        {
+            using var http = new HttpClient();
+            for (var i = 0; ; i++)
+            {
+                var unit = JObject.Parse(http.GetStringAsync($"{RunningApp.PortalUrl}/api/units/{serial}").Result);
+                if (sent(unit) || i == 20) return unit;
+                Task.Delay(100).Wait();
+            }
+        }
+
+        private static T PageModel<T>() => (T)UiThread.Invoke(() => ((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage.BindingContext);
+
+        [Fact]
+        public void CalibrateAPhx42ClearsTheRangeAfterTheConfirmationGeneratesAPointAndSendsTheDateToThePortal()
+        {
+            Connect("phx42-0003");
+            Assert.Contains("10000 |", RunningApp.Do("tap Calibrate"));
+            RunningApp.Do("tap Cal Spans");
+            Assert.DoesNotContain("(Generate)", RunningApp.Do("answer Cancel"));
+
+            RunningApp.Do("tap Cal Zero");
+            RunningApp.Do("answer OK");
+            Assert.Contains("entry : \"0\"", RunningApp.Do("wait (Generate)"));
+            RunningApp.Do("tap Generate");
+            Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
+            RunningApp.Do("wait (Generate)");
+
+            var unit = PortalUnit("phx42-0003", u => ((DateTime)u["DateLastCal"]).Date == DateTime.Today);
+            Assert.Equal(DateTime.Today, ((DateTime)unit["DateLastCal"]).Date);
+        }
+
+        [Fact]
+        public void DeviceDetailsOfAPhx42OpenWithTheCodeOfTheDayOrAPortalLoginAndRefuseAWrongCode()
+        {
+            Connect("phx42-0002");
+            Assert.Contains("=== AccessDetailsPage", RunningApp.Do("tap Device Details"));
+            RunningApp.Do("type Code WRONG");
+            Assert.Contains("Incorrect code", RunningApp.Do("tap Enter"));
+            RunningApp.Do("answer OK");
+
+            RunningApp.Do("type Code " + StaticData.GetCodeOfTheDay());
+            RunningApp.Do("tap Enter");
+            var details = RunningApp.Do("wait tabs:");
+            Assert.Contains("Battery S/N  MockBatterySN", details);
+            Assert.Contains("(Pumps on)", details);
+            var settings = RunningApp.Do("tap Support Portal Settings");
+            Assert.Contains("Phx42SerialNumber  phx42-0002", settings);
+            Assert.Contains("EwId  EW-U-0002", settings);
+
+            RunningApp.Do("back");
+            RunningApp.Do("tap Customer Support Portal");
+            RunningApp.Do("type Email " + PortalTests.User);
+            RunningApp.Do("type Password " + PortalTests.Password);
+            RunningApp.Do("tap Login");
+            Assert.Contains("[2] Support Portal Settings", RunningApp.Do("wait tabs:"));
+        }
+
+        [Fact]
+        public void APhx21NotIgnitedCannotCalibrateAndLdarBypassOpensItsDetailsWithTheSolenoidToggles()
+        {
+            RunningApp.Start();
+            var bypass = KnownFilePaths.GetLDARBypassFilePath(StaticData.Container.Resolve<IFileManager>());
+            File.WriteAllText(bypass, "");
+            try
+            {
+                Connect("phx21-1000");
+                Assert.Contains("PLEASE CHECK H2 STATUS) disabled", RunningApp.Do("tap Calibrate"));
+                RunningApp.Do("back");
+                RunningApp.Do("up");
+                RunningApp.Do("tap Device Details");
+                Assert.Contains("(Sol A ON)", RunningApp.Do("wait Is Solenoid A On  True"));
+                RunningApp.Do("tap Sol A ON");
+                Assert.Contains("Is Solenoid A On  False", RunningApp.Do("wait Sol A OFF"));
+            }
+            finally
+            {
+                File.Delete(bypass);
+            }
+        }
+
+        [Fact]
+        public void UpdateFirmwareSendsThePortalVersionToThePhx42RecordsItAndReconnects()
+        {
+            Connect("phx42-0004");
+            var screen = RunningApp.Do("tap Update Firmware");
+            Assert.Contains("Current Version:   4.0", screen);
+            Assert.Contains("> 3.9", RunningApp.Do("wait 4.1"));
+            RunningApp.Do("select 4.1");
+            var page = PageModel<UpdateFirmwarePageViewModel>();
+            var before = page.Device;
+            RunningApp.Do("tap Update");
+            RunningApp.Do("wait (Reconnect)");
+            RunningApp.Do("tap Reconnect");
+            Assert.Contains("phx42-0004 disconnected.", RunningApp.Do("wait disconnected."));
+            RunningApp.Do("answer OK");
+
+            Assert.Equal("4.1", (string)PortalUnit("phx42-0004", u => (string)u["Firmware"] == "4.1")["Firmware"]);
+            Assert.Equal("Reconnect successful.", page.Status);
+            Assert.NotSame(before, page.Device);
+        }
+
+        [Fact]
+        public void AMandatoryNewerFirmwareOfferedBeforeASelfCheckLeadsToTheUpdate()
+        {
+            Connect("phx42-0001");
+            foreach (var version in StaticData.FirmwareVersions)
+                version.Mandatory = version.VersionNumber == "4.1";
+            RunningApp.Do("tap Self Check");
+            Assert.Contains("A firmware update is required", RunningApp.Do("wait Firmware Update"));
+            RunningApp.Do("answer YES");
+            Assert.Contains("* 4.1", RunningApp.Do("wait * 4.1"));
+            RunningApp.Do("wait disconnected.");
+            RunningApp.Do("answer OK");
+            Assert.Equal("4.1", (string)PortalUnit("phx42-0001", u => (string)u["Firmware"] == "4.1")["Firmware"]);
+        }
+
+        [Fact]
+        public void AboutShowsTheAppFirmwareAndParameterVersions()
+        {
+            Connect("phx42-6050");
+            RunningApp.Do("tap About");
+            var about = RunningApp.Do("wait Param Version  " + DateTime.Now.ToShortDateString());
+            Assert.Contains("App v{0} build{1}  1.0", about);
+            Assert.Contains("Firmware Version  4.0", about);
+            Assert.Contains("Param Version  " + DateTime.Now.ToShortDateString(), about);
+        }
+    }
+}
