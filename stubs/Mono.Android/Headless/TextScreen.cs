@@ -405,6 +405,8 @@ namespace Headless
                 var up = navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(top) ? "  [up: back]"
                     : flyout != null ? (flyout.IsPresented ? "  [up: close menu]" : "  [up: menu]") : TitleMenu(top) != null ? "  [up: menu]" : "";
                 text.AppendLine("=== " + (string.IsNullOrEmpty(top.Title) ? top.GetType().Name : top.Title) + " ===" + up);
+                foreach (var tabs in chain.OfType<TabbedPage>())
+                    text.AppendLine("tabs: " + string.Join("  ", tabs.Children.Select(p => Mark(new Target { Label = p.Title, Element = tabs, Tap = () => tabs.CurrentPage = p }) + p.Title + (p == tabs.CurrentPage ? " *" : ""))));
                 if (flyout != null && flyout.IsPresented && flyout.Flyout != null)
                 {
                     text.AppendLine("--- menu ---");
