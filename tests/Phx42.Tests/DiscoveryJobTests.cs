@@ -114,9 +114,9 @@ namespace Phx42.Tests
                 screen = RunningApp.Do("tap PPM");
             }
             Assert.Contains("(Sleep) disabled", screen);
-            screen = RunningApp.Do("tap Ignite");
+            RunningApp.Do("tap Ignite");
+            screen = RunningApp.Do("wait (Sleep)  [");
             Assert.Contains("(Ignite) disabled", screen);
-            Assert.Contains("(Sleep)  [", screen);
             Assert.Contains("(Off) disabled", screen);
 
             try
