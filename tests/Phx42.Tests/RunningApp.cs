@@ -57,16 +57,19 @@ namespace Phx42.Tests
 
         /// <summary>
         /// Starts the program, or opens its main activity again as the user does from the
-        /// launcher, so a job test begins on a fresh discovery page.
+        /// launcher, so a job test begins on a fresh discovery page. The app's portal client reads
+        /// PHX42_PORTAL_URL when the app starts: the portal stand-in, or the portal named.
         /// </summary>
-        public static string Home()
+        public static string Home(string portalUrl = null)
         {
-            if (!started)
+            if (!started && portalUrl == null)
             {
                 Start();
                 return Do("show");
             }
 
+            if (!started) Start();
+            Environment.SetEnvironmentVariable("PHX42_PORTAL_URL", portalUrl ?? PortalUrl);
             var before = UiThread.Invoke(() => Xamarin.Forms.Application.Current);
             UiThread.Post(() => Android.App.Application.Context.StartActivity(typeof(Phx42.Droid.MainActivity)));
             var deadline = DateTime.Now.AddSeconds(30);

@@ -484,6 +484,7 @@ namespace Phx42.Processes
         public async Task Cancel()
         {
             IsCanceled = true;
+            IsPaused = false;
             
             if (extendedPageDialogService == null)
             {

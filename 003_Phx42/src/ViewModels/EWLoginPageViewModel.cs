@@ -186,7 +186,7 @@ namespace Phx42.ViewModels
                 {
                     if (RememberMe)
                     {
-                        userPassRepository.SaveUserPass(ewService.UserName, ewService.Password);
+                        userPassRepository.SaveUserPass(ewService.UserName, Password);
                     }
                     else
                     {

@@ -700,7 +700,7 @@ namespace Phx42.ViewModels
         {
             if (_refreshingSites) { return; }
             _siteHistory.Clear();
-            var filepath = Path.Combine(fileManager.DataDirectory, SitesFile);
+            var filepath = Path.Combine(fileManager.LocalAppDatabaseDirectory, SitesFile);
             if (!fileManager.FileExists(filepath))
             {
                 return;

@@ -1011,8 +1011,6 @@ namespace Phx42.ViewModels
             var json = JsonConvert.SerializeObject(
                 _siteHistory,
                 Formatting.Indented);
-            // Saving writes to LocalAppDatabaseDirectory, while loading reads from DataDirectory.
-            // The choice persists between sessions only if both point to the same folder.
             fileManager.WriteAllText(Path.Combine(fileManager.LocalAppDatabaseDirectory, SitesFile), json);
         }
 
@@ -1022,7 +1020,7 @@ namespace Phx42.ViewModels
                 return;
 
             _siteHistory.Clear();
-            var sitesHistoryPath = Path.Combine(fileManager.DataDirectory, SitesFile);
+            var sitesHistoryPath = Path.Combine(fileManager.LocalAppDatabaseDirectory, SitesFile);
             if (!fileManager.FileExists(sitesHistoryPath))
                 return;
 

@@ -60,9 +60,11 @@ namespace Headless
 
         public static bool HasQuit { get; internal set; }
 
+        // MessagingCenter holds its subscribers weakly, so the subscriber lives as long as the screen.
+        static readonly object subscriber = new object();
+
         internal static void Subscribe()
         {
-            var subscriber = new object();
             MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, a) => Show(new Dialog
             {
                 Kind = "alert", Title = a.Title, Message = a.Message,
@@ -354,15 +356,31 @@ namespace Headless
         {
             var chain = Start() == null ? new List<Page>() : Chain(Start());
             var navigation = chain.OfType<NavigationPage>().LastOrDefault();
-            if (navigation != null && navigation.Navigation.NavigationStack.Count > 1)
+            if (navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(chain.Last()))
             {
                 navigation.PopAsync();
+                return true;
+            }
+            // Without an up arrow, the menu button of the page's title view (as its toolbar shows it).
+            var menuButton = TitleMenu(chain.LastOrDefault());
+            if (menuButton != null)
+            {
+                ((IButtonController)menuButton).SendClicked();
                 return true;
             }
             var flyout = chain.OfType<FlyoutPage>().FirstOrDefault();
             if (flyout == null) return false;
             flyout.IsPresented = !flyout.IsPresented;
             return true;
+        }
+
+        static ImageButton TitleMenu(Page page)
+        {
+            if (page == null) return null;
+            var views = new List<Element> { NavigationPage.GetTitleView(page) };
+            for (var i = 0; i < views.Count; i++)
+                if (views[i] != null) views.AddRange(((IElementController)views[i]).LogicalChildren);
+            return views.OfType<ImageButton>().FirstOrDefault();
         }
 
         // ---- drawing ----
@@ -385,7 +403,7 @@ namespace Headless
                 var navigation = chain.OfType<NavigationPage>().LastOrDefault();
                 var flyout = chain.OfType<FlyoutPage>().FirstOrDefault();
                 var up = navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(top) ? "  [up: back]"
-                    : flyout != null ? (flyout.IsPresented ? "  [up: close menu]" : "  [up: menu]") : "";
+                    : flyout != null ? (flyout.IsPresented ? "  [up: close menu]" : "  [up: menu]") : TitleMenu(top) != null ? "  [up: menu]" : "";
                 text.AppendLine("=== " + (string.IsNullOrEmpty(top.Title) ? top.GetType().Name : top.Title) + " ===" + up);
                 if (flyout != null && flyout.IsPresented && flyout.Flyout != null)
                 {
@@ -421,6 +439,8 @@ namespace Headless
         {
             var tools = page.ToolbarItems.Select(item => Mark(new Target { Label = item.Text, Element = page, Tap = () => ((IMenuItemController)item).Activate() }) + item.Text).ToList();
             if (tools.Count > 0) text.AppendLine("toolbar: " + string.Join("  ", tools));
+            var titleView = NavigationPage.GetTitleView(page);
+            if (titleView != null) foreach (var line in Lines(titleView)) text.AppendLine("title bar: " + line);
             if (page.IsBusy) text.AppendLine("(busy)");
             foreach (var line in Lines(page)) text.AppendLine(line);
         }

@@ -1,0 +1,254 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Phx42.Tests
+{
+    /// <summary>
+    /// Issue 9's jobs through the running app: the portal login, the self check (phx42 and phx21),
+    /// reporting an app issue and the phx42 settings page.
+    /// </summary>
+    public class PortalJobTests
+    {
+        const string Trainee = "trainee@example.com";
+
+        static string Do(string command) => RunningApp.Do(command);
+
+        static void Connect(string unit, string portalUrl = null)
+        {
+            RunningApp.Home(portalUrl);
+            Do("tap " + unit);
+            Do("tap Connect");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+        }
+
+        static string Menu(string item)
+        {
+            Do("up");
+            return Do("tap " + item);
+        }
+
+        static string Login(string user, string password)
+        {
+            Do("type Email " + user);
+            Do("type Password " + password);
+            return Do("tap Login");
+        }
+
+        /// <summary>
+        /// A GET on the portal stand-in as the technician; null when it has no such thing.
+        /// </summary>
+        static JObject Portal(string path)
+        {
+            using var http = new HttpClient();
+            var request = new HttpRequestMessage(HttpMethod.Get, RunningApp.PortalUrl + "/api/" + path);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(Encoding.UTF8.GetBytes(PortalTests.User + ":" + WebUtility.UrlEncode(PortalTests.Password))));
+            var response = http.Send(request);
+            return response.IsSuccessStatusCode ? JObject.Parse(response.Content.ReadAsStringAsync().Result) : null;
+        }
+
+        /// <summary>
+        /// The newest issue (the portal numbers them from EW-1001), once there are more than before.
+        /// </summary>
+        static JObject NewIssue(int before)
+        {
+            for (var tries = 0; tries < 100 && Issues() == before; tries++) Thread.Sleep(200);
+            return Portal($"issues/EW-{1000 + Issues()}");
+        }
+
+        static int Issues()
+        {
+            var count = 0;
+            while (Portal($"issues/EW-{1001 + count}") != null) count++;
+            return count;
+        }
+
+        static JObject[] Uploads() =>
+            Enumerable.Range(1, int.MaxValue - 1).Select(i => Portal("uploads/" + i)).TakeWhile(u => u != null).ToArray();
+
+        static int[] Types(JObject issue) => issue["Uploads"].Select(u => (int)u["LogFileType"]).OrderBy(t => t).ToArray();
+
+        [Fact]
+        public void PortalLoginChecksTheCredentialsGoesOnAndIsRememberedForTheDay()
+        {
+            Connect("phx21-1000");
+            var screen = Menu("Self Check");
+            Assert.Contains("=== EWLoginPage ===", screen);
+            Assert.Contains("(Login) disabled", Do("type Email " + PortalTests.User));
+            Assert.DoesNotContain("(Login) disabled", Do("type Password wrong"));
+            Do("tap Login");
+            Assert.Contains("Invalid login credentials", Do("wait Invalid"));
+            Do("answer OK");
+            Do("type Password " + PortalTests.Password);
+            Do("tap 3");
+            Do("tap Login");
+            Assert.Contains("=== SelfCheck21Page ===", Do("wait SelfCheck21Page"));
+
+            // The app starts again: the login is filled in, and its password (with & and !) still works;
+            // logging in without Remember me forgets it.
+            Connect("phx21-1000");
+            screen = Menu("Self Check");
+            Assert.Contains("entry Email: \"tech@example.com\"", screen);
+            Assert.Contains("entry Password: \"************\"", screen);
+            Assert.Contains("switch on", screen);
+            Do("tap 3");
+            Do("tap Login");
+            Assert.Contains("=== SelfCheck21Page ===", Do("wait SelfCheck21Page"));
+        }
+
+        [Fact]
+        public void LoginWithThePortalDownSaysSoAndAUserWithoutSitesCannotSelfCheck()
+        {
+            Connect("phx21-1000", $"http://127.0.0.1:{PortalTests.FreePort()}");
+            Assert.Contains("=== EWLoginPage ===", Menu("Prepare To Ship"));
+            Login(PortalTests.User, PortalTests.Password);
+            Assert.Contains("No internet connection", Do("wait internet"));
+            Do("answer OK");
+
+            Connect("phx42-0004");
+            Menu("Self Check");
+            Login(Trainee, "New Hire 100%");
+            Assert.Contains("No site IDs were found for your username", Do("wait No site IDs"));
+            Assert.Contains("=== EWLoginPage ===", Do("answer OK"));
+        }
+
+        [Fact]
+        public void SelfCheckOnAPhx42ShowsEachStepAndFilesTheResultWithTheLogs()
+        {
+            Connect("phx42-0001");
+            Menu("Self Check");
+            Login(PortalTests.User, PortalTests.Password);
+            Do("wait SelfCheckPage");
+            Assert.Contains("100 Example Road", Do("pick 2 NORTH-PLANT"));
+            Do("tap Edit");
+            Do("wait 1");
+            Do("type 555-0100 555-0111");
+            Assert.Contains("555-0111", Do("tap Update Address"));
+            Assert.Equal("555-0111", (string)Portal("sites/1001/address")["Telephone"]);
+
+            var before = Issues();
+            Do("tap Start Self Check");
+            var screen = Do("wait Battery  Failed");
+            Assert.Contains("Battery Serial  Passed", screen);
+            Do("back");
+            Do("wait Are you sure");
+            Do("answer Continue");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+
+            // Leaving a run that has failed steps cancels it; it is still filed, with the logs.
+            var issue = NewIssue(before);
+            Assert.Equal("phx42-0001", (string)issue["Phx42Serial"]);
+            Assert.Equal("NORTH-PLANT", (string)issue["SiteId"]);
+            Assert.False((bool)issue["IsIssue"]);
+            Assert.Equal(new[] { "Non-Issue", "self check was cancelled" }, issue["Issues"].Select(i => (string)i));
+            Assert.Equal(new[] { 0, 1, 2, 4 }, Types(issue));
+
+            // The site chosen is chosen again next time.
+            Assert.Contains("picker : NORTH-PLANT", Menu("Self Check"));
+        }
+
+        [Fact]
+        public void SelfCheckOnAPhx21RunsItsStepsWithTheUserAndFilesTheFailuresAsAnIssue()
+        {
+            Connect("phx21-1000");
+            Menu("Self Check");
+            Login(PortalTests.User, PortalTests.Password);
+            Do("wait SelfCheck21Page");
+            Do("pick 1 EAST-COMPRESSOR");
+            var before = Issues();
+            Do("tap Start Self Check");
+            foreach (var prompt in new[] { "disconnected from a charger", "Connect a charger", "Disconnect the charger", "block the probe" })
+            {
+                Do("wait " + prompt);
+                Do("tap OK");
+            }
+
+            // The unit's readings take the pump checks to their 30 s limits.
+            var screen = Do("wait (Submit Issue)");
+            for (var tries = 0; tries < 3 && screen.StartsWith("not on the screen"); tries++) screen = Do("wait (Submit Issue)");
+            Assert.Matches("Battery Voltage .*Failed", screen);
+            Assert.Contains("LPH2  Failed", screen);
+            Do($"type {Regex.Match(screen, @"\[(\d+)\] editor").Groups[1].Value} Charger is worn");
+            Do("tap Submit Issue");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+
+            var issue = NewIssue(before);
+            Assert.Equal("phx21-1000", (string)issue["Phx42Serial"]);
+            Assert.Equal("EAST-COMPRESSOR", (string)issue["SiteId"]);
+            Assert.True((bool)issue["IsIssue"]);
+            Assert.Equal("Charger is worn", (string)issue["Issues"][0]);
+            Assert.Equal(new[] { 219, 225, 229 }, issue["ProductIssueIds"].Select(i => (int)i).OrderBy(i => i));
+            Assert.Equal(new[] { 1, 2, 4 }, Types(issue));
+        }
+
+        [Fact]
+        public void ReportAnAppIssueFilesItWithTheLogs()
+        {
+            Connect("phx42-0002");
+            Assert.Contains("Please help by adding a new issue", Menu("Report App Issue"));
+            Do("answer Continue");
+            Login(PortalTests.User, PortalTests.Password);
+            Assert.Contains("(Submit) disabled", Do("wait ReportIssuePage"));
+            Assert.Contains("(Submit) disabled", Do("type 2 Readings freeze after an hour"));
+            Assert.DoesNotContain("(Submit) disabled", Do("pick 1 RIVERSIDE-TERMINAL"));
+            var before = Issues();
+            Do("tap Submit");
+            Assert.Contains("Issue reported to Fabrikam.  Thank you.", Do("wait Thank you"));
+            Do("answer OK");
+
+            var issue = NewIssue(before);
+            Assert.Equal("Readings freeze after an hour", (string)issue["Description"]);
+            Assert.Equal("RIVERSIDE-TERMINAL", (string)issue["SiteId"]);
+            Assert.True((bool)issue["IsSoftware"]);
+            Assert.Equal(new[] { 1, 2, 4 }, Types(issue));
+        }
+
+        [Fact]
+        public void SettingsSaveTheAlarmAndResponseFactorClearCalibrationsWithTheCodeAndSendTheLogs()
+        {
+            Connect("phx42-0003");
+            Assert.Contains("=== SettingsPage ===", Menu("Settings"));
+            Do("type 1 1");
+            Do("type 2 2");
+            var screen = Do("tap Save") + Do("wait 1");
+            Assert.Contains("PPM  2.47", screen);
+            Assert.Contains("(alarm sounding)", screen);
+
+            Menu("Settings");
+            try
+            {
+                Do("type 3 WXYZ");
+                Do("tap Clear Cal All");
+                Assert.Contains("Incorrect code of the day", Do("wait Incorrect"));
+                Do("answer OK");
+                Do("type 3 " + StaticData.GetCodeOfTheDay());
+                Do("tap Clear Cal All");
+                Assert.Contains("All Calibration Cleared", Do("wait Cleared"));
+                Do("answer OK");
+
+                var before = Uploads().Length;
+                Do("tap Submit Log As Issue");
+                Do("answer Yes");
+                for (var tries = 0; tries < 100 && Uploads().Length < before + 4; tries++) Thread.Sleep(200);
+                var uploads = Uploads().Skip(before).ToArray();
+                Assert.All(uploads, u => Assert.Equal("phx42-0003", (string)u["Phx42Serial"]));
+                Assert.Equal(new[] { 0, 1, 2, 4 }, uploads.Select(u => (int)u["LogFileType"]).OrderBy(t => t));
+            }
+            finally
+            {
+                Do("type 1 1000");
+                Do("type 2 1");
+                Do("tap Save");
+            }
+            Assert.Contains("PPM  1.23", Do("wait PPM  1.23"));
+        }
+    }
+}
