@@ -352,6 +352,12 @@ namespace Headless
         /// <summary>Closes the top popup (set by Rg.Plugins.Popup.Popup.Init).</summary>
         internal static Action PopPopup { get; set; }
 
+        internal static void Clear()
+        {
+            lock (dialogs) dialogs.Clear();
+            while (Popups().Any()) PopPopup();
+        }
+
         internal static bool NavigateUp()
         {
             var chain = Start() == null ? new List<Page>() : Chain(Start());
