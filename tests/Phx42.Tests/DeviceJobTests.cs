@@ -13,25 +13,12 @@ namespace Phx42.Tests
 {
     public class DeviceJobTests
     {
+        /// <summary>Connects the unit on a fresh discovery page and opens the menu.</summary>
         private static string Connect(string unit)
         {
             RunningApp.Home();
-            RunningApp.Do("tap " + unit);
-            RunningApp.Do("tap Connect");
-            RunningApp.Do("wait LimitedReadingsPage");
+            RunningApp.Connect(unit);
             return RunningApp.Do("up");
-        }
-
-        /// <summary>The unit's settings on the portal, once the field reads as wanted (the app may send it in the background).</summary>
-        private static JObject PortalUnit(string serial, Func<JObject, bool> sent)
-        {
-            using var http = new HttpClient();
-            for (var i = 0; ; i++)
-            {
-                var unit = JObject.Parse(http.GetStringAsync($"{RunningApp.PortalUrl}/api/units/{serial}").Result);
-                if (sent(unit) || i == 20) return unit;
-                Task.Delay(100).Wait();
-            }
         }
 
         private static T PageModel<T>() => (T)UiThread.Invoke(() => ((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage.BindingContext);
@@ -51,7 +38,7 @@ namespace Phx42.Tests
             Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
             RunningApp.Do("wait (Generate)");
 
-            var unit = PortalUnit("phx42-0003", u => ((DateTime)u["DateLastCal"]).Date == DateTime.Today);
+            var unit = RunningApp.PortalUnit("phx42-0003", u => ((DateTime)u["DateLastCal"]).Date == DateTime.Today);
             Assert.Equal(DateTime.Today, ((DateTime)unit["DateLastCal"]).Date);
         }
 
@@ -120,7 +107,7 @@ namespace Phx42.Tests
             Assert.Contains("phx42-0004 disconnected.", RunningApp.Do("wait disconnected."));
             RunningApp.Do("answer OK");
 
-            Assert.Equal("4.1", (string)PortalUnit("phx42-0004", u => (string)u["Firmware"] == "4.1")["Firmware"]);
+            Assert.Equal("4.1", (string)RunningApp.PortalUnit("phx42-0004", u => (string)u["Firmware"] == "4.1")["Firmware"]);
             Assert.Equal("Reconnect successful.", page.Status);
             Assert.NotSame(before, page.Device);
         }
@@ -137,7 +124,7 @@ namespace Phx42.Tests
             Assert.Contains("* 4.1", RunningApp.Do("wait * 4.1"));
             RunningApp.Do("wait disconnected.");
             RunningApp.Do("answer OK");
-            Assert.Equal("4.1", (string)PortalUnit("phx42-0001", u => (string)u["Firmware"] == "4.1")["Firmware"]);
+            Assert.Equal("4.1", (string)RunningApp.PortalUnit("phx42-0001", u => (string)u["Firmware"] == "4.1")["Firmware"]);
         }
 
         [Fact]

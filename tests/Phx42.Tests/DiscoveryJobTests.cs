@@ -20,8 +20,6 @@ namespace Phx42.Tests
     /// </summary>
     public class DiscoveryJobTests : IDisposable
     {
-        static readonly HttpClient http = new HttpClient();
-
         /// <summary>
         /// The simulated units poll until told to stop, and every reading is news for the main
         /// thread, so the unit a test connected stops polling after it.
@@ -34,29 +32,11 @@ namespace Phx42.Tests
 
         static SQLiteConnection Db() => new SQLiteConnection(StaticData.Container.Resolve<DatabaseSettings>().DatabasePath);
 
-        /// <summary>The unit as the portal holds it, once until holds or after about 10 s.</summary>
-        static JObject PortalUnit(string serial, Func<JObject, bool> until)
-        {
-            for (var i = 0; ; i++)
-            {
-                var unit = JObject.Parse(http.GetStringAsync($"{RunningApp.PortalUrl}/api/units/{serial}").Result);
-                if (until(unit) || i == 40) return unit;
-                Thread.Sleep(250);
-            }
-        }
-
         /// <summary>Notices show once, so the text is looked for in the reply before waiting for it.</summary>
         static string Until(string command, string text)
         {
             var screen = RunningApp.Do(command);
             return screen.Contains(text) ? screen : RunningApp.Do("wait " + text);
-        }
-
-        static string Connect(string unit)
-        {
-            RunningApp.Do("tap " + unit);
-            RunningApp.Do("tap Connect");
-            return RunningApp.Do("wait LimitedReadingsPage");
         }
 
         [Fact]
@@ -71,13 +51,13 @@ namespace Phx42.Tests
 
             Assert.Contains("(empty list)", RunningApp.Do("tap Refresh"));
             RunningApp.Do("wait phx42-SIM10");
-            screen = Connect("phx42-0004");
+            screen = RunningApp.Connect("phx42-0004");
             Assert.Contains("=== LimitedReadingsPage ===", screen);
             Assert.Contains("phx42-0004", screen);
             Assert.NotNull(Db().Find<UnitSettings>("phx42-0004"));
             Assert.NotNull(Db().Find<ProductSettings>(1));
 
-            var unit = PortalUnit("phx42-0004", u => u["LastSeen"] != null && u["Mac"].Type != JTokenType.Null
+            var unit = RunningApp.PortalUnit("phx42-0004", u => u["LastSeen"] != null && u["Mac"].Type != JTokenType.Null
                 && u["P2InH"] != null && (string)u["Firmware"] == "4.0");
             Assert.Equal("phx42-0004", (string)unit["LastSeen"]["SerialId"]);
             Assert.Equal(40.0, (double)unit["LastSeen"]["Latitude"]);
@@ -90,7 +70,7 @@ namespace Phx42.Tests
         public void APhx21GoesStraightToReadingsAndIgnitesAndUnignites()
         {
             RunningApp.Home();
-            var screen = Connect("phx21-1000");
+            var screen = RunningApp.Connect("phx21-1000");
             Assert.Contains("PPM  N/A", screen);
             Assert.Null(Db().Find<UnitSettings>("phx21-1000"));
             RunningApp.Do("tap Ignite");
@@ -103,7 +83,7 @@ namespace Phx42.Tests
         public void LiveReadingsFollowTheUnitTheAlarmAndTheResponseFactorUntilTheUnitDrops()
         {
             RunningApp.Home();
-            var screen = Connect("phx42-0001");
+            var screen = RunningApp.Connect("phx42-0001");
             foreach (var reading in new[] { "PPM  1.23", "H2 status  Standby", "PSI", "Charging Status  Discharging", "Battery Level  Full" })
             {
                 Assert.Contains(reading, screen);
@@ -146,7 +126,7 @@ namespace Phx42.Tests
         public void DisconnectFromTheMenuReturnsToDiscovery()
         {
             RunningApp.Home();
-            Connect("phx42-0002");
+            RunningApp.Connect("phx42-0002");
             RunningApp.Do("tap hamburger");
             RunningApp.Do("tap Disconnect");
             var screen = RunningApp.Do("wait phx42-0002 disconnected.");
@@ -178,7 +158,7 @@ namespace Phx42.Tests
             RunningApp.Do("answer OK");
 
             RunningApp.Home($"http://127.0.0.1:{PortalTests.FreePort()}");
-            var screen = Connect("phx42-0003");
+            var screen = RunningApp.Connect("phx42-0003");
             Assert.Contains("=== LimitedReadingsPage ===", screen);
             Assert.Contains("phx42-0003", screen);
         }

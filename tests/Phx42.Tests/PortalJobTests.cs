@@ -24,9 +24,7 @@ namespace Phx42.Tests
         static void Connect(string unit, string portalUrl = null)
         {
             RunningApp.Home(portalUrl);
-            Do("tap " + unit);
-            Do("tap Connect");
-            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.Contains("=== LimitedReadingsPage ===", RunningApp.Connect(unit));
         }
 
         static string Menu(string item)

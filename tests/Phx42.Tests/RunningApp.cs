@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Headless;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Phx42.Tests
@@ -79,6 +81,31 @@ namespace Phx42.Tests
             }
 
             return Do("wait phx42-SIM10");
+        }
+
+        /// <summary>
+        /// Connects to the unit from the discovery page on show and waits for its readings page.
+        /// </summary>
+        public static string Connect(string unit)
+        {
+            Do("tap " + unit);
+            Do("tap Connect");
+            return Do("wait LimitedReadingsPage");
+        }
+
+        /// <summary>
+        /// The unit as the portal stand-in holds it, once until holds (the app may send it in the
+        /// background) or after about 10 s.
+        /// </summary>
+        public static JObject PortalUnit(string serial, Func<JObject, bool> until)
+        {
+            using var http = new HttpClient();
+            for (var i = 0; ; i++)
+            {
+                var unit = JObject.Parse(http.GetStringAsync($"{PortalUrl}/api/units/{serial}").Result);
+                if (until(unit) || i == 40) return unit;
+                Task.Delay(250).Wait();
+            }
         }
     }
 }

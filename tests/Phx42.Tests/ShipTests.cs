@@ -30,9 +30,7 @@ namespace Phx42.Tests
         internal static string OpenShipPage(string unit, string page)
         {
             RunningApp.Home();
-            RunningApp.Do("tap " + unit);
-            RunningApp.Do("tap Connect");
-            RunningApp.Do("wait LimitedReadingsPage");
+            RunningApp.Connect(unit);
             RunningApp.Do("up");
             Assert.Contains("=== EWLoginPage", RunningApp.Do("tap Prepare To Ship"));
             RunningApp.Do("type Email " + PortalTests.User);

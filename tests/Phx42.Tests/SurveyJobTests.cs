@@ -38,8 +38,7 @@ namespace Phx42.Tests
         private static string OpenSurveys(string mode)
         {
             RunningApp.Home();
-            Do("tap phx42-0001");
-            Do("tap Connect", "LimitedReadingsPage");
+            RunningApp.Connect("phx42-0001");
             Do("up");
             return Do("tap " + mode, Page);
         }
