@@ -361,8 +361,8 @@ namespace Headless
         internal static bool NavigateUp()
         {
             var chain = Start() == null ? new List<Page>() : Chain(Start());
-            var navigation = chain.OfType<NavigationPage>().LastOrDefault();
-            if (navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(chain.Last()))
+            var navigation = UpGoesBack(chain);
+            if (navigation != null)
             {
                 navigation.PopAsync();
                 return true;
@@ -378,6 +378,13 @@ namespace Headless
             if (flyout == null) return false;
             flyout.IsPresented = !flyout.IsPresented;
             return true;
+        }
+
+        /// <summary>The navigation page the up arrow pops, or null when the page on top shows no up arrow.</summary>
+        static NavigationPage UpGoesBack(List<Page> chain)
+        {
+            var navigation = chain.OfType<NavigationPage>().LastOrDefault();
+            return navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(chain.Last()) ? navigation : null;
         }
 
         static ImageButton TitleMenu(Page page)
@@ -406,9 +413,8 @@ namespace Headless
             {
                 var chain = Chain(start);
                 var top = chain.Last();
-                var navigation = chain.OfType<NavigationPage>().LastOrDefault();
                 var flyout = chain.OfType<FlyoutPage>().FirstOrDefault();
-                var up = navigation != null && navigation.Navigation.NavigationStack.Count > 1 && NavigationPage.GetHasBackButton(top) ? "  [up: back]"
+                var up = UpGoesBack(chain) != null ? "  [up: back]"
                     : flyout != null ? (flyout.IsPresented ? "  [up: close menu]" : "  [up: menu]") : TitleMenu(top) != null ? "  [up: menu]" : "";
                 text.AppendLine("=== " + (string.IsNullOrEmpty(top.Title) ? top.GetType().Name : top.Title) + " ===" + up);
                 foreach (var tabs in chain.OfType<TabbedPage>())
