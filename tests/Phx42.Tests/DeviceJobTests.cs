@@ -62,9 +62,7 @@ namespace Phx42.Tests
 
             RunningApp.Do("back");
             RunningApp.Do("tap Customer Support Portal");
-            RunningApp.Do("type Email " + PortalTests.User);
-            RunningApp.Do("type Password " + PortalTests.Password);
-            RunningApp.Do("tap Login");
+            RunningApp.Login();
             Assert.Contains("[2] Support Portal Settings", RunningApp.Do("wait tabs:"));
         }
 

@@ -33,13 +33,6 @@ namespace Phx42.Tests
             return Do("tap " + item);
         }
 
-        static string Login(string user, string password)
-        {
-            Do("type Email " + user);
-            Do("type Password " + password);
-            return Do("tap Login");
-        }
-
         /// <summary>
         /// A GET on the portal stand-in as the technician; null when it has no such thing.
         /// </summary>
@@ -107,13 +100,13 @@ namespace Phx42.Tests
         {
             Connect("phx21-1000", $"http://127.0.0.1:{PortalTests.FreePort()}");
             Assert.Contains("=== EWLoginPage ===", Menu("Prepare To Ship"));
-            Login(PortalTests.User, PortalTests.Password);
+            RunningApp.Login();
             Assert.Contains("No internet connection", Do("wait internet"));
             Do("answer OK");
 
             Connect("phx42-0004");
             Menu("Self Check");
-            Login(Trainee, "New Hire 100%");
+            RunningApp.Login(Trainee, "New Hire 100%");
             Assert.Contains("No site IDs were found for your username", Do("wait No site IDs"));
             Assert.Contains("=== EWLoginPage ===", Do("answer OK"));
         }
@@ -123,7 +116,7 @@ namespace Phx42.Tests
         {
             Connect("phx42-0001");
             Menu("Self Check");
-            Login(PortalTests.User, PortalTests.Password);
+            RunningApp.Login();
             Do("wait SelfCheckPage");
             Assert.Contains("100 Example Road", Do("pick 2 NORTH-PLANT"));
             Do("tap Edit");
@@ -158,7 +151,7 @@ namespace Phx42.Tests
         {
             Connect("phx21-1000");
             Menu("Self Check");
-            Login(PortalTests.User, PortalTests.Password);
+            RunningApp.Login();
             Do("wait SelfCheck21Page");
             Do("pick 1 EAST-COMPRESSOR");
             var before = Issues();
@@ -193,7 +186,7 @@ namespace Phx42.Tests
             Connect("phx42-0002");
             Assert.Contains("Please help by adding a new issue", Menu("Report App Issue"));
             Do("answer Continue");
-            Login(PortalTests.User, PortalTests.Password);
+            RunningApp.Login();
             Assert.Contains("(Submit) disabled", Do("wait ReportIssuePage"));
             Assert.Contains("(Submit) disabled", Do("type 2 Readings freeze after an hour"));
             Assert.DoesNotContain("(Submit) disabled", Do("pick 1 RIVERSIDE-TERMINAL"));

@@ -84,6 +84,16 @@ namespace Phx42.Tests
         }
 
         /// <summary>
+        /// Fills the portal login page on show and taps Login.
+        /// </summary>
+        public static string Login(string user = PortalTests.User, string password = PortalTests.Password)
+        {
+            Do("type Email " + user);
+            Do("type Password " + password);
+            return Do("tap Login");
+        }
+
+        /// <summary>
         /// Connects to the unit from the discovery page on show and waits for its readings page.
         /// </summary>
         public static string Connect(string unit)

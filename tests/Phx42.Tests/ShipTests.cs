@@ -33,9 +33,7 @@ namespace Phx42.Tests
             RunningApp.Connect(unit);
             RunningApp.Do("up");
             Assert.Contains("=== EWLoginPage", RunningApp.Do("tap Prepare To Ship"));
-            RunningApp.Do("type Email " + PortalTests.User);
-            RunningApp.Do("type Password " + PortalTests.Password);
-            RunningApp.Do("tap Login");
+            RunningApp.Login();
             return RunningApp.Do("wait " + page);
         }
 
