@@ -95,7 +95,9 @@ namespace Phx42.Tests
             }
             Assert.Contains("(Sleep) disabled", screen);
             RunningApp.Do("tap Ignite");
-            screen = RunningApp.Do("wait (Sleep)  [");
+            // The polling handler reads IsRunning once for Ignite and again for Sleep, so for one
+            // poll both can show enabled; wait for the state it settles in.
+            screen = RunningApp.Do("wait (Ignite) disabled  [4] (Sleep)  [");
             Assert.Contains("(Ignite) disabled", screen);
             Assert.Contains("(Off) disabled", screen);
 
