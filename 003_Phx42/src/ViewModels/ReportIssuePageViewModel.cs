@@ -295,6 +295,7 @@ namespace Phx42.ViewModels
                 if (_refreshingSites) return;
                 _siteHistory[ewService.UserName] = SelectedSite.SiteId;
                 var json = JsonConvert.SerializeObject(_siteHistory, Formatting.Indented);
+                fileManager.CreateDirectory(System.IO.Path.Combine(fileManager.DataDirectory, "Fabrikam"));
                 fileManager.WriteAllText(System.IO.Path.Combine(fileManager.DataDirectory, "Fabrikam", SitesFile), json);
             }
             catch (Exception e)

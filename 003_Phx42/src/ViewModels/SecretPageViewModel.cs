@@ -23,7 +23,12 @@ namespace Phx42.ViewModels
 
         public string Phx42Sn { get; set; }
 
-        public string ProductSettingsVersion { get; protected set; } 
+        string productSettingsVersion;
+        public string ProductSettingsVersion
+        {
+            get => productSettingsVersion;
+            protected set => SetProperty(ref productSettingsVersion, value);
+        }
 
         UnitSettingSurmmary[] currentUnitSettings;
         public UnitSettingSurmmary[] CurrentUnitSettings
@@ -90,8 +95,6 @@ namespace Phx42.ViewModels
                     // every download instead of adding a new row.
                     ps.Id = 1;
                     productSettingsRepository.InsertOrUpdate(ps);
-                    // This property raises no change notification, so a view bound to it may not
-                    // show the new date right away.
                     ProductSettingsVersion = productSettingsRepository.GetAll()[0].DateUpdated.ToString("d");
                     success = true;
                 }

@@ -360,7 +360,8 @@ namespace Phx42.ViewModels
                 StateOrProvince = Address.StateOrProvince,
                 StreetAddress1 = Address.StreetAddress1,
                 StreetAddress2 = Address.StreetAddress2,
-                Telephone = Address.Telephone
+                Telephone = Address.Telephone,
+                ZipOrPostalCode = Address.ZipOrPostalCode
             };
 
             var tempAddress = Address;

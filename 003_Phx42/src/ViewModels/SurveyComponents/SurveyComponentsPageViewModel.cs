@@ -690,7 +690,7 @@ namespace Phx42.ViewModels.SurveyComponents
             var oldSelectedFile = SelectedFile;
 
             Files = filePaths.Where(f =>
-                new FileInfo(f).Extension.Contains("sqlite")).Select(f =>
+                new FileInfo(f).Extension == ".sqlite").Select(f =>
             {
                 var fi = new FileInfo(f);
                 
