@@ -20,7 +20,6 @@ namespace Android.App
         public string Icon { get; set; }
         public string Theme { get; set; }
         public bool MainLauncher { get; set; }
-        public bool NoHistory { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
     }
 

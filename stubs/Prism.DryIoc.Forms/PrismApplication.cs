@@ -15,7 +15,7 @@ namespace Prism.DryIoc
         protected PrismApplication(IPlatformInitializer initializer)
         {
             var registry = new DryIocContainerExtension();
-            Container = ContainerLocator.Current = registry;
+            ContainerLocator.Current = registry;
             NavigationService = new PageNavigationService(null);
             registry.RegisterInstance(NavigationService);
             registry.Register<IPageDialogService, PageDialogService>();
@@ -24,8 +24,6 @@ namespace Prism.DryIoc
             RegisterTypes(registry);
             OnInitialized();
         }
-
-        protected IContainerProvider Container { get; }
 
         /// <summary>
         /// Navigates from the page on show; from the start it sets the main page.
@@ -69,8 +67,5 @@ namespace Prism.Ioc
     {
         public static IContainer GetContainer(this IContainerRegistry containerRegistry) =>
             ((Prism.DryIoc.DryIocContainerExtension)containerRegistry).Instance;
-
-        public static IContainer GetContainer(this IContainerProvider containerProvider) =>
-            ((Prism.DryIoc.DryIocContainerExtension)containerProvider).Instance;
     }
 }

@@ -170,7 +170,10 @@ namespace Phx42.Processes
                 return voltage <= target;
             }, 12 * 3600000);
             loggingService.Info($"Battery at {voltage} V, target {target} V");
-            BatteryProgress = 1.0;
+            if (!isCanceled)
+            {
+                BatteryProgress = 1.0;
+            }
         }
 
         public void TurnOffHeater()

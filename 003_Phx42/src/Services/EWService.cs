@@ -31,9 +31,9 @@ namespace Phx42.Services
             public List<Dictionary<string, string>> battParams { get; set; }
         }
 
-        static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        private static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-        readonly string baseUrl = (Environment.GetEnvironmentVariable("PHX42_PORTAL_URL") ?? "https://support.example").TrimEnd('/');
+        private readonly string baseUrl = (Environment.GetEnvironmentVariable("PHX42_PORTAL_URL") ?? "https://support.example").TrimEnd('/');
 
         public string UserName { get; set; }
 
@@ -48,7 +48,7 @@ namespace Phx42.Services
         /// credentials InvalidEWLoginException, any other failure an Exception with the portal's
         /// answer. Returns the parsed JSON answer, or null when there is none.
         /// </summary>
-        JToken Call(HttpMethod method, string path, object body = null, bool sendCredentials = false)
+        private JToken Call(HttpMethod method, string path, object body = null, bool sendCredentials = false)
         {
             var request = new HttpRequestMessage(method, baseUrl + "/api/" + path);
             if (sendCredentials || IsLoggedIn)
@@ -86,11 +86,11 @@ namespace Phx42.Services
             }
         }
 
-        T Get<T>(string path) => Call(HttpMethod.Get, path).ToObject<T>();
+        private T Get<T>(string path) => Call(HttpMethod.Get, path).ToObject<T>();
 
-        static string Escape(string value) => Uri.EscapeDataString(value ?? "");
+        private static string Escape(string value) => Uri.EscapeDataString(value ?? "");
 
-        void UpdateUnit(string phx42Serial, object values) => Call(new HttpMethod("PATCH"), "units/" + Escape(phx42Serial), values);
+        private void UpdateUnit(string phx42Serial, object values) => Call(new HttpMethod("PATCH"), "units/" + Escape(phx42Serial), values);
 
         public bool CheckUserPass()
         {
@@ -170,7 +170,7 @@ namespace Phx42.Services
         /// Sends the file's bytes with the entry. Callers also pass log text they hold in memory
         /// instead of a path; anything that is not an existing file goes up as that text.
         /// </summary>
-        void Upload(string filePath, object entry, string textName)
+        private void Upload(string filePath, object entry, string textName)
         {
             var isFile = File.Exists(filePath);
             var upload = JObject.FromObject(entry);
