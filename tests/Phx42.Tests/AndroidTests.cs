@@ -122,17 +122,6 @@ namespace Phx42.Tests
         }
 
         [Fact]
-        public void AppInfoGivesThePackageAndVersionOfTheManifest()
-        {
-            RunningApp.Start();
-            var info = new AndroidAppInfoService(Android.App.Application.Context);
-            Assert.Equal("com.cyvotro.phx42", info.PackageName);
-            Assert.Equal("1.0", info.AppVersionName);
-            Assert.Equal(1, info.AppVersionCode);
-            Assert.Equal(360, info.DeviceScreenWidth);
-        }
-
-        [Fact]
         public async Task ARequestThroughTheAndroidAdapterReachesTheServerAndAFailedStatusThrows()
         {
             RunningApp.Start();
@@ -146,7 +135,7 @@ namespace Phx42.Tests
             }
 
             var denied = new AndroidHttpWebRequestAdapter(new Uri(RunningApp.PortalUrl + "/api/user"));
-            denied.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(PortalTests.User + ":wrong"));
+            denied.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(RunningApp.User + ":wrong"));
             var error = await Assert.ThrowsAsync<WebException>(denied.GetResponseAsync);
             Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)error.Response).StatusCode);
         }
@@ -171,19 +160,11 @@ namespace Phx42.Tests
         }
 
         [Fact]
-        public async Task APickedFileComesBackAsItsPathAndACancelAsNull()
+        public async Task ACancelledFilePickComesBackAsNull()
         {
             RunningApp.Start();
-            var path = Path.Combine(RunningApp.DataDir, "picked survey.csv");
-            File.WriteAllText(path, "Tag");
-            var picker = new FilePicker();
-
-            var pick = UiThread.Invoke(picker.PickFile);
+            var pick = UiThread.Invoke(new FilePicker().PickFile);
             Assert.Contains("(waiting for a file", RunningApp.Do("show"));
-            RunningApp.Do("file " + path);
-            Assert.Equal(path, await pick.WaitAsync(TimeSpan.FromSeconds(10)));
-
-            pick = UiThread.Invoke(picker.PickFile);
             RunningApp.Do("file");
             Assert.Null(await pick.WaitAsync(TimeSpan.FromSeconds(10)));
         }

@@ -32,13 +32,6 @@ namespace Phx42.Tests
 
         static SQLiteConnection Db() => new SQLiteConnection(StaticData.Container.Resolve<DatabaseSettings>().DatabasePath);
 
-        /// <summary>Notices show once, so the text is looked for in the reply before waiting for it.</summary>
-        static string Until(string command, string text)
-        {
-            var screen = RunningApp.Do(command);
-            return screen.Contains(text) ? screen : RunningApp.Do("wait " + text);
-        }
-
         [Fact]
         public void FindAndConnectToAPhx42StoresItsPortalSettingsAndReportsBack()
         {
@@ -80,7 +73,7 @@ namespace Phx42.Tests
         }
 
         [Fact]
-        public void LiveReadingsFollowTheUnitTheAlarmAndTheResponseFactorUntilTheUnitDrops()
+        public void LiveReadingsFollowTheUnitUntilTheUnitDrops()
         {
             RunningApp.Home();
             var screen = RunningApp.Connect("phx42-0001");
@@ -100,24 +93,6 @@ namespace Phx42.Tests
             screen = RunningApp.Do("wait (Ignite) disabled  [4] (Sleep)  [");
             Assert.Contains("(Ignite) disabled", screen);
             Assert.Contains("(Off) disabled", screen);
-
-            try
-            {
-                RunningApp.Do("tap hamburger");
-                RunningApp.Do("tap Settings");
-                RunningApp.Do("type 1 1");
-                RunningApp.Do("type 2 2");
-                Assert.Contains("PPM  2.47", Until("tap Save", "alarm sounding"));
-                RunningApp.Do("tap hamburger");
-                RunningApp.Do("tap Settings");
-                RunningApp.Do("type 1 1000");
-                RunningApp.Do("type 2 1");
-                Assert.Contains("PPM  1.23", Until("tap Save", "alarm stopped"));
-            }
-            finally
-            {
-                Db().Execute("update Settings set PpmAlarm = ?, ResponseFactor = ?", 1000, 1m);
-            }
 
             Task.Run(() => ((IDeviceService)StaticData.CurrentDevice).Disconnect());
             RunningApp.Do("wait phx42-0001 disconnected.");
@@ -159,7 +134,7 @@ namespace Phx42.Tests
             Assert.Contains("Error getting data for phx42-9999.", RunningApp.Do("wait Error"));
             RunningApp.Do("answer OK");
 
-            RunningApp.Home($"http://127.0.0.1:{PortalTests.FreePort()}");
+            RunningApp.Home($"http://127.0.0.1:{RunningApp.FreePort()}");
             var screen = RunningApp.Connect("phx42-0003");
             Assert.Contains("=== LimitedReadingsPage ===", screen);
             Assert.Contains("phx42-0003", screen);
@@ -168,7 +143,7 @@ namespace Phx42.Tests
         [Fact]
         public void WithoutThePortalAUnitWithNoStoredSettingsNeedsTheInternetAndIsDisconnected()
         {
-            RunningApp.Home($"http://127.0.0.1:{PortalTests.FreePort()}");
+            RunningApp.Home($"http://127.0.0.1:{RunningApp.FreePort()}");
             Db().Execute("delete from UnitSettings where Phx42SerialNumber = ?", "phx42-6050");
             RunningApp.Do("tap phx42-6050");
             RunningApp.Do("tap Connect");

@@ -41,7 +41,7 @@ namespace Phx42.Tests
             using var http = new HttpClient();
             var request = new HttpRequestMessage(HttpMethod.Get, RunningApp.PortalUrl + "/api/" + path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(PortalTests.User + ":" + WebUtility.UrlEncode(PortalTests.Password))));
+                Convert.ToBase64String(Encoding.UTF8.GetBytes(RunningApp.User + ":" + WebUtility.UrlEncode(RunningApp.Password))));
             var response = http.Send(request);
             return response.IsSuccessStatusCode ? JObject.Parse(response.Content.ReadAsStringAsync().Result) : null;
         }
@@ -73,12 +73,12 @@ namespace Phx42.Tests
             Connect("phx21-1000");
             var screen = Menu("Self Check");
             Assert.Contains("=== EWLoginPage ===", screen);
-            Assert.Contains("(Login) disabled", Do("type Email " + PortalTests.User));
+            Assert.Contains("(Login) disabled", Do("type Email " + RunningApp.User));
             Assert.DoesNotContain("(Login) disabled", Do("type Password wrong"));
             Do("tap Login");
             Assert.Contains("Invalid login credentials", Do("wait Invalid"));
             Do("answer OK");
-            Do("type Password " + PortalTests.Password);
+            Do("type Password " + RunningApp.Password);
             Do("tap 3");
             Do("tap Login");
             Assert.Contains("=== SelfCheck21Page ===", Do("wait SelfCheck21Page"));
@@ -93,12 +93,14 @@ namespace Phx42.Tests
             Do("tap 3");
             Do("tap Login");
             Assert.Contains("=== SelfCheck21Page ===", Do("wait SelfCheck21Page"));
+            Connect("phx21-1000");
+            Assert.Contains("entry Email: \"\"", Menu("Self Check"));
         }
 
         [Fact]
         public void LoginWithThePortalDownSaysSoAndAUserWithoutSitesCannotSelfCheck()
         {
-            Connect("phx21-1000", $"http://127.0.0.1:{PortalTests.FreePort()}");
+            Connect("phx21-1000", $"http://127.0.0.1:{RunningApp.FreePort()}");
             Assert.Contains("=== EWLoginPage ===", Menu("Prepare To Ship"));
             RunningApp.Login();
             Assert.Contains("No internet connection", Do("wait internet"));
@@ -214,6 +216,7 @@ namespace Phx42.Tests
             Assert.Contains("(alarm sounding)", screen);
 
             Menu("Settings");
+            var restored = "";
             try
             {
                 Do("type 3 WXYZ");
@@ -237,8 +240,10 @@ namespace Phx42.Tests
             {
                 Do("type 1 1000");
                 Do("type 2 1");
-                Do("tap Save");
+                restored = Do("tap Save");
+                if (!restored.Contains("alarm stopped")) restored = Do("wait alarm stopped");
             }
+            Assert.Contains("(alarm stopped)", restored);
             Assert.Contains("PPM  1.23", Do("wait PPM  1.23"));
         }
     }

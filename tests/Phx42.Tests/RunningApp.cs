@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Headless;
 using Newtonsoft.Json.Linq;
@@ -15,6 +17,9 @@ namespace Phx42.Tests
     /// </summary>
     public static class RunningApp
     {
+        public const string User = "tech@example.com";
+        public const string Password = "Phx42&Field!";
+
         private static readonly object StartLock = new object();
         private static bool started;
 
@@ -36,7 +41,7 @@ namespace Phx42.Tests
                 Environment.SetEnvironmentVariable("PHX42_DATA_DIR", DataDir);
                 Environment.SetEnvironmentVariable("PHX42_APP_DIR", Path.Combine(root, "app"));
                 Environment.SetEnvironmentVariable("PHX42_GPS", "40.0,-105.0");
-                var port = PortalTests.FreePort();
+                var port = RunningApp.FreePort();
                 SupportPortal.Build(port).StartAsync().GetAwaiter().GetResult();
                 PortalUrl = $"http://127.0.0.1:{port}";
                 Environment.SetEnvironmentVariable("PHX42_PORTAL_URL", PortalUrl);
@@ -45,6 +50,15 @@ namespace Phx42.Tests
             }
 
             Do("wait phx42-SIM10");
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>
@@ -86,7 +100,7 @@ namespace Phx42.Tests
         /// <summary>
         /// Fills the portal login page on show and taps Login.
         /// </summary>
-        public static string Login(string user = PortalTests.User, string password = PortalTests.Password)
+        public static string Login(string user = RunningApp.User, string password = RunningApp.Password)
         {
             Do("type Email " + user);
             Do("type Password " + password);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Cyvotro.Common.Devices.Services;
@@ -47,8 +48,9 @@ namespace Phx42.Tests
             Assert.Matches("H2  progress (7[5-9]|8[0-4])%", screen);
             Assert.Contains("(Done) disabled", screen);
 
+            var cancels = Regex.Matches(AppLog(), "Cancelling Ship Process").Count;
             Assert.Contains("=== EWLoginPage", RunningApp.Do("back"));
-            Assert.Contains("Cancelling Ship Process", AppLog());
+            Assert.Equal(cancels + 1, Regex.Matches(AppLog(), "Cancelling Ship Process").Count);
         }
 
         [Fact]
@@ -148,6 +150,7 @@ namespace Phx42.Tests
             ship.Cancel();
             await running;
             Assert.Equal("Done", ship.Status);
+            Assert.Equal(0.5, ship.BatteryProgress, 3);
             Assert.Equal(new[] { "SetHeaterDrive 70", "SetHeaterDrive 0", "SetSolenoid False" }, unit.Calls);
         }
     }
