@@ -17,9 +17,9 @@ namespace Xamarin.Forms.Platform.Android
 
         public static int ToolbarResource { get; set; }
 
-        /// <summary>Makes the application current and starts it; a second call replaces the first.</summary>
-        /// <summary>A new application starts on a clear screen: the alerts and popups of the one it
-        /// replaces go with it.</summary>
+        /// <summary>Makes the application current and starts it; a second call replaces the first,
+        /// and the new one starts on a clear screen: the alerts and popups of the one it replaces go
+        /// with it.</summary>
         protected void LoadApplication(Application application)
         {
             if (Application.Current != null) TextScreen.Clear();

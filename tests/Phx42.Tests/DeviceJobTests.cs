@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.Threading.Tasks;
 using Cyvotro.Common.IO;
 using DryIoc;
 using Headless;
-using Newtonsoft.Json.Linq;
 using Phx42.ViewModels;
 using Xunit;
 

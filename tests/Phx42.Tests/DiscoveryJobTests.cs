@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Services;

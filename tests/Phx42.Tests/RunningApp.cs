@@ -41,7 +41,7 @@ namespace Phx42.Tests
                 Environment.SetEnvironmentVariable("PHX42_DATA_DIR", DataDir);
                 Environment.SetEnvironmentVariable("PHX42_APP_DIR", Path.Combine(root, "app"));
                 Environment.SetEnvironmentVariable("PHX42_GPS", "40.0,-105.0");
-                var port = RunningApp.FreePort();
+                var port = FreePort();
                 SupportPortal.Build(port).StartAsync().GetAwaiter().GetResult();
                 PortalUrl = $"http://127.0.0.1:{port}";
                 Environment.SetEnvironmentVariable("PHX42_PORTAL_URL", PortalUrl);
@@ -100,7 +100,7 @@ namespace Phx42.Tests
         /// <summary>
         /// Fills the portal login page on show and taps Login.
         /// </summary>
-        public static string Login(string user = RunningApp.User, string password = RunningApp.Password)
+        public static string Login(string user = User, string password = Password)
         {
             Do("type Email " + user);
             Do("type Password " + password);
