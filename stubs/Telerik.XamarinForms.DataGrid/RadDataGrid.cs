@@ -1,5 +1,6 @@
 // Stand-in for Telerik.XamarinForms.DataGrid: a data grid drawn with plain Xamarin.Forms views, a
-// header row and then one row of cells per item; tapping a row selects its item.
+// header row and then one row of cells per item; tapping a row selects its item while the grid is
+// enabled.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -83,7 +84,18 @@ namespace Telerik.XamarinForms.DataGrid
         }
 
         /// <summary>
-        /// The selected row has a light blue background.
+        /// A disabled grid takes no taps, so its rows are drawn again when it is enabled or disabled.
+        /// </summary>
+        protected override void OnPropertyChanged(string propertyName = null)
+        {
+            base.OnPropertyChanged(propertyName);
+            if (propertyName == nameof(IsEnabled))
+                Draw();
+        }
+
+        /// <summary>
+        /// The selected row has a light blue background; the rows take taps only while the grid is
+        /// enabled.
         /// </summary>
         private void Draw()
         {
@@ -99,9 +111,12 @@ namespace Telerik.XamarinForms.DataGrid
                 })));
                 if (Equals(item, SelectedItem))
                     row.BackgroundColor = Color.LightBlue;
-                var tap = new TapGestureRecognizer();
-                tap.Tapped += (sender, e) => SelectedItem = item;
-                row.GestureRecognizers.Add(tap);
+                if (IsEnabled)
+                {
+                    var tap = new TapGestureRecognizer();
+                    tap.Tapped += (sender, e) => SelectedItem = item;
+                    row.GestureRecognizers.Add(tap);
+                }
                 rows.Children.Add(row);
             }
             Content = new ScrollView { Content = rows };

@@ -115,8 +115,9 @@ namespace Phx42.Tests
                 Assert.Equal(new[] { "Valve", "Ball" }, db.Table<PicklistItem>().ToArray().Where(p => p.Type == "Type").Select(p => p.Value));
                 Assert.Equal("Rack 3", db.Table<Component>().Single().Location);
             }
-            // The page picks the edited row again two seconds after coming back.
-            Do("wait 2");
+            // The page picks the edited row again two seconds after coming back; until then its grid
+            // takes no taps, so the rows have no numbers.
+            Do("wait ] V-1 |");
             Assert.Contains("Are you sure you want to delete this tag?", Do("tap Delete"));
             Assert.DoesNotContain("V-1", Do("answer Yes", "Component) disabled"));
             using (var db = new SQLiteConnection(SurveyPath("comps")))
@@ -145,6 +146,7 @@ namespace Phx42.Tests
             Do("tap Snappy 15", Page);
             Do("pick Survey leaks");
             Do("type Tech T1");
+            Do("wait ] L-1 |");
             Do("tap L-1");
             Assert.Contains("Detector Temp", Do("tap Log Reading", "LogReading2Page"));
             Do("tap Start");
@@ -194,6 +196,7 @@ namespace Phx42.Tests
 
             Do("pick Area North");
             Do("type Tech T1");
+            Do("wait ] T-100 |");
             Do("tap T-100");
             Do("tap Log Reading", "LogReadingPage");
             Assert.Contains("(Stem)", Do("tap Set Emission"));
