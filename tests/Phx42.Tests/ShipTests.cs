@@ -82,7 +82,11 @@ namespace Phx42.Tests
             }
         }
 
-        /// <summary>The app's delay service with its waits 600 times shorter.</summary>
+        /// <summary>
+        /// The app's delay service with its waits 600 times shorter, and its ticks only 20 times
+        /// shorter: the service starts each tick's handler without waiting for it, so the ticks stay
+        /// far enough apart for each handler to end before the next starts, as with the app's ticks.
+        /// </summary>
         private class ShortDelays : IDelayService
         {
             private readonly DelayService delays = new DelayService();
@@ -90,7 +94,7 @@ namespace Phx42.Tests
             public void Delay(int milliseconds) => delays.Delay(milliseconds / 600);
 
             public void DelayTick(int millisecondsDelay, int millisecondsTick, Action tickHandler, DelayCancellationToken token = null) =>
-                delays.DelayTick(millisecondsDelay / 600, millisecondsTick / 600, tickHandler, token);
+                delays.DelayTick(millisecondsDelay / 600, millisecondsTick / 20, tickHandler, token);
         }
 
         private static (ShipProcess process, Recorded unit) NewProcess(string serial)
