@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Cyvotro.Common.IO;
 using DryIoc;
-using Headless;
 using Phx42.ViewModels;
 using Xunit;
 
@@ -17,8 +16,6 @@ namespace Phx42.Tests
             RunningApp.Connect(unit);
             return RunningApp.Do("up");
         }
-
-        private static T PageModel<T>() => (T)UiThread.Invoke(() => ((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage.BindingContext);
 
         [Fact]
         public void CalibrateAPhx42ClearsTheRangeAfterTheConfirmationGeneratesAPointAndSendsTheDateToThePortal()
@@ -94,7 +91,7 @@ namespace Phx42.Tests
             Assert.Contains("Current Version:   4.0", screen);
             Assert.Contains("> 3.9", RunningApp.Do("wait 4.1"));
             RunningApp.Do("select 4.1");
-            var page = PageModel<UpdateFirmwarePageViewModel>();
+            var page = RunningApp.PageModel<UpdateFirmwarePageViewModel>();
             var before = page.Device;
             RunningApp.Do("tap Update");
             RunningApp.Do("wait (Reconnect)");

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Phx42.ViewModels;
 using Xunit;
 
 namespace Phx42.Tests
@@ -121,9 +122,20 @@ namespace Phx42.Tests
             RunningApp.Login();
             Do("wait SelfCheckPage");
             Assert.Contains("100 Example Road", Do("pick 2 NORTH-PLANT"));
+            // Edit empties the address and puts it back after two short waits on the pool, so the
+            // editors show it again; what is typed before that is lost.
+            var model = RunningApp.PageModel<SelfCheckPageViewModel>();
+            var emptied = false;
+            var shownAgain = new ManualResetEventSlim();
+            model.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(model.Address)) return;
+                if (model.Address == null) emptied = true;
+                else if (emptied) shownAgain.Set();
+            };
             Do("tap Edit");
-            Do("wait 1");
-            Do("type 555-0100 555-0111");
+            Assert.True(shownAgain.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Contains("editor : \"555-0111\"", Do("type 555-0100 555-0111"));
             Assert.Contains("555-0111", Do("tap Update Address"));
             Assert.Equal("555-0111", (string)Portal("sites/1001/address")["Telephone"]);
 

@@ -98,6 +98,11 @@ namespace Phx42.Tests
         }
 
         /// <summary>
+        /// The view model of the page on top of the main navigation page.
+        /// </summary>
+        public static T PageModel<T>() => (T)UiThread.Invoke(() => ((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage.BindingContext);
+
+        /// <summary>
         /// Fills the portal login page on show and taps Login.
         /// </summary>
         public static string Login(string user = User, string password = Password)
