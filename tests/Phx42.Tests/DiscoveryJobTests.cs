@@ -82,8 +82,12 @@ namespace Phx42.Tests
             Assert.DoesNotContain("(Sleep)", screen);
             for (var i = 0; i < 5; i++)
             {
-                screen = RunningApp.Do("tap PPM");
+                RunningApp.Do("tap PPM");
             }
+            // The page's BlankDialog moves the page's content out and back, which binds the buttons
+            // again; a button bound to a command then takes its IsEnabled from the command (Sleep
+            // shows enabled) until the next reading sets SleepEnabled, so wait for that state.
+            screen = RunningApp.Do("wait (Sleep) disabled");
             Assert.Contains("(Sleep) disabled", screen);
             RunningApp.Do("tap Ignite");
             // The polling handler reads IsRunning once for Ignite and again for Sleep, so for one
