@@ -122,8 +122,8 @@ namespace Phx42.Tests
             RunningApp.Login();
             Do("wait SelfCheckPage");
             Assert.Contains("100 Example Road", Do("pick 2 NORTH-PLANT"));
-            // Edit empties the address and puts it back after two short waits on the pool, so the
-            // editors show it again; what is typed before that is lost.
+            // Edit empties the address and, after two short waits on the pool, puts it back in the
+            // editors; what is typed while they are empty is lost, so type once they show it again.
             var model = RunningApp.PageModel<SelfCheckPageViewModel>();
             var emptied = false;
             var shownAgain = new ManualResetEventSlim();
