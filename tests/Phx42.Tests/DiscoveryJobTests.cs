@@ -88,7 +88,7 @@ namespace Phx42.Tests
             // again; a button bound to a command then takes its IsEnabled from the command (Sleep
             // shows enabled) until the next reading sets SleepEnabled, so wait for that state.
             screen = RunningApp.Do("wait (Sleep) disabled");
-            Assert.Contains("(Sleep) disabled", screen);
+            Assert.Contains("[4] (Sleep) disabled", screen);
             RunningApp.Do("tap Ignite");
             // The polling handler reads IsRunning once for Ignite and again for Sleep, so for one
             // poll both can show enabled; wait for the state it settles in.
