@@ -28,6 +28,17 @@ namespace Phx42.Tests
         }
 
         [Fact]
+        public async Task WorkPostedToTheMainThreadHandsItsFailureBackToTheCaller()
+        {
+            RunningApp.Start();
+            var invoker = new MainThreadInvoker();
+            var failed = invoker.BeginInvoke(() => Task.FromException(new InvalidOperationException("no page")));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => failed.WaitAsync(TimeSpan.FromSeconds(30)));
+            var failedWithResult = invoker.BeginInvoke<bool>(() => throw new InvalidOperationException("no page"));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => failedWithResult.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
         public void TranslatorFindsTheAppResourcesAndLeavesUnknownTextAlone()
         {
             Assert.Equal("Select Site", Translator.Translate("SelectSite"));

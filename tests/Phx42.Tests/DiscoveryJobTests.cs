@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Services;
 using DryIoc;
@@ -96,9 +99,59 @@ namespace Phx42.Tests
             Assert.Contains("(Ignite) disabled", screen);
             Assert.Contains("(Off) disabled", screen);
 
+            // A page opened from the menu starts the unit's polling again; one loop still polls it
+            // (after the last pass of the one it replaced).
+            RunningApp.Do("up");
+            RunningApp.Do("tap About");
+            RunningApp.Do("wait AboutPage");
+            RunningApp.Do("up");
+            var threads = new List<int>();
+            var polled = new TaskCompletionSource<bool>();
+            EventHandler<DataPolledEventArgs> count = (s, e) =>
+            {
+                lock (threads) threads.Add(Environment.CurrentManagedThreadId);
+                if (threads.Count >= 12) polled.TrySetResult(true);
+            };
+            StaticData.CurrentDevice.PhxDataPolled += count;
+            Assert.True(polled.Task.Wait(TimeSpan.FromSeconds(30)));
+            StaticData.CurrentDevice.PhxDataPolled -= count;
+            lock (threads) Assert.Single(threads.Skip(2).Distinct());
+
             Task.Run(() => ((IDeviceService)StaticData.CurrentDevice).Disconnect());
             RunningApp.Do("wait phx42-0001 disconnected.");
             Assert.Contains("=== DeviceDiscoveryPage ===", RunningApp.Do("answer OK"));
+        }
+
+        [Fact]
+        public void OnAPhoneInGermanTheReadingsAndTheAlarmReadTheUnitsDecimalPoint()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                RunningApp.Home();
+                RunningApp.Connect("phx42-0001");
+                Assert.Contains("PPM  1,23", RunningApp.Do("wait PPM  1,"));
+                // The unit sends 1.2345: an alarm at 1 PPM sounds, and one at 2 PPM stops it.
+                Assert.Contains("(alarm sounding)", SaveAlarm("1", "alarm sounding"));
+                Assert.Contains("(alarm stopped)", SaveAlarm("2", "alarm stopped"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+                SaveAlarm("1000", "PPM  1.23");
+            }
+        }
+
+        /// <summary>Saves the alarm level on the settings page and waits for the notice.</summary>
+        static string SaveAlarm(string ppm, string notice)
+        {
+            RunningApp.Do("up");
+            RunningApp.Do("tap Settings");
+            RunningApp.Do("wait SettingsPage");
+            RunningApp.Do("type 1 " + ppm);
+            var screen = RunningApp.Do("tap Save");
+            return screen.Contains(notice) ? screen : RunningApp.Do("wait " + notice);
         }
 
         [Fact]

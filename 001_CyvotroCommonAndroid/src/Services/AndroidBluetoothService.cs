@@ -144,7 +144,8 @@ namespace Cyvotro.Common.Android.Services
             var state = btd.BondState;
 
             // An insecure RFCOMM socket does not require an authenticated, encrypted link. Connect
-            // below blocks until it succeeds or throws.
+            // below blocks until it succeeds or throws. A socket from an earlier connect is closed.
+            bluetoothSocket?.Close();
             bluetoothSocket = btd.CreateInsecureRfcommSocketToServiceRecord(SERIAL_UUID);
 
             bluetoothSocket.Connect();
@@ -205,16 +206,26 @@ namespace Cyvotro.Common.Android.Services
             btd.FetchUuidsWithSdp();
 
 
+            bluetoothSocket?.Close();
             bluetoothSocket = btd.CreateInsecureRfcommSocketToServiceRecord(SERIAL_UUID);
             if (bluetoothSocket == null)
             {
                 throw new Exception("Could not create BlueTooth socket");
             }
 
-            Try.Retry(() =>
+            try
             {
-                bluetoothSocket.Connect();
-            }, 5, TimeSpan.FromMilliseconds(1500));
+                Try.Retry(() =>
+                {
+                    bluetoothSocket.Connect();
+                }, 5, TimeSpan.FromMilliseconds(1500));
+            }
+            catch (Exception)
+            {
+                // The socket of a connect that failed every retry is closed.
+                bluetoothSocket.Close();
+                throw;
+            }
             return new StreamContainer
             {
                 InputStream = new StreamAdapter(bluetoothSocket.InputStream),

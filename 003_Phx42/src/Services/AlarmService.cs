@@ -1,3 +1,4 @@
+using System.Globalization;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;
 using Phx42.Services;
@@ -33,9 +34,10 @@ namespace Phx42.Services
 
         private void Phx42DeviceServiceOnPhxDataPolled(object sender, DataPolledEventArgs dataPolledEventArgs)
         {
-            // The alarm starts at PpmAlarm or above and stops below it; a PPM string that cannot
-            // be parsed as a decimal throws here.
-            if (decimal.Parse(dataPolledEventArgs.PhxProperties[PropertySelector.PPM]) >= PpmAlarm && !alarmPlaying)
+            // The alarm starts at PpmAlarm or above and stops below it. The unit sends PPM with a
+            // decimal point whatever the phone's culture; a PPM string that cannot be parsed as a
+            // decimal throws here.
+            if (decimal.Parse(dataPolledEventArgs.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture) >= PpmAlarm && !alarmPlaying)
             {
                 {
                     alarmPlaying = true;
@@ -47,7 +49,7 @@ namespace Phx42.Services
                     });
                 }
             }
-            else if(decimal.Parse(dataPolledEventArgs.PhxProperties[PropertySelector.PPM]) < PpmAlarm && alarmPlaying)
+            else if(decimal.Parse(dataPolledEventArgs.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture) < PpmAlarm && alarmPlaying)
             {
                 alarmPlaying = false;
                 mainThreadInvoker.BeginInvoke(() =>

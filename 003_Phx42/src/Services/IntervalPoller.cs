@@ -51,6 +51,7 @@ namespace Phx42.Services
             // Throws if StartPolling has not been called first, since monitorTimer is then null.
             this.monitorTimer.Dispose();
             this.monitorTimer = null;
+            this.IsPolling = false;
         }
 
         /// <summary>
@@ -87,7 +88,8 @@ namespace Phx42.Services
 
             TimerCallback monitorCallback = s => poll();
             // Ticks every 100 ms starting after 100 ms; callbacks run on thread-pool threads, so
-            // Polled handlers are not on the UI thread.
+            // Polled handlers are not on the UI thread. A timer from an earlier start is stopped.
+            this.monitorTimer?.Dispose();
             this.monitorTimer = new Timer(monitorCallback, null, 100, 100);
 
             // Runs one check straight away instead of waiting for the first tick.

@@ -17,9 +17,15 @@ namespace Phx42.Services
             Device.BeginInvokeOnMainThread(
             async () =>
                 {
-                    // If taskFunc throws, SetResult is never reached and the returned task never
-                    // completes.
-                    tcs.SetResult(await taskFunc.Invoke());
+                    // If taskFunc throws, the returned task faults with its exception.
+                    try
+                    {
+                        tcs.SetResult(await taskFunc.Invoke());
+                    }
+                    catch (Exception e)
+                    {
+                        tcs.SetException(e);
+                    }
                 });
             return tcs.Task;
         }
@@ -30,8 +36,15 @@ namespace Phx42.Services
             Device.BeginInvokeOnMainThread(
                 async () =>
                     {
-                        await taskFunc.Invoke();
-                        tcs.SetResult(true);
+                        try
+                        {
+                            await taskFunc.Invoke();
+                            tcs.SetResult(true);
+                        }
+                        catch (Exception e)
+                        {
+                            tcs.SetException(e);
+                        }
                     });
             return tcs.Task;
         }

@@ -131,13 +131,12 @@ namespace Phx42.Services
         public string MacAddress { get; protected set; }
         public double LastBackgroundReading { get; set; }
         /// <summary>
-        /// The interface allows null, but assigning null through it throws
-        /// InvalidOperationException from Value.
+        /// The interface allows null; assigning null through it clears the reading to 0.
         /// </summary>
         double? IAnalyzerDeviceService.LastBackgroundReading
         {
             get => LastBackgroundReading;
-            set => LastBackgroundReading = value.Value;
+            set => LastBackgroundReading = value.GetValueOrDefault();
         }
         public event ReadingUpdatedHandler ReadingUpdated;
         public string LogFilepath { get; protected set; }
@@ -168,7 +167,8 @@ namespace Phx42.Services
                 isPolling = true;
                 // start overwriting current data dict randomly to show user output in ui
                 var rand = new Random(DateTime.Now.Millisecond);
-                while (isPolling)
+                // A loop ends once a later start has replaced its task, so one loop polls at a time.
+                while (isPolling && Task.CurrentId == pollingTask.Id)
                 {
                     // Follows IsRunning, so Start and Stop show up as ignition on the next tick.
                     currentDataDict["IsIgnited"] = IsRunning ? "true" : "false";

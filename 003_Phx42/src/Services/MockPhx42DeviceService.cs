@@ -7,6 +7,7 @@ using Cyvotro.Common.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -30,8 +31,8 @@ namespace Phx42.Services
 
 		public double LastBackgroundReading { get; set; }
 		/// <summary>
-		/// The getter never yields null. Assigning null through the interface throws
-		/// InvalidOperationException, because value.Value is read.
+		/// The getter never yields null. Assigning null through the interface clears the reading
+		/// to 0.
 		/// </summary>
 		double? IAnalyzerDeviceService.LastBackgroundReading
 		{
@@ -41,7 +42,7 @@ namespace Phx42.Services
 			}
 			set
 			{
-				LastBackgroundReading = value.Value;
+				LastBackgroundReading = value.GetValueOrDefault();
 			}
 		}
 		public event ReadingUpdatedHandler ReadingUpdated;
@@ -103,7 +104,8 @@ namespace Phx42.Services
 				// The seed is the current millisecond (0-999), so two random sources created in
 				// the same millisecond yield identical sequences.
 				System.Random rand = new System.Random(DateTime.Now.Millisecond);
-				while (isPolling)
+				// A loop ends once a later start has replaced its task, so one loop polls at a time.
+				while (isPolling && Task.CurrentId == pollingTask.Id)
 				{
 					currentDataDict["IsIgnited"] = "true";
 					currentDataDict["H2TGT"] = (520).ToString();
@@ -118,9 +120,8 @@ namespace Phx42.Services
 					currentDataDict["HPH2"] = rand.Next(-100, 100).ToString();
 					currentDataDict["Vacuum"] = rand.Next(0, 100).ToString();
 					currentDataDict["NeedleValve"] = rand.Next(0, 100).ToString();
-					// ToString uses the current culture, so this may read "1,2345" where the
-					// decimal separator is a comma.
-					currentDataDict["PPM"] = (1.2345).ToString();
+					// Like a unit, this writes a decimal point whatever the phone's culture.
+					currentDataDict["PPM"] = (1.2345).ToString(CultureInfo.InvariantCulture);
 					currentDataDict["BatteryStatus"] = "Discharging";
 					currentDataDict["BatteryCharge"] = "90";
 					currentDataDict["CaseTemp"] = "1234";

@@ -54,13 +54,12 @@ namespace Phx42.Util
                         if (sw.ElapsedMilliseconds > 5000)
                         {
                             // The first six changes show plain wait messages, counted only when
-                            // the culture's English name contains "en"; otherwise jokes never
-                            // start.
+                            // the culture's language is English; otherwise jokes never start.
                             if (nonJokeInit < 6)
                             {
                                 // Indexing by ticks modulo the length keeps the index in range.
                                 dialog.MessageBottom = _waitMessages[sw.ElapsedTicks % _waitMessages.Length];
-                                if (CultureInfo.CurrentCulture.EnglishName.ToLower().Contains("en"))
+                                if (CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "en")
                                 {
                                     nonJokeInit++;
                                 }

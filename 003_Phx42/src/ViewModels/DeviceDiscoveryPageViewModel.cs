@@ -977,7 +977,7 @@ namespace Phx42.ViewModels
                             tries++;
                             settingsMatch = false;
                             loggingService.Error("Phx42 returned different values than what were sent.");
-                            if (tries == 3)
+                            if (tries > 3)
                                 mainThreadInvoker.BeginInvoke(() =>
                                     dialogService.DisplayAlertAsync(
                                         AppResources.Error,

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Phx42.Repositories;
 using Prism.Navigation;
@@ -449,8 +450,9 @@ namespace Phx42.ViewModels
             }
 
             // Values are written to the backing fields without notification. The single
-            // RaisePropertyChanged("") at the end refreshes every binding at once.
-            var responseValue = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.PPM)]);
+            // RaisePropertyChanged("") at the end refreshes every binding at once. The unit sends
+            // its numbers with a decimal point whatever the phone's culture.
+            var responseValue = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.PPM)], CultureInfo.InvariantCulture);
             ppm = $"{responseValue:0}";
             solLph2Visible = true;
 
@@ -471,12 +473,12 @@ namespace Phx42.ViewModels
                 ppl = dataArgs.PhxProperties["PumpPower"];
             }
 
-           var lph2Temp = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.LPH2)]);
+           var lph2Temp = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.LPH2)], CultureInfo.InvariantCulture);
            var tgt = default(decimal);
            var hasTgt = false;
             try
             {
-                tgt = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.H2TGT)]);
+                tgt = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.H2TGT)], CultureInfo.InvariantCulture);
                 hasTgt = true;
             }
             catch (Exception)
@@ -486,9 +488,9 @@ namespace Phx42.ViewModels
             
             batteryCharge = dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.BatteryCharge)];
 
-            // Pressure is capped for display: anything above 1200 shows as "1200+". This value is
-            // replaced below for phx42 devices.
-            h2 = decimal.Parse(h2Temp)>1200 ? "1200+" : h2Temp;
+            // Pressure is capped for display: anything above 1200 shows as "1200+", and a value
+            // that is not a number shows as sent. This value is replaced below for phx42 devices.
+            h2 = decimal.TryParse(h2Temp, NumberStyles.Number, CultureInfo.InvariantCulture, out var h2Value) && h2Value > 1200 ? "1200+" : h2Temp;
             h2 += " PSI";
 
             lph2 = lph2Temp.ToString();
@@ -507,7 +509,7 @@ namespace Phx42.ViewModels
                 
                 internalTemp = dataArgs.PhxProperties["InternalTemp"];
 
-                var charge = decimal.Parse(batteryCharge);
+                var charge = decimal.Parse(batteryCharge, CultureInfo.InvariantCulture);
 
                 // Above 80 shows Full, 30–80 shows OK, 10–29.99 shows Low, and below 10 shows the
                 // raw percentage.
@@ -535,7 +537,7 @@ namespace Phx42.ViewModels
                         break;
                 }
 
-                if (double.TryParse(dataArgs.PhxProperties["HPH2"], out var val))
+                if (double.TryParse(dataArgs.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
                 {
                     // Negative pressure readings are clamped to 0 before the 1200 cap is applied.
                     if (val < 0)

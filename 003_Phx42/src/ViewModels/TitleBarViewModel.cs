@@ -74,10 +74,11 @@ namespace Phx42.ViewModels
             var menu = StaticData.IsPhx42 ? menu42 : menu21;
             var dialogParameters = new DialogParameters();
             dialogParameters.Add("menu", menu);
-            // menuShown stops a second tap from stacking another dialog. It is cleared in the
-            // dialog callback and set after ShowDialog returns.
+            // menuShown stops a second tap from stacking another dialog. It is set before
+            // ShowDialog and cleared in the dialog callback.
             if (menuShown)
                 return;
+            menuShown = true;
             dialogService.ShowDialog("MenuDialog", dialogParameters, async r => {
                 menuShown = false;
                 // A result without "action" means the dialog closed without a choice, so nothing
@@ -238,13 +239,13 @@ namespace Phx42.ViewModels
                         NavigationParameters navParams = new NavigationParameters();
                         navParams.Add("device", device);
                         string destination = KnownUris.EWLogin;
-                        // The flow continues on any answer other than Cancel, including a
-                        // dismissed sheet that returns null.
+                        // The flow continues only on Continue; Cancel or a dismissed sheet
+                        // (null) stops it.
                         if (await pageDialogService.DisplayActionSheetAsync(
                                                        AppResources.ReportAppDialogCheck, 
                                                        AppResources.Cancel,
                                                        AppResources.Continue
-                                                      ) != AppResources.Cancel)
+                                                      ) == AppResources.Continue)
                         {
                             if (ewService.IsLoggedIn)
                             {
@@ -282,10 +283,6 @@ namespace Phx42.ViewModels
                     }
                 }
             });
-            // This is set after ShowDialog returns. If the dialog closes synchronously, the
-            // callback's reset runs first and the flag stays true, which blocks the menu from
-            // opening again.
-            menuShown = true;
         }
         /// <summary>
         /// Opens the firmware update page with the device plus any extra (key, value) navigation
