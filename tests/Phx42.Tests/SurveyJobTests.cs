@@ -234,15 +234,16 @@ namespace Phx42.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(csv));
             Directory.CreateDirectory(Path.GetDirectoryName(SurveyPath("rules")));
             Directory.CreateDirectory(Path.GetDirectoryName(ExportPath("rules")));
-            // CRLF lines, a quoted comma, and a component with no reading.
-            File.WriteAllText(csv, "ID,Tag ID,Equipment,Type,Area,Leaking Part,PPM,Background,Date,Time,Comments\r\n"
-                                   + $"7,A-1,Valve,Gate,North,Stem,5.5,1.5,{when:d},10:20:30,\"near, pump\"\r\n8,B-2,Pump,Seal,South,,,,,,\r\n");
+            // CRLF lines with a blank one, a quoted comma, an empty first cell, and a component with no reading.
+            File.WriteAllText(csv, "Comments,ID,Tag ID,Equipment,Type,Area,Leaking Part,PPM,Background,Date,Time\r\n"
+                                   + $"\"near, pump\",7,A-1,Valve,Gate,North,Stem,5.5,1.5,{when:d},10:20:30\r\n\r\n,8,B-2,Pump,Seal,South,,,,,\r\n");
             service.ImportCsv(csv, "rules");
             using (var db = new SQLiteConnection(SurveyPath("rules")))
             {
                 var picks = db.Table<PicklistItem>().ToArray().Where(p => p.Value != "").Select(p => p.Type + "=" + p.Value);
                 Assert.Equal(new[] { "Type=Valve", "Type=Pump", "SubType=Gate", "SubType=Seal", "Area=North", "Area=South", "EmissionPoint=Stem" }, picks);
                 Assert.Equal(when, db.Table<Inspection>().Single().DateTime);
+                Assert.Equal(new[] { "near, pump", "" }, db.Table<Component>().ToArray().Select(c => c.Comment));
             }
 
             var a = new Dictionary<string, string>

@@ -108,8 +108,9 @@ namespace Phx42.Services
 		}
 
 		/// <summary>
-		/// Splits one line on commas and keeps quoted fields whole. The quotes stay in the value,
-		/// and fields are not unescaped.
+		/// Splits one line on commas and keeps quoted fields whole. A quoted field that holds a
+		/// comma, as the export writes it, loses its quotes and has its doubled quotes undone;
+		/// other fields are kept as they are.
 		/// </summary>
 		public static string[] SplitCSV(string input)
 		{
@@ -120,17 +121,20 @@ namespace Phx42.Services
 			foreach (Match match in csvSplit.Matches(input))
 			{
 				curr = match.Value;
-				// An empty match adds an extra "" before its own entry, so the token count can
-				// differ from the field count. The importer indexes tokens by header position, so
-				// it relies on that count.
-				if (0 == curr.Length)
+				if (curr.StartsWith("\"") && curr.Contains(","))
 				{
-					list.Add("");
+					curr = curr.Substring(1, curr.Length - 2).Replace("\"\"", "\"");
 				}
-				list.Add(curr.TrimStart(','));
+				list.Add(curr);
 			}
 			return list.ToArray();
 		}
+
+		/// <summary>
+		/// Quotes a cell that holds a comma, doubling its quotes, so it stays one column; other
+		/// cells are written as they are.
+		/// </summary>
+		private static string QuoteCSV(string cell) => cell != null && cell.Contains(",") ? "\"" + cell.Replace("\"", "\"\"") + "\"" : cell;
 
 		/// <summary>
 		/// Creates the survey database and points all three repositories at it. This changes their
@@ -148,9 +152,8 @@ namespace Phx42.Services
 			inspectionRepository.ChangeConnection(sqlitePath);
 			picklistRepository.ChangeConnection(sqlitePath);
 
-			// Blank lines are dropped. Only "\n" is split on, so a trailing "\r" from CRLF files
-			// is stripped per cell below.
-			var arr = csvString.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
+			// Blank lines are dropped, whether lines end in "\n" or "\r\n".
+			var arr = csvString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 			// Header cells are split on plain commas, so a header must not contain a quoted comma.
 			var headers = arr[0].Split(',');
 			for (int i = 1; i < arr.Length; i++)
@@ -225,8 +228,7 @@ namespace Phx42.Services
 
 		/// <summary>
 		/// Writes one row per inspection, or a single row with only component columns when the
-		/// component has no inspections. Values are joined without quoting, so a comma inside a
-		/// field shifts every later column.
+		/// component has no inspections. A value holding a comma is quoted.
 		/// </summary>
 		public void ExportToCsv(string surveyName)
 		{
@@ -260,7 +262,7 @@ namespace Phx42.Services
 							row.Add("");
 						}
 					}
-					sb.AppendLine(string.Join(separator, row)); //the new line split doesn't exist on iphone
+					sb.AppendLine(string.Join(separator, row.Select(QuoteCSV))); //the new line split doesn't exist on iphone
 				}
 				else
 				{
@@ -284,7 +286,7 @@ namespace Phx42.Services
 								row.Add("");
 							}
 						}
-						sb.AppendLine(string.Join(separator, row));
+						sb.AppendLine(string.Join(separator, row.Select(QuoteCSV)));
 					}
 				}
 			}
@@ -329,7 +331,7 @@ namespace Phx42.Services
 							row.Add("");
 						}
 					}
-					sb.AppendLine(string.Join(separator, row)); //the new line split doesn't exist on iphone
+					sb.AppendLine(string.Join(separator, row.Select(QuoteCSV))); //the new line split doesn't exist on iphone
 				}
 				else
 				{
@@ -353,7 +355,7 @@ namespace Phx42.Services
 								row.Add("");
 							}
 						}
-						sb.AppendLine(string.Join(separator, row));
+						sb.AppendLine(string.Join(separator, row.Select(QuoteCSV)));
 					}
 				}
 			}
@@ -396,7 +398,7 @@ namespace Phx42.Services
 							row.Add("");
 						}
 					}
-					sb.AppendLine(string.Join(separator, row)); //the new line split doesn't exist on iphone
+					sb.AppendLine(string.Join(separator, row.Select(QuoteCSV))); //the new line split doesn't exist on iphone
 				}
 				else
 				{
@@ -420,7 +422,7 @@ namespace Phx42.Services
 								row.Add("");
 							}
 						}
-						sb.AppendLine(string.Join(separator, row));
+						sb.AppendLine(string.Join(separator, row.Select(QuoteCSV)));
 					}
 				}
 			}
@@ -430,6 +432,6 @@ namespace Phx42.Services
 			fileManager.AppendToFile(exportFilePath, export);
 		}
 
-		static Regex csvSplit = new Regex("(?:^|,)(\"(?:[^\"])*\"|[^,]*)", RegexOptions.Compiled);
+		static Regex csvSplit = new Regex("(?<=^|,)(\"(?:[^\"]|\"\")*\"|[^,]*)", RegexOptions.Compiled);
 	}
 }
