@@ -35,12 +35,22 @@ namespace Phx42.Tests
         }
 
         /// <summary>Connects to phx42-0001 and opens a survey mode from the menu.</summary>
-        private static string OpenSurveys(string mode)
+        private static string OpenSurveys(string mode, string responseFactor = null)
         {
             RunningApp.Home();
             RunningApp.Connect("phx42-0001");
             Do("up");
+            if (responseFactor != null) ResponseFactor(responseFactor);
             return Do("tap " + mode, Page);
+        }
+
+        /// <summary>Saves the response factor on the settings page, from the open menu and back to it.</summary>
+        private static void ResponseFactor(string value)
+        {
+            Do("tap Settings", "SettingsPage");
+            Do("type 2 " + value);
+            Do("tap Save", "LimitedReadingsPage");
+            Do("up");
         }
 
         private static string NewSurvey(string name)
@@ -127,22 +137,24 @@ namespace Phx42.Tests
         [Fact]
         public void LeakReadingsAreSavedOnceInNormalModeAndAtEachIntervalInTheFifteenSecondMode()
         {
-            OpenSurveys("Survey Components");
+            // The response factor scales the background as it scales the readings.
+            OpenSurveys("Survey Components", "2");
             NewComponent("leaks", "L-1");
             Assert.Contains("(Ignite)", Do("tap Log Reading", "(Ignite)"));
             var screen = Do("tap Ignite");
             for (var i = 0; i < 10 && screen.Contains("(Ignite)"); i++)
                 screen = Do("wait 1");
             Assert.DoesNotContain("(Ignite)", screen);
-            Assert.Contains("Background  1.2345", Do("tap Set Background"));
+            Assert.Contains("Background  2.4690", Do("tap Set Background"));
             PickListValue(Do("tap Set Emission"), "Stem");
             Do("wait Emission Pt  Stem");
             Do("tap Start");
             Do("tap Stop", "Back to Component");
-            Assert.Contains("L-1 | 1.23 | 1.2345 | Stem", Do("tap Back to Component", "L-1 | 1.23 | 1.2345 | Stem"));
+            Assert.Contains("L-1 | 2.47 | 2.469 | Stem", Do("tap Back to Component", "L-1 | 2.47 | 2.469 | Stem"));
 
             Do("up", "LimitedReadingsPage");
             Do("up");
+            ResponseFactor("1");
             Do("tap Snappy 15", Page);
             Do("pick Survey leaks");
             Do("type Tech T1");
@@ -152,11 +164,18 @@ namespace Phx42.Tests
             Do("tap Start");
             Do("wait 16");
             Do("tap Stop", "Back to Component");
+            // A poll after Stop, with the page still open, saves nothing.
+            int Saved() { using (var db = new SQLiteConnection(SurveyPath("leaks"))) return db.Table<Inspection>().Count(); }
+            var saved = Saved();
+            var polled = new TaskCompletionSource<bool>();
+            StaticData.Container.Resolve<IntervalPoller>().Polled += (sender, e) => polled.TrySetResult(true);
+            Assert.True(polled.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(saved, Saved());
             Assert.Contains("L-1 | 1.23 | ", Do("tap Back to Component", "L-1 | 1.23 | "));
             using (var db = new SQLiteConnection(SurveyPath("leaks")))
             {
                 var inspections = db.Table<Inspection>().ToArray();
-                Assert.Single(inspections, i => i.LeakingPart == "Stem" && i.Ppm == 1.23m && i.Background == 1.2345m && i.TechId == "T1");
+                Assert.Single(inspections, i => i.LeakingPart == "Stem" && i.Ppm == 2.47m && i.Background == 2.469m && i.Net == 0.001m && i.TechId == "T1");
                 Assert.Contains(inspections, i => i.InternalTemp == 111 && i.Analyzer == "phx42-0001");
             }
         }

@@ -159,6 +159,7 @@ namespace Phx42.ViewModels.SurveyComponents
             ppmList = new Dictionary<DateTime, decimal>();
             BatteryCharge = 0.ToString();
             H2 = 0.ToString();
+            InternalTemp = 0.ToString();
             BeginText = AppResources.Start;
             if(StaticData.SurveyCompType == SurveyCompType.TenSec)
             {
@@ -227,6 +228,7 @@ namespace Phx42.ViewModels.SurveyComponents
             {
                 isBegun = false;
                 BeginText = AppResources.BackToComponent;
+                intervalPoller.Polled -= IntervalPollerOnPolled;
                 // The elapsed-time timer exists only after a start, and Stop can only follow a
                 // start, so it is never null here.
                 monitorTimer.Dispose();
@@ -250,8 +252,7 @@ namespace Phx42.ViewModels.SurveyComponents
 
                 if (intervalPoller.IsPolling && intervalPoller.Interval == timeInterval)
                 {
-                    // Each start adds a handler, and OnNavigatedFrom removes only one, so a second
-                    // start on the same page saves each poll twice.
+                    // Stop or leaving the page removes the handler again.
                     intervalPoller.Polled += IntervalPollerOnPolled;
                 }
 
@@ -306,7 +307,7 @@ namespace Phx42.ViewModels.SurveyComponents
 
         private async Task ExecuteBackgroundCommand()
         {
-            Background = device.GetData()[PropertySelector.PPM];
+            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM]) * responseFactor).ToString();
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters)

@@ -181,8 +181,8 @@ namespace Phx42.ViewModels.SurveyComponents {
         }
 
         private async Task ExecuteBackgroundCommand() {
-            // Background stores the raw PPM string, without the response factor.
-            Background = device.GetData()[PropertySelector.PPM];
+            // Background is scaled by the response factor, as the readings are.
+            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM]) * responseFactor).ToString();
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters) {
@@ -204,6 +204,7 @@ namespace Phx42.ViewModels.SurveyComponents {
         public override void OnNavigatedFrom(INavigationParameters parameters) {
             base.OnNavigatedFrom(parameters);
             device.PhxDataPolled -= DeviceOnPhxDataPolled;
+            monitorTimer?.Dispose();
         }
 
         private void DeviceOnPhxDataPolled(object sender, DataPolledEventArgs args) {
