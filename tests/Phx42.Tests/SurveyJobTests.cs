@@ -187,13 +187,18 @@ namespace Phx42.Tests
             var dir = KnownFilePaths.GetSurveyComponentsImportDirectory(Files);
             Directory.CreateDirectory(dir);
             var csv = Path.Combine(dir, "site.csv");
-            File.WriteAllText(csv, Header + "\n1,T-100,Valve,12.5,10.5,2,,phx42-0001,AB,Gate,2in,Rack,North,Stem,Ops," + DateTime.Now.ToString("d")
-                                   + ",10:00:00\n2,T-200,Pump,,,,,,,Seal,,Yard,South,,Ops,,\n");
+            var t100 = "\n1,T-100,Valve,12.5,10.5,2,,phx42-0001,AB,Gate,2in,Rack,North,Stem,Ops," + DateTime.Now.ToString("d");
+            File.WriteAllText(csv, Header + t100 + ",10:00:00" + t100 + ",11:00:00\n2,T-200,Pump,,,,,,,Seal,,Yard,South,,Ops,,\n");
+            File.WriteAllText(Path.Combine(dir, "bad.csv"), "ID,Tag ID\nx,T-1\n");
             File.WriteAllText(Path.Combine(dir, "site.txt"), "not a survey");
             Do("tap Snappy");
             Do("answer Import", "Import Survey File");
             Do("tap Browse", "waiting for a file");
             Assert.Contains("Please choose a .csv file", Do("file " + Path.Combine(dir, "site.txt"), "Incorrect file"));
+            Do("answer OK");
+            Do("tap Browse", "waiting for a file");
+            Do("file " + Path.Combine(dir, "bad.csv"), "\"bad\"");
+            Assert.Contains("*** alert: Error ***", Do("tap Import", "alert: Error"));
             Do("answer OK");
             Do("tap Browse", "waiting for a file");
             Assert.Contains("entry Survey Name: \"site\"", Do("file " + csv, "\"site\""));
@@ -220,6 +225,12 @@ namespace Phx42.Tests
             Do("tap Log Reading", "LogReadingPage");
             Assert.Contains("(Stem)", Do("tap Set Emission"));
             Do("tap Cancel");
+            // T-100 has a row for each of its two readings; deleting it takes both.
+            Do("back", Page);
+            Do("wait ] T-100 |");
+            Do("tap T-100");
+            Do("tap Delete");
+            Assert.DoesNotContain("T-100", Do("answer Yes", "Component) disabled"));
         }
 
         [Fact]
@@ -240,6 +251,12 @@ namespace Phx42.Tests
             Assert.Contains("The file exp15.csv already exists", Do("answer Export"));
             Do("answer No");
             Assert.Equal("kept", File.ReadAllText(path));
+            // A new survey under the same name would empty this one, so the app asks first.
+            Do("tap Snappy");
+            Do("answer New", "Create A New Survey File");
+            Do("type Survey exp15");
+            Assert.Contains("Survey file already exists", Do("tap Create"));
+            Do("answer Cancel");
         }
 
         [Fact]

@@ -201,7 +201,7 @@ namespace Phx42.ViewModels.SurveyComponents
         /// </summary>
         private async Task ExecuteLogReadingCommand()
         {
-            await SaveComponent();
+            if (!await SaveComponent()) return;
             await SaveNewPicklistItems();
             var parameters = new NavigationParameters();
             parameters.Add("component", component);
@@ -235,7 +235,7 @@ namespace Phx42.ViewModels.SurveyComponents
 
         private async Task ExecuteDoneCommand()
         {
-            await SaveComponent();
+            if (!await SaveComponent()) return;
             await SaveNewPicklistItems();
             var parameters = new NavigationParameters();
             parameters.Add("component", component);
@@ -279,10 +279,11 @@ namespace Phx42.ViewModels.SurveyComponents
             });
         }
 
-        private async Task SaveComponent()
+        private async Task<bool> SaveComponent()
         {
             // Copies every edited field onto the component and inserts or updates it. A failure is
-            // swallowed, so the caller carries on as if it had saved.
+            // shown, and the caller stays on the page.
+            Exception error = null;
             await Task.Run(() =>
             {
                 try
@@ -297,10 +298,13 @@ namespace Phx42.ViewModels.SurveyComponents
                     component.ResponsibleParty = ResponsibleParty;
                     componentRepository.InsertOrUpdate(component);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    error = e;
                 }
             });
+            if (error != null) await dialogService.DisplayAlertAsync(AppResources.Error, error.Message, AppResources.OK);
+            return error == null;
         }
 
         private async Task ExecutePickerCommand(string property)

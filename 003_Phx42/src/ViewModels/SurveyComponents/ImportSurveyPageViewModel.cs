@@ -80,20 +80,27 @@ namespace Phx42.ViewModels.SurveyComponents
             dialog.MessageTop = "Please wait";
             dialog.SetButtons(null, null, true, true);
             extendedPageDialogService.ShowUpdatableDialog(dialog);
-            // The import runs off the UI thread so the wait dialog can draw. Any failure is
-            // swallowed, and the page still closes and navigates back.
+            // The import runs off the UI thread so the wait dialog can draw. A failure is shown,
+            // and the page stays open.
+            Exception error = null;
             await Task.Run(async () =>
             {
                 try
                 {
                     importExportService.ImportCsv(Filepath, SurveyName);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    error = e;
                 }
             });
 
             dialog.Close();
+            if (error != null)
+            {
+                await dialogService.DisplayAlertAsync(AppResources.Error, error.Message, AppResources.OK);
+                return;
+            }
             navigationService.GoBackAsync();
         }
 
@@ -109,9 +116,7 @@ namespace Phx42.ViewModels.SurveyComponents
                 Filepath = f;
                 if (!string.IsNullOrEmpty(Filepath))
                 {
-                    // The extension check is case-sensitive, so a name ending in ".CSV" is
-                    // rejected.
-                    if (!f.EndsWith(".csv"))
+                    if (!f.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                     {
                         await dialogService.DisplayAlertAsync("Incorrect file", "Please choose a .csv file", "OK");
                         SurveyName = null;

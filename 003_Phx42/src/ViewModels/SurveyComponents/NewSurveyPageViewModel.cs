@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using Cyvotro.Common.IO;
+using Phx42.Resources;
 using Prism.Commands;
 using Prism.Navigation;
+using Prism.Services;
 
 namespace Phx42.ViewModels.SurveyComponents {
     /// <summary>
@@ -11,6 +13,7 @@ namespace Phx42.ViewModels.SurveyComponents {
     public class NewSurveyPageViewModel : BaseViewModel {
         private readonly INavigationService navigationService;
         private readonly IFileManager fileManager;
+        private readonly IPageDialogService dialogService;
 
         private string name;
         private bool okEnabled;
@@ -30,9 +33,10 @@ namespace Phx42.ViewModels.SurveyComponents {
         public DelegateCommand CancelCommand { get; protected set; }
 
         public NewSurveyPageViewModel(INavigationService navigationService,
-            IFileManager fileManager) {
+            IFileManager fileManager, IPageDialogService dialogService) {
             this.navigationService = navigationService;
             this.fileManager = fileManager;
+            this.dialogService = dialogService;
             OkCommand = new DelegateCommand(ExecuteOkCommnad);
             CancelCommand = new DelegateCommand(ExecuteCancelCommand);
         }
@@ -46,11 +50,15 @@ namespace Phx42.ViewModels.SurveyComponents {
                 // The survey file is Name plus .sqlite in the survey components directory. A null
                 // Name gives just ".sqlite".
                 var newSurvey = Path.Combine(KnownFilePaths.GetSurveyComponentsDirectory(fileManager), Name + ".sqlite");
+                // Creating the file empties a survey of the same name, so the user is asked first.
+                if (fileManager.FileExists(newSurvey) && !await dialogService.DisplayAlertAsync(AppResources.Overwrite, AppResources.SurveyFileAlreadyExists, AppResources.OK, AppResources.Cancel)) return;
                 fileManager.CreateFile(newSurvey);
                 // The previous page receives the name without its extension under "newSurvey".
                 await navigationService.GoBackAsync(new NavigationParameters {{"newSurvey", Name}});
             }
-            catch (Exception) {}
+            catch (Exception e) {
+                await dialogService.DisplayAlertAsync(AppResources.Error, e.Message, AppResources.OK);
+            }
         }
     }
 }

@@ -452,8 +452,8 @@ namespace Phx42.ViewModels.SurveyComponents
             try
             {
                 
-                // The row is deleted from the database before it leaves the lists; if the delete
-                // throws, the lists stay as they were.
+                // The component is deleted from the database before its rows leave the lists; if
+                // the delete throws, the lists stay as they were.
                 componentRepository.Delete(SelectedComponent.Component);
                 var selected = SelectedComponent;
                 var ind = Components.IndexOf(selected);
@@ -462,8 +462,12 @@ namespace Phx42.ViewModels.SurveyComponents
                 isDeleting = true;
                 SelectedComponent = null;
                 isDeleting = false;
-                AllComponents.Remove(selected);
-                Components.Remove(selected);
+                // Each of the component's inspections has a row of its own; all of them go.
+                foreach (var row in AllComponents.Where(c => c.Id == selected.Id).ToArray())
+                {
+                    AllComponents.Remove(row);
+                    Components.Remove(row);
+                }
             }
             catch (Exception e)
             {
