@@ -35,12 +35,22 @@ namespace Phx42.Tests
         }
 
         /// <summary>Connects to phx42-0001 and opens a survey mode from the menu.</summary>
-        private static string OpenSurveys(string mode)
+        private static string OpenSurveys(string mode, string responseFactor = null)
         {
             RunningApp.Home();
             RunningApp.Connect("phx42-0001");
             Do("up");
+            if (responseFactor != null) ResponseFactor(responseFactor);
             return Do("tap " + mode, Page);
+        }
+
+        /// <summary>Saves the response factor on the settings page, from the open menu and back to it.</summary>
+        private static void ResponseFactor(string value)
+        {
+            Do("tap Settings", "SettingsPage");
+            Do("type 2 " + value);
+            Do("tap Save", "LimitedReadingsPage");
+            Do("up");
         }
 
         private static string NewSurvey(string name)
@@ -127,22 +137,24 @@ namespace Phx42.Tests
         [Fact]
         public void LeakReadingsAreSavedOnceInNormalModeAndAtEachIntervalInTheFifteenSecondMode()
         {
-            OpenSurveys("Survey Components");
+            // The response factor scales the background as it scales the readings.
+            OpenSurveys("Survey Components", "2");
             NewComponent("leaks", "L-1");
             Assert.Contains("(Ignite)", Do("tap Log Reading", "(Ignite)"));
             var screen = Do("tap Ignite");
             for (var i = 0; i < 10 && screen.Contains("(Ignite)"); i++)
                 screen = Do("wait 1");
             Assert.DoesNotContain("(Ignite)", screen);
-            Assert.Contains("Background  1.2345", Do("tap Set Background"));
+            Assert.Contains("Background  2.4690", Do("tap Set Background"));
             PickListValue(Do("tap Set Emission"), "Stem");
             Do("wait Emission Pt  Stem");
             Do("tap Start");
             Do("tap Stop", "Back to Component");
-            Assert.Contains("L-1 | 1.23 | 1.2345 | Stem", Do("tap Back to Component", "L-1 | 1.23 | 1.2345 | Stem"));
+            Assert.Contains("L-1 | 2.47 | 2.469 | Stem", Do("tap Back to Component", "L-1 | 2.47 | 2.469 | Stem"));
 
             Do("up", "LimitedReadingsPage");
             Do("up");
+            ResponseFactor("1");
             Do("tap Snappy 15", Page);
             Do("pick Survey leaks");
             Do("type Tech T1");
@@ -152,11 +164,18 @@ namespace Phx42.Tests
             Do("tap Start");
             Do("wait 16");
             Do("tap Stop", "Back to Component");
+            // A poll after Stop, with the page still open, saves nothing.
+            int Saved() { using (var db = new SQLiteConnection(SurveyPath("leaks"))) return db.Table<Inspection>().Count(); }
+            var saved = Saved();
+            var polled = new TaskCompletionSource<bool>();
+            StaticData.Container.Resolve<IntervalPoller>().Polled += (sender, e) => polled.TrySetResult(true);
+            Assert.True(polled.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(saved, Saved());
             Assert.Contains("L-1 | 1.23 | ", Do("tap Back to Component", "L-1 | 1.23 | "));
             using (var db = new SQLiteConnection(SurveyPath("leaks")))
             {
                 var inspections = db.Table<Inspection>().ToArray();
-                Assert.Single(inspections, i => i.LeakingPart == "Stem" && i.Ppm == 1.23m && i.Background == 1.2345m && i.TechId == "T1");
+                Assert.Single(inspections, i => i.LeakingPart == "Stem" && i.Ppm == 2.47m && i.Background == 2.469m && i.Net == 0.001m && i.TechId == "T1");
                 Assert.Contains(inspections, i => i.InternalTemp == 111 && i.Analyzer == "phx42-0001");
             }
         }
@@ -168,13 +187,18 @@ namespace Phx42.Tests
             var dir = KnownFilePaths.GetSurveyComponentsImportDirectory(Files);
             Directory.CreateDirectory(dir);
             var csv = Path.Combine(dir, "site.csv");
-            File.WriteAllText(csv, Header + "\n1,T-100,Valve,12.5,10.5,2,,phx42-0001,AB,Gate,2in,Rack,North,Stem,Ops," + DateTime.Now.ToString("d")
-                                   + ",10:00:00\n2,T-200,Pump,,,,,,,Seal,,Yard,South,,Ops,,\n");
+            var t100 = "\n1,T-100,Valve,12.5,10.5,2,,phx42-0001,AB,Gate,2in,Rack,North,Stem,Ops," + DateTime.Now.ToString("d");
+            File.WriteAllText(csv, Header + t100 + ",10:00:00" + t100 + ",11:00:00\n2,T-200,Pump,,,,,,,Seal,,Yard,South,,Ops,,\n");
+            File.WriteAllText(Path.Combine(dir, "bad.csv"), "ID,Tag ID\nx,T-1\n");
             File.WriteAllText(Path.Combine(dir, "site.txt"), "not a survey");
             Do("tap Snappy");
             Do("answer Import", "Import Survey File");
             Do("tap Browse", "waiting for a file");
             Assert.Contains("Please choose a .csv file", Do("file " + Path.Combine(dir, "site.txt"), "Incorrect file"));
+            Do("answer OK");
+            Do("tap Browse", "waiting for a file");
+            Do("file " + Path.Combine(dir, "bad.csv"), "\"bad\"");
+            Assert.Contains("*** alert: Error ***", Do("tap Import", "alert: Error"));
             Do("answer OK");
             Do("tap Browse", "waiting for a file");
             Assert.Contains("entry Survey Name: \"site\"", Do("file " + csv, "\"site\""));
@@ -201,6 +225,12 @@ namespace Phx42.Tests
             Do("tap Log Reading", "LogReadingPage");
             Assert.Contains("(Stem)", Do("tap Set Emission"));
             Do("tap Cancel");
+            // T-100 has a row for each of its two readings; deleting it takes both.
+            Do("back", Page);
+            Do("wait ] T-100 |");
+            Do("tap T-100");
+            Do("tap Delete");
+            Assert.DoesNotContain("T-100", Do("answer Yes", "Component) disabled"));
         }
 
         [Fact]
@@ -221,6 +251,12 @@ namespace Phx42.Tests
             Assert.Contains("The file exp15.csv already exists", Do("answer Export"));
             Do("answer No");
             Assert.Equal("kept", File.ReadAllText(path));
+            // A new survey under the same name would empty this one, so the app asks first.
+            Do("tap Snappy");
+            Do("answer New", "Create A New Survey File");
+            Do("type Survey exp15");
+            Assert.Contains("Survey file already exists", Do("tap Create"));
+            Do("answer Cancel");
         }
 
         [Fact]
@@ -234,15 +270,16 @@ namespace Phx42.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(csv));
             Directory.CreateDirectory(Path.GetDirectoryName(SurveyPath("rules")));
             Directory.CreateDirectory(Path.GetDirectoryName(ExportPath("rules")));
-            // CRLF lines, a quoted comma, and a component with no reading.
-            File.WriteAllText(csv, "ID,Tag ID,Equipment,Type,Area,Leaking Part,PPM,Background,Date,Time,Comments\r\n"
-                                   + $"7,A-1,Valve,Gate,North,Stem,5.5,1.5,{when:d},10:20:30,\"near, pump\"\r\n8,B-2,Pump,Seal,South,,,,,,\r\n");
+            // CRLF lines with a blank one, a quoted comma, an empty first cell, and a component with no reading.
+            File.WriteAllText(csv, "Comments,ID,Tag ID,Equipment,Type,Area,Leaking Part,PPM,Background,Date,Time\r\n"
+                                   + $"\"near, pump\",7,A-1,Valve,Gate,North,Stem,5.5,1.5,{when:d},10:20:30\r\n\r\n,8,B-2,Pump,Seal,South,,,,,\r\n");
             service.ImportCsv(csv, "rules");
             using (var db = new SQLiteConnection(SurveyPath("rules")))
             {
                 var picks = db.Table<PicklistItem>().ToArray().Where(p => p.Value != "").Select(p => p.Type + "=" + p.Value);
                 Assert.Equal(new[] { "Type=Valve", "Type=Pump", "SubType=Gate", "SubType=Seal", "Area=North", "Area=South", "EmissionPoint=Stem" }, picks);
                 Assert.Equal(when, db.Table<Inspection>().Single().DateTime);
+                Assert.Equal(new[] { "near, pump", "" }, db.Table<Component>().ToArray().Select(c => c.Comment));
             }
 
             var a = new Dictionary<string, string>
