@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Timer = System.Threading.Timer;
@@ -307,7 +308,7 @@ namespace Phx42.ViewModels.SurveyComponents
 
         private async Task ExecuteBackgroundCommand()
         {
-            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM]) * responseFactor).ToString();
+            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM], CultureInfo.InvariantCulture) * responseFactor).ToString();
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters)
@@ -336,7 +337,7 @@ namespace Phx42.ViewModels.SurveyComponents
         {            
             var now = DateTime.Now;
             var myHp = (HighestPpm == null) ? 0 : decimal.Parse(HighestPpm);
-            var myPpm = decimal.Parse(args.PhxProperties[PropertySelector.PPM]);
+            var myPpm = decimal.Parse(args.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture);
             // The raw reading is scaled before display and averaging, for example 40 ppm × 1.5 =
             // 60.
             myPpm *= responseFactor;
@@ -395,7 +396,7 @@ namespace Phx42.ViewModels.SurveyComponents
             var battery = args.PhxProperties[PropertySelector.GetPropertyName(device.SerialNumber, PropertySelector.BatteryCharge)];
             if (device != null)
             {
-                var percentCharged = decimal.Parse(battery);
+                var percentCharged = decimal.Parse(battery, CultureInfo.InvariantCulture);
                 // Above 80 shows Full, 30 to 80 shows OK, and 10 to 30 shows Low. Below 10, the
                 // exact percentage is shown, for example "7%".
                 if (percentCharged > 80)
@@ -415,7 +416,7 @@ namespace Phx42.ViewModels.SurveyComponents
                     BatteryCharge = $"{percentCharged}%";
                 }
 
-                if(double.TryParse(args.PhxProperties["HPH2"], out var max))
+                if(double.TryParse(args.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var max))
                 {
                     if(max<0)
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyvotro.Common;
@@ -182,7 +183,7 @@ namespace Phx42.ViewModels.SurveyComponents {
 
         private async Task ExecuteBackgroundCommand() {
             // Background is scaled by the response factor, as the readings are.
-            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM]) * responseFactor).ToString();
+            Background = (decimal.Parse(device.GetData()[PropertySelector.PPM], CultureInfo.InvariantCulture) * responseFactor).ToString();
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters) {
@@ -211,7 +212,7 @@ namespace Phx42.ViewModels.SurveyComponents {
             // HighestPpm can hold a rounded integer string once readings reach 100, so the peak is
             // compared at the precision that was displayed.
             var highestPpmNum = HighestPpm == null ? 0.00M : decimal.Parse(HighestPpm);
-            var currentPpmNum = decimal.Parse(args.PhxProperties[PropertySelector.PPM]);
+            var currentPpmNum = decimal.Parse(args.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture);
             //apply response factor
             currentPpmNum *= responseFactor;
             
