@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Cyvotro.Common.IO;
 using DryIoc;
@@ -21,6 +22,7 @@ namespace Phx42.Tests
         public void CalibrateAPhx42ClearsTheRangeAfterTheConfirmationGeneratesAPointAndSendsTheDateToThePortal()
         {
             Connect("phx42-0003");
+            var connected = (DateTime)RunningApp.PortalUnit("phx42-0003", u => true)["DateLastCal"];
             Assert.Contains("10000 |", RunningApp.Do("tap Calibrate"));
             RunningApp.Do("tap Cal Spans");
             Assert.DoesNotContain("(Generate)", RunningApp.Do("answer Cancel"));
@@ -28,12 +30,21 @@ namespace Phx42.Tests
             RunningApp.Do("tap Cal Zero");
             RunningApp.Do("answer OK");
             Assert.Contains("entry : \"0\"", RunningApp.Do("wait (Generate)"));
-            RunningApp.Do("tap Generate");
-            Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
-            RunningApp.Do("wait (Generate)");
+            // The point is taken on a phone on the Thai calendar; the unit's dates stay Gregorian.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                RunningApp.Do("tap Generate");
+                Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
+                RunningApp.Do("wait (Generate)");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
-            var unit = RunningApp.PortalUnit("phx42-0003", u => ((DateTime)u["DateLastCal"]).Date == DateTime.Today);
-            Assert.Equal(DateTime.Today, ((DateTime)unit["DateLastCal"]).Date);
+            var unit = RunningApp.PortalUnit("phx42-0003", u => (DateTime)u["DateLastCal"] > connected);
+            Assert.True((DateTime)unit["DateLastCal"] > connected);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using Cyvotro.Common.IO;
 using Cyvotro.Common.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel;
 using System.IO;
 using System.Threading.Tasks;
@@ -550,12 +551,12 @@ namespace Phx42.Services
             // boundary passes while they are built.
             return new PpmCalibrationInfo[]
             {
-                new PpmCalibrationInfo() {Index=0, Ppm = 0, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-                new PpmCalibrationInfo() {Index=1, Ppm = 100, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-                new PpmCalibrationInfo() {Index=2, Ppm = 500, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-                new PpmCalibrationInfo() {Index=3, Ppm = 1000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-                new PpmCalibrationInfo() {Index=4, Ppm = 5000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-                new PpmCalibrationInfo() {Index=5, Ppm = 10000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
+                new PpmCalibrationInfo() {Index=0, Ppm = 0, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+                new PpmCalibrationInfo() {Index=1, Ppm = 100, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+                new PpmCalibrationInfo() {Index=2, Ppm = 500, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+                new PpmCalibrationInfo() {Index=3, Ppm = 1000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+                new PpmCalibrationInfo() {Index=4, Ppm = 5000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+                new PpmCalibrationInfo() {Index=5, Ppm = 10000, Timestamp = DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
             };
         }
 

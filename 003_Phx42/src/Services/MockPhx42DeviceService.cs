@@ -6,6 +6,7 @@ using Cyvotro.Common.IO;
 using Cyvotro.Common.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -835,15 +836,15 @@ namespace Phx42.Services
 		public PpmCalibrationInfo[] GetAllCalibrations()
 		{
 			// There are six fixed valid points from 0 to 10000 ppm, all stamped with the current
-			// local time. In the format string, "/" takes the culture's date separator.
+			// local time in the unit's fixed format, whatever the phone's culture.
 			return new PpmCalibrationInfo[]
 			{
-				new PpmCalibrationInfo(){Index = 0, IsValid = true, Ppm = 0f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-				new PpmCalibrationInfo(){Index = 1, IsValid = true, Ppm = 100f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-				new PpmCalibrationInfo(){Index = 2, IsValid = true, Ppm = 500f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-				new PpmCalibrationInfo(){Index = 3, IsValid = true, Ppm = 1000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-				new PpmCalibrationInfo(){Index = 4, IsValid = true, Ppm = 5000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
-				new PpmCalibrationInfo(){Index = 5, IsValid = true, Ppm = 10000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss")},
+				new PpmCalibrationInfo(){Index = 0, IsValid = true, Ppm = 0f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+				new PpmCalibrationInfo(){Index = 1, IsValid = true, Ppm = 100f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+				new PpmCalibrationInfo(){Index = 2, IsValid = true, Ppm = 500f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+				new PpmCalibrationInfo(){Index = 3, IsValid = true, Ppm = 1000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+				new PpmCalibrationInfo(){Index = 4, IsValid = true, Ppm = 5000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
+				new PpmCalibrationInfo(){Index = 5, IsValid = true, Ppm = 10000f, Timestamp=DateTime.Now.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture)},
 			};
 		}
 

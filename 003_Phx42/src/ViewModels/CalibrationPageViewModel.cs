@@ -240,15 +240,15 @@ namespace Phx42.ViewModels
             // countdown.
             var genTask = new Task(() =>
                 {
+                    DriftInfo driftInfo = null;
                     try
                     {
-                        DriftInfo driftInfo = null;
                         if (phx42Device != null)
                         {
                             driftInfo = phx42Device.GetDriftInfo();
                             // Drift adjustment is switched off while the point is generated and
                             // the saved AdjZ/AdjA values are put back afterwards with zCal 0, on
-                            // both the cancel and the success path.
+                            // the cancel, the success and the failure path.
                             phx42Device.SetDriftInfo(false, false);
                         }
 
@@ -272,6 +272,8 @@ namespace Phx42.ViewModels
                             CanStart = true;
                             CanGenerate = false;
                             CanDone = false;
+                            StartEnabled = true;
+                            StartText = AppResources.Calibrate;
                             TimerShown = false;
                             RefreshCalibrations();
                             if (phx42Device != null)
@@ -307,7 +309,7 @@ namespace Phx42.ViewModels
                             // Entries with no timestamp count as 1900-01-01, so they never win the
                             // max; an empty list makes Max throw, which the inner catch only logs.
                             var maxCalDateFromDevice =
-                                calibrations.Max(p => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", null) : new DateTime(1900, 1, 1));
+                                calibrations.Max(p => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
 
                             // Not awaited: upload failures do not reach either catch here and do
                             // not hold up the screen.
@@ -332,6 +334,10 @@ namespace Phx42.ViewModels
                         mainThreadInvoker.BeginInvoke(() => { dialogService.DisplayAlertAsync(AppResources.Error,"Generating calibration failed.  Please try again", AppResources.OK);});
                         loggingService.Error(ex.Message);
                         loggingService.Error(ex.StackTrace);
+                        if (driftInfo != null)
+                        {
+                            phx42Device.SetDriftInfo(driftInfo.AdjZ, driftInfo.AdjA, zCal: 0);
+                        }
                     }
 
                     // Runs after success and after a failure, but not after a cancel, which
@@ -375,7 +381,7 @@ namespace Phx42.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    dialogService.DisplayAlertAsync(AppResources.Error, "Error clearing calibrations", AppResources.OK);
+                    mainThreadInvoker.BeginInvoke(() => { dialogService.DisplayAlertAsync(AppResources.Error, "Error clearing calibrations", AppResources.OK);});
                     loggingService.Error(ex.Message);
                     loggingService.Error(ex.StackTrace);
                     // Re-enables Start only when clearing failed; on success the screen moves on
@@ -414,7 +420,7 @@ namespace Phx42.ViewModels
                     // is left above it.
                     device.DeleteCalEntryRange(unitSettings.HighCalPpm, 50000000, true);
                     device.SetCalibrationAtIndex(unitSettings.HighCalPpm, unitSettings.HighCalPa, 9,
-                        unitSettings.HighCalDate.ToString("yyyy/MM/dd_HH:mm:ss"), true);
+                        unitSettings.HighCalDate.ToString("yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture), true);
                 }
             }
         }
@@ -477,7 +483,7 @@ namespace Phx42.ViewModels
             }
             catch (Exception ex)
             {
-                dialogService.DisplayAlertAsync(AppResources.Error, "Error retrieving calibration table.", AppResources.OK);
+                mainThreadInvoker.BeginInvoke(() => { dialogService.DisplayAlertAsync(AppResources.Error, "Error retrieving calibration table.", AppResources.OK);});
                 loggingService.Error(ex.Message);
                 loggingService.Error(ex.StackTrace);
             }

@@ -667,7 +667,7 @@ namespace Phx42.ViewModels
                             // "2020/03/14_09:26:53". Null entries count as 1900-01-01 so they
                             // never win the Max. Max throws on an empty array, which the catch
                             // below logs.
-                            DateTime max = caldates.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", null) : new DateTime(1900, 1, 1));
+                            DateTime max = caldates.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
 
                             loggingService.Info("Max cal date: " + max.ToString());
                             loggingService.Info("unit settings cal date: " + unitSettings.DateLastCal.ToString());
