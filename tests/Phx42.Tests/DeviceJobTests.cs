@@ -113,6 +113,25 @@ namespace Phx42.Tests
             Assert.Equal("4.1", (string)RunningApp.PortalUnit("phx42-0004", u => (string)u["Firmware"] == "4.1")["Firmware"]);
             Assert.Equal("Reconnect successful.", page.Status);
             Assert.NotSame(before, page.Device);
+
+            // The portal goes out of reach once the versions are on show.
+            var port = RunningApp.FreePort();
+            var portal = SupportPortal.Build(port);
+            portal.StartAsync().Wait();
+            RunningApp.Home($"http://127.0.0.1:{port}");
+            RunningApp.Connect("phx42-0004");
+            RunningApp.Do("up");
+            RunningApp.Do("tap Update Firmware");
+            RunningApp.Do("wait 4.1");
+            portal.StopAsync().Wait();
+            RunningApp.Do("select 4.1");
+            RunningApp.Do("tap Update");
+            Assert.Contains("alert: Error", RunningApp.Do("wait Error updating firmware"));
+            RunningApp.Do("answer OK");
+            RunningApp.Do("up");
+            RunningApp.Do("up");
+            RunningApp.Do("tap Update Firmware");
+            Assert.Contains("alert: Error", RunningApp.Do("wait Error retrieving firmware versions"));
         }
 
         [Fact]

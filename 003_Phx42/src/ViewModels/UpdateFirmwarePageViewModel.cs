@@ -91,9 +91,9 @@ namespace Phx42.ViewModels
                 bool found = false;
                 bool finishedSearching = false;
 
-                // Handlers are added on every reconnect and never removed, so repeated presses
-                // leave earlier handlers subscribed to later searches.
-                deviceManagerService.DevicesFound += (DevicesFoundEventArgs args) =>
+                // Both handlers are removed once this search ends, so a later search does not
+                // reconnect the device again.
+                DevicesFoundHandler onDevicesFound = (DevicesFoundEventArgs args) =>
                 {
                     foreach (IPhx42DeviceService item in args.Devices.OfType<IPhx42DeviceService>())
                     {
@@ -112,11 +112,13 @@ namespace Phx42.ViewModels
                         }
                     }
                 };
+                deviceManagerService.DevicesFound += onDevicesFound;
 
-                deviceManagerService.DevicesFoundComplete += (object sender, EventArgs args) =>
+                EventHandler onDevicesFoundComplete = (object sender, EventArgs args) =>
                 {
                     finishedSearching = true;
                 };
+                deviceManagerService.DevicesFoundComplete += onDevicesFoundComplete;
 
                 deviceManagerService.FindDevices();
 
@@ -126,6 +128,8 @@ namespace Phx42.ViewModels
                 {
                     Task.Delay(10).Wait();
                 }
+                deviceManagerService.DevicesFound -= onDevicesFound;
+                deviceManagerService.DevicesFoundComplete -= onDevicesFoundComplete;
 
                 if (!found)
                 {
@@ -192,6 +196,7 @@ namespace Phx42.ViewModels
                 {
                     loggingService.Error($"Error updating firmware. {e.Message}");
                     loggingService.Error(e.StackTrace);
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() => extendedPageDialogService.DisplayAlertAsync(AppResources.Error, "Error updating firmware.  Please try again", AppResources.OK));
                 }
             });
             IsUpdateEnabled = true;
@@ -231,10 +236,18 @@ namespace Phx42.ViewModels
 
             FirmwareVersion[] retrievedVersions = null;
 
-            await Task.Run(() =>
+            try
             {
-                retrievedVersions = ewService.GetFirmwareVersions();
-            });
+                await Task.Run(() =>
+                {
+                    retrievedVersions = ewService.GetFirmwareVersions();
+                });
+            }
+            catch (Exception)
+            {
+                await extendedPageDialogService.DisplayAlertAsync(AppResources.Error, "Error retrieving firmware versions.  Ensure you have a valid internet connection.", AppResources.OK);
+                return;
+            }
 
             FirmwareVersions = retrievedVersions;
 
@@ -252,13 +265,22 @@ namespace Phx42.ViewModels
                 dialog.Title = "Please wait";
                 dialog.MessageTop = "Sending device logs to EW.  This may take a while.";
                 extendedPageDialogService.ShowUpdatableDialog(dialog);
-                await Task.Run(() =>
+                try
                 {
-                    // Log retrieval and upload run off the UI thread while the dialog stays open.
-                    var logs = Device.GetLogs(500, 300);
-                    Task.Delay(2000).Wait();
-                    ewService.CreateLogFileEntryWithUpload(Device.SerialNumber, LogFileType.Firmware, logs);
-                });
+                    await Task.Run(() =>
+                    {
+                        // Log retrieval and upload run off the UI thread while the dialog stays open.
+                        var logs = Device.GetLogs(500, 300);
+                        Task.Delay(2000).Wait();
+                        ewService.CreateLogFileEntryWithUpload(Device.SerialNumber, LogFileType.Firmware, logs);
+                    });
+                }
+                catch (Exception)
+                {
+                    dialog.Close();
+                    await extendedPageDialogService.DisplayAlertAsync(AppResources.Error, "Error sending logs to Support Portal", AppResources.OK);
+                    return;
+                }
                 dialog.Close();
                 // Matched by VersionNumber against the freshly fetched list, so the selection is
                 // an item of FirmwareVersions; First throws if the chosen version is not in it.
