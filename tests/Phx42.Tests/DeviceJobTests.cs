@@ -87,6 +87,16 @@ namespace Phx42.Tests
                 Assert.Contains("(Sol A ON)", RunningApp.Do("wait Is Solenoid A On  True"));
                 RunningApp.Do("tap Sol A ON");
                 Assert.Contains("Is Solenoid A On  False", RunningApp.Do("wait Sol A OFF"));
+
+                // The page left no longer follows the unit's readings.
+                var left = RunningApp.PageModel<DeviceDetails21PageViewModel>();
+                RunningApp.Do("back");
+                RunningApp.Do("up");
+                RunningApp.Do("tap Device Details");
+                RunningApp.Do("wait Is Solenoid A On  False");
+                RunningApp.Do("tap Sol A OFF");
+                RunningApp.Do("wait Is Solenoid A On  True");
+                Assert.Equal("False", left.IsSolenoidAOn);
             }
             finally
             {

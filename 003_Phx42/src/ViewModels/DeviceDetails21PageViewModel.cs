@@ -247,14 +247,22 @@ namespace Phx42.ViewModels
 
         public override void OnNavigatedTo(INavigationParameters parameters)
         {
-            // Returning to the page with the same device skips this, so the poll handler is not
-            // attached twice.
-            if (Device == (parameters["device"] as IPhxDeviceService)) return;
+            // Returning to the page with the same device skips this and only attaches the poll
+            // handler again, which OnNavigatedFrom removed.
+            if (Device == (parameters["device"] as IPhxDeviceService))
+            {
+                if (Device != null) Device.PhxDataPolled += DeviceOnPhxDataPolled;
+                return;
+            }
             Device = parameters["device"] as IPhxDeviceService;
 
-            // Nothing here unsubscribes, so the handler lives as long as the device raises events.
             Device.PhxDataPolled += DeviceOnPhxDataPolled;
             Name = Device.SerialNumber;
+        }
+
+        public override void OnNavigatedFrom(INavigationParameters parameters)
+        {
+            Device.PhxDataPolled -= DeviceOnPhxDataPolled;
         }
 
         private void DeviceOnPhxDataPolled(object sender, Cyvotro.Common.Devices.DataPolledEventArgs dataArgs)

@@ -227,17 +227,21 @@ namespace Phx42.ViewModels
             {                
                 Device.SetSamplePumpLevel(0.0);
             }
+            Device.PhxDataPolled -= DeviceOnPhxDataPolled;
             base.OnNavigatedFrom(parameters);
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters)
         {
-            // Only update the device when a new device is selected
-            if (Device == parameters["device"] as IPhx42DeviceService) return;
+            // Only update the device when a new device is selected. The poll handler is removed
+            // when the page is left, so the same device gets it back here.
+            if (Device == parameters["device"] as IPhx42DeviceService)
+            {
+                if (Device != null) Device.PhxDataPolled += DeviceOnPhxDataPolled;
+                return;
+            }
 
             Device = parameters["device"] as IPhx42DeviceService;
-            // The handler is never unsubscribed here. A later, different device adds a new
-            // subscription, and the earlier device keeps the old one.
             Device.PhxDataPolled += DeviceOnPhxDataPolled;
 
             // Each device query is wrapped separately, so one failure doesn't stop the other
