@@ -74,8 +74,8 @@ namespace Phx42.ViewModels
             FirmwareVersion = "Loading...";
             ParamVersion = "Loading...";
 
-            // The reads run off the UI thread. Any exception is swallowed, which leaves the
-            // affected text at "Loading...".
+            // The reads run off the UI thread. A failed read shows "ERROR" in place of the text
+            // still at "Loading...".
             Task.Run(() =>
             {
                 try
@@ -86,7 +86,11 @@ namespace Phx42.ViewModels
                     if (Device42 != null)
                         ParamVersion = Device42.ReadParamVersion().ToShortDateString();
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    if (FirmwareVersion == "Loading...") FirmwareVersion = "ERROR";
+                    if (ParamVersion == "Loading...") ParamVersion = "ERROR";
+                }
             });
         }
 

@@ -95,7 +95,8 @@ namespace Phx42.ViewModels
                     // every download instead of adding a new row.
                     ps.Id = 1;
                     productSettingsRepository.InsertOrUpdate(ps);
-                    ProductSettingsVersion = productSettingsRepository.GetAll()[0].DateUpdated.ToString("d");
+                    var version = productSettingsRepository.GetAll()[0].DateUpdated.ToString("d");
+                    Device.BeginInvokeOnMainThread(() => ProductSettingsVersion = version);
                     success = true;
                 }
                 catch (System.Exception e)
@@ -125,8 +126,8 @@ namespace Phx42.ViewModels
                     // to false. The user sees a generic alert and the error is not logged.
                     var settings = ewService.GetUnitSettings(Phx42Sn.ToLower());
                     unitSettingsRepository.InsertOrUpdate(settings);
-                    // This runs on the worker thread and assigns a bound property from there.
-                    RefreshCurrentUnitSettings();
+                    // The bound list is refreshed on the main thread.
+                    Device.BeginInvokeOnMainThread(RefreshCurrentUnitSettings);
                     success = true;
                 }
                 catch(System.Exception e)
@@ -148,9 +149,8 @@ namespace Phx42.ViewModels
         void RefreshCurrentUnitSettings()
         {
             var unitSetting = unitSettingsRepository.GetAll();
-            // Rows are ordered by the formatted date string, not the date itself. For example,
-            // "10/1/2024" sorts before "9/1/2024" with month-first formats.
-            CurrentUnitSettings = unitSetting.Select(s => new UnitSettingSurmmary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).OrderBy(s => s.DateTime).ToArray();
+            // Rows are ordered by the settings version date, oldest first.
+            CurrentUnitSettings = unitSetting.OrderBy(s => s.VersionDate).Select(s => new UnitSettingSurmmary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).ToArray();
         }
     }
 

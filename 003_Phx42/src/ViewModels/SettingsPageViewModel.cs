@@ -112,12 +112,13 @@ namespace Phx42.ViewModels
                     catch (System.Exception e)
                     {
 
-                        // A failed retrieval closes the dialog, yet the upload block below still
-                        // runs, and deviceLogs is still null at this point.
+                        // A failed retrieval closes the dialog and tells the user; the upload block
+                        // below still runs and sends this text as the firmware log.
                         dialogViewModel.Close();
                         loggingService.Error(e.Message);
                         loggingService.Error(e.StackTrace); 
-                        fileManager.WriteAllText(deviceLogs, "Error retrieving logs");
+                        deviceLogs = "Error retrieving logs";
+                        await mainThreadInvoker.BeginInvoke(() => pageDialogService.DisplayAlertAsync(AppResources.Error, "Error retrieving logs", AppResources.OK));
                     }
 
                     try
@@ -211,10 +212,14 @@ namespace Phx42.ViewModels
         public override void OnNavigatedTo(INavigationParameters parameters)
         {
             device = parameters["device"] as IPhx42DeviceService;
-            // Adds a handler on every navigation to this page and never removes it, so returning
-            // more than once stacks subscriptions on the same device.
+            // Added on every navigation to this page and removed when the page is left.
             device.GetLogsProgress += DeviceOnGetLogsProgress;
             navigationService.GetNavigationUriPath();
+        }
+
+        public override void OnNavigatedFrom(INavigationParameters parameters)
+        {
+            device.GetLogsProgress -= DeviceOnGetLogsProgress;
         }
 
         private void DeviceOnGetLogsProgress(object sender, GetLogsProgressEventArgs e)
