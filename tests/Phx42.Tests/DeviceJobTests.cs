@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Cyvotro.Common.IO;
 using DryIoc;
@@ -21,6 +22,7 @@ namespace Phx42.Tests
         public void CalibrateAPhx42ClearsTheRangeAfterTheConfirmationGeneratesAPointAndSendsTheDateToThePortal()
         {
             Connect("phx42-0003");
+            var connected = (DateTime)RunningApp.PortalUnit("phx42-0003", u => true)["DateLastCal"];
             Assert.Contains("10000 |", RunningApp.Do("tap Calibrate"));
             RunningApp.Do("tap Cal Spans");
             Assert.DoesNotContain("(Generate)", RunningApp.Do("answer Cancel"));
@@ -28,12 +30,21 @@ namespace Phx42.Tests
             RunningApp.Do("tap Cal Zero");
             RunningApp.Do("answer OK");
             Assert.Contains("entry : \"0\"", RunningApp.Do("wait (Generate)"));
-            RunningApp.Do("tap Generate");
-            Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
-            RunningApp.Do("wait (Generate)");
+            // The point is taken on a phone on the Thai calendar; the unit's dates stay Gregorian.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                RunningApp.Do("tap Generate");
+                Assert.Contains("(5) disabled", RunningApp.Do("wait (5) disabled"));
+                RunningApp.Do("wait (Generate)");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
-            var unit = RunningApp.PortalUnit("phx42-0003", u => ((DateTime)u["DateLastCal"]).Date == DateTime.Today);
-            Assert.Equal(DateTime.Today, ((DateTime)unit["DateLastCal"]).Date);
+            var unit = RunningApp.PortalUnit("phx42-0003", u => (DateTime)u["DateLastCal"] > connected);
+            Assert.True((DateTime)unit["DateLastCal"] > connected);
         }
 
         [Fact]
@@ -76,6 +87,16 @@ namespace Phx42.Tests
                 Assert.Contains("(Sol A ON)", RunningApp.Do("wait Is Solenoid A On  True"));
                 RunningApp.Do("tap Sol A ON");
                 Assert.Contains("Is Solenoid A On  False", RunningApp.Do("wait Sol A OFF"));
+
+                // The page left no longer follows the unit's readings.
+                var left = RunningApp.PageModel<DeviceDetails21PageViewModel>();
+                RunningApp.Do("back");
+                RunningApp.Do("up");
+                RunningApp.Do("tap Device Details");
+                RunningApp.Do("wait Is Solenoid A On  False");
+                RunningApp.Do("tap Sol A OFF");
+                RunningApp.Do("wait Is Solenoid A On  True");
+                Assert.Equal("False", left.IsSolenoidAOn);
             }
             finally
             {
@@ -102,6 +123,25 @@ namespace Phx42.Tests
             Assert.Equal("4.1", (string)RunningApp.PortalUnit("phx42-0004", u => (string)u["Firmware"] == "4.1")["Firmware"]);
             Assert.Equal("Reconnect successful.", page.Status);
             Assert.NotSame(before, page.Device);
+
+            // The portal goes out of reach once the versions are on show.
+            var port = RunningApp.FreePort();
+            var portal = SupportPortal.Build(port);
+            portal.StartAsync().Wait();
+            RunningApp.Home($"http://127.0.0.1:{port}");
+            RunningApp.Connect("phx42-0004");
+            RunningApp.Do("up");
+            RunningApp.Do("tap Update Firmware");
+            RunningApp.Do("wait 4.1");
+            portal.StopAsync().Wait();
+            RunningApp.Do("select 4.1");
+            RunningApp.Do("tap Update");
+            Assert.Contains("alert: Error", RunningApp.Do("wait Error updating firmware"));
+            RunningApp.Do("answer OK");
+            RunningApp.Do("up");
+            RunningApp.Do("up");
+            RunningApp.Do("tap Update Firmware");
+            Assert.Contains("alert: Error", RunningApp.Do("wait Error retrieving firmware versions"));
         }
 
         [Fact]
