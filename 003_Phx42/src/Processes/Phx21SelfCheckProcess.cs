@@ -147,9 +147,9 @@ namespace Phx42.Processes
                 {
                     try
                     {
-                        // Cancel only sets a flag. It is checked between steps and never
-                        // interrupts a step that is already running, including one that is waiting
-                        // on a dialog.
+                        // Cancel only sets a flag. It is checked between steps and interrupts no
+                        // step that is already running, except the probe check's wait on its
+                        // dialog.
                         if (_isCancelled)
                         {
                             return new[] {new SelfCheckError() {ErrorText = "Self check was cancelled"}};
@@ -296,8 +296,17 @@ namespace Phx42.Processes
                 Task.Run(() =>
                 {
                     // CheckSamplePumpShutDown closes the dialog itself, so this command must not
-                    // close it.
-                    CheckSamplePumpShutDown(dialog);// this closes the dialog
+                    // close it, unless a reading throws first; the step is then left not passed.
+                    try
+                    {
+                        CheckSamplePumpShutDown(dialog);// this closes the dialog
+                    }
+                    catch (Exception e)
+                    {
+                        dialog.Close();
+                        _loggingService.Error(e);
+                    }
+
                     lock (syncObject)
                     {
                         theWaitIsOver = true;
@@ -310,7 +319,7 @@ namespace Phx42.Processes
 
             lock (syncObject)
             {
-                while (!theWaitIsOver)
+                while (!theWaitIsOver && !_isCancelled)
                 {
                     Monitor.Wait(syncObject, 500);
                 }
@@ -390,7 +399,11 @@ namespace Phx42.Processes
                 step.Passed = false;
             }
 
-            step.Information = "Checking glow plug";
+            if (step.ErrorID == null)
+            {
+                step.Information = "Checking glow plug";
+            }
+
             Task.Delay(250).Wait();
             if (volt > 8)
             {
@@ -400,8 +413,11 @@ namespace Phx42.Processes
             }
 
             Task.Delay(250).Wait();
-            step.Information = $"Glow plug 1 check passed";
-            step.Passed = true;
+            if (step.ErrorID == null)
+            {
+                step.Information = $"Glow plug 1 check passed";
+                step.Passed = true;
+            }
         }
 
         private void CheckGlowPlug2()
@@ -423,7 +439,11 @@ namespace Phx42.Processes
                 step.Passed = false;
             }
 
-            step.Information = "Checking glow plug";
+            if (step.ErrorID == null)
+            {
+                step.Information = "Checking glow plug";
+            }
+
             Task.Delay(250).Wait();
             if (volt > 8)
             {
@@ -433,8 +453,11 @@ namespace Phx42.Processes
             }
 
             Task.Delay(250).Wait();
-            step.Information = $"Glow plug 2 check passed";
-            step.Passed = true;
+            if (step.ErrorID == null)
+            {
+                step.Information = $"Glow plug 2 check passed";
+                step.Passed = true;
+            }
         }
 
         private void CheckBatterVoltage()
@@ -519,19 +542,28 @@ namespace Phx42.Processes
                         chargerDialog.Close();
                         _loggingService.Info("Check Battery dialog2 close");
                         Task.Delay(500).Wait();
-                        var chargingData = _deviceService.GetData();
-                        // The "disconnected" voltage is taken from the last reading of the 7 to 9
-                        // volt loop above, not from a new reading. The charger must raise it by
-                        // more than 0.03 V: with 8.10 V on battery, the connected reading must
-                        // exceed 8.13 V, or the step fails with 225.
-                        decimal disconnectedBatteryVolt = decimal.Parse(data[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]);
-                        connectedBatteryVolt = decimal.Parse(chargingData[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]);
-                        if (disconnectedBatteryVolt + .03M >= connectedBatteryVolt)
+                        try
                         {
-                            step.ErrorID = 225;
-                            step.Comment = "There was no significant change in battery voltage.  Charger may need replacement.";
-                            step.Information = "There was no significant change in battery voltage.  Charger may need replacement.";
+                            var chargingData = _deviceService.GetData();
+                            // The "disconnected" voltage is taken from the last reading of the 7 to 9
+                            // volt loop above, not from a new reading. The charger must raise it by
+                            // more than 0.03 V: with 8.10 V on battery, the connected reading must
+                            // exceed 8.13 V, or the step fails with 225.
+                            decimal disconnectedBatteryVolt = decimal.Parse(data[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]);
+                            connectedBatteryVolt = decimal.Parse(chargingData[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]);
+                            if (disconnectedBatteryVolt + .03M >= connectedBatteryVolt)
+                            {
+                                step.ErrorID = 225;
+                                step.Comment = "There was no significant change in battery voltage.  Charger may need replacement.";
+                                step.Information = "There was no significant change in battery voltage.  Charger may need replacement.";
+                                stepPassed = false;
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            // A reading that throws fails the step and still releases the waiting thread.
                             stepPassed = false;
+                            _loggingService.Error(e);
                         }
 
                         lock (syncObject)
@@ -580,15 +612,23 @@ namespace Phx42.Processes
                         }
 
                         Task.Delay(500).Wait();
-                        // After the charger is unplugged, the voltage must drop more than 0.03 V
-                        // below the connected reading. With 8.20 V connected, the new reading must
-                        // be under 8.17 V, or the step fails with 225.
-                        if (decimal.Parse(_deviceService.GetData()[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]) + .03M >= connectedBatteryVolt)
+                        try
                         {
-                            step.ErrorID = 225;
-                            step.Comment = "There was no significant change in battery voltage.  Charger may need replacement.";
-                            step.Information = "There was no significant change in battery voltage.  Charger may need replacement.";
+                            // After the charger is unplugged, the voltage must drop more than 0.03 V
+                            // below the connected reading. With 8.20 V connected, the new reading must
+                            // be under 8.17 V, or the step fails with 225.
+                            if (decimal.Parse(_deviceService.GetData()[PropertySelector.GetPropertyName(_deviceService.SerialNumber, PropertySelector.BatteryVoltage)]) + .03M >= connectedBatteryVolt)
+                            {
+                                step.ErrorID = 225;
+                                step.Comment = "There was no significant change in battery voltage.  Charger may need replacement.";
+                                step.Information = "There was no significant change in battery voltage.  Charger may need replacement.";
+                                stepPassed = false;
+                            }
+                        }
+                        catch (Exception e)
+                        {
                             stepPassed = false;
+                            _loggingService.Error(e);
                         }
 
                         lock (syncObject)
@@ -849,7 +889,7 @@ namespace Phx42.Processes
 
         /// <summary>
         /// Can be called from any thread. It takes effect at the next cancellation check in
-        /// RunSelfCheck.
+        /// RunSelfCheck, or in the probe check's wait on its dialog.
         /// </summary>
         public void Cancel()
         {
