@@ -63,6 +63,16 @@ namespace Phx42.Tests
             return count;
         }
 
+        /// <summary>
+        /// Waits for the text through a self check's long steps (one wait gives up after 30 s).
+        /// </summary>
+        static string WaitLong(string text)
+        {
+            var screen = Do("wait " + text);
+            for (var tries = 0; tries < 20 && screen.StartsWith("not on the screen"); tries++) screen = Do("wait " + text);
+            return screen;
+        }
+
         static JObject[] Uploads() =>
             Enumerable.Range(1, int.MaxValue - 1).Select(i => Portal("uploads/" + i)).TakeWhile(u => u != null).ToArray();
 
@@ -141,14 +151,17 @@ namespace Phx42.Tests
 
             var before = Issues();
             Do("tap Start Self Check");
-            var screen = Do("wait Battery  Failed");
+            var screen = WaitLong("Probe Check");
             Assert.Contains("Battery Serial  Passed", screen);
+            // The first back closes the probe check dialog without its OK.
+            Do("back");
             Do("back");
             Do("wait Are you sure");
             Do("answer Continue");
             Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
 
-            // Leaving a run that has failed steps cancels it; it is still filed, with the logs.
+            // Leaving a run that has failed steps cancels it, even while it waits on that dialog;
+            // it is still filed, with the logs.
             var issue = NewIssue(before);
             Assert.Equal("phx42-0001", (string)issue["Phx42Serial"]);
             Assert.Equal("NORTH-PLANT", (string)issue["SiteId"]);
@@ -158,6 +171,60 @@ namespace Phx42.Tests
 
             // The site chosen is chosen again next time.
             Assert.Contains("picker : NORTH-PLANT", Menu("Self Check"));
+
+            // A run left before any step failed is cancelled and not filed: it ends on the page
+            // left behind, which then shows its OK.
+            model = RunningApp.PageModel<SelfCheckPageViewModel>();
+            before = Issues();
+            Do("tap Start Self Check");
+            Do("back");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.True(SpinWait.SpinUntil(() => model.OkVisible, TimeSpan.FromSeconds(60)));
+            Assert.Equal(before, Issues());
+        }
+
+        [Fact]
+        public void SelfCheckOnAPhx42LeftAtTheNoFilterCheckFailureIsCancelledAndFiled()
+        {
+            Connect("phx42-0003");
+            Menu("Self Check");
+            RunningApp.Login();
+            Do("wait SelfCheckPage");
+            Do("pick 2 EAST-COMPRESSOR");
+            var before = Issues();
+            Do("tap Start Self Check");
+            WaitLong("Probe Check");
+            Do("tap OK");
+            Assert.Contains("(Proceed with self check)", WaitLong("Filter calibration failed"));
+            Do("back");
+            Do("back");
+            Do("wait Are you sure");
+            Do("answer Continue");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.Equal(new[] { "Non-Issue", "self check was cancelled" }, NewIssue(before)["Issues"].Select(i => (string)i));
+        }
+
+        [Fact]
+        public void SelfCheckOnAPhx42LeftAfterItEndedWithFailuresIsFiled()
+        {
+            Connect("phx42-0002");
+            Menu("Self Check");
+            RunningApp.Login();
+            Do("wait SelfCheckPage");
+            Do("pick 2 RIVERSIDE-TERMINAL");
+            var before = Issues();
+            Do("tap Start Self Check");
+            WaitLong("Probe Check");
+            Do("tap OK");
+            Assert.Contains("ambient pA", WaitLong("(Submit Issue)"));
+            Do("back");
+            Do("wait Are you sure");
+            Do("answer Continue");
+            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            var issue = NewIssue(before);
+            Assert.Equal("RIVERSIDE-TERMINAL", (string)issue["SiteId"]);
+            Assert.Equal("Non-Issue", (string)issue["Issues"][0]);
+            Assert.Contains("Battery must be fully charged or charging.", issue["Issues"].Select(i => (string)i));
         }
 
         [Fact]

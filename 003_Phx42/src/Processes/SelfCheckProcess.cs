@@ -164,9 +164,9 @@ namespace Phx42.Processes
                         dialog.MessageTop = AppResources.PressOkAndBlockTheProbe;
 
                         // The step list runs on a worker thread and blocks here until the OK press
-                        // has finished CheckSamplePumpShutDown on a background task. The 500 ms
-                        // timed Wait rechecks the flag after each wakeup. If OK is never pressed,
-                        // this loop never ends, and cancelling does not release it.
+                        // has finished CheckSamplePumpShutDown on a background task, or until the
+                        // self check is cancelled. The 500 ms timed Wait rechecks both after each
+                        // wakeup.
                         object syncObject = new object();
                         bool theWaitIsOver = false;
 
@@ -176,7 +176,17 @@ namespace Phx42.Processes
                             // updating its countdown while the probe is blocked.
                             Task.Run(() =>
                             {
-                                CheckSamplePumpShutDown(dialog);
+                                try
+                                {
+                                    CheckSamplePumpShutDown(dialog);
+                                }
+                                catch (Exception ex)
+                                {
+                                    // A reading that throws leaves the step not passed.
+                                    StopTimer();
+                                    dialog.Close();
+                                    loggingService.Error(ex.Message);
+                                }
 
                                 lock (syncObject)
                                 {
@@ -195,7 +205,7 @@ namespace Phx42.Processes
                         
                         lock (syncObject)
                         {
-                            while (!theWaitIsOver)
+                            while (!theWaitIsOver && !IsCanceled)
                                 System.Threading.Monitor.Wait(syncObject, 500);
                         }
 
@@ -301,7 +311,7 @@ namespace Phx42.Processes
 
                                 lock (syncObject)
                                 {
-                                    while (!theWaitIsOver)
+                                    while (!theWaitIsOver && !IsCanceled)
                                         System.Threading.Monitor.Wait(syncObject, 500);
                                 }
                             }
@@ -325,7 +335,7 @@ namespace Phx42.Processes
 
                                 lock (syncObject)
                                 {
-                                    while (!theWaitIsOver)
+                                    while (!theWaitIsOver && !IsCanceled)
                                         System.Threading.Monitor.Wait(syncObject, 500);
                                 }
                             }
@@ -1428,7 +1438,7 @@ namespace Phx42.Processes
                     "The system will restart the phx42 shortly.  DO NOT TURN OFF THE MACHINE.",
                     true);
 
-                Steps.Add(message);
+                AddStep(message);
 
                 UpdateFirmware(version);
 

@@ -724,9 +724,9 @@ namespace Phx42.ViewModels
                         device.SetShutdownThresholds(null, null, null, null, null, unitSettings.EnableCode24);
                     }
 
-                    // A cancelled run is filed straight away as a non-issue with its logs, without
-                    // showing the OK and comment controls.
-                    if (selfCheckProcess.IsCanceled)
+                    // A run cancelled from the failed-steps back dialog is filed straight away as a
+                    // non-issue with its logs, without showing the OK and comment controls.
+                    if (submitFromBack)
                     {
                         SubmitAsIssue = false;
                         await Submit();
@@ -1078,17 +1078,22 @@ namespace Phx42.ViewModels
                     // The self-check is paused before the dialog and cancelled only after the user
                     // confirms; choosing Go Back unpauses it and lets another back press be
                     // handled.
+                    var runEnded = !selfCheckRunning;
+                    submitFromBack = true;
                     await selfCheckProcess.Cancel();
                     selfCheckRunning = false;
-                    submitFromBack = true;
                     // exitFromBack makes the non-issue branch of Submit skip its own upload
                     // dialog, because the please-wait dialog is already on screen.
                     exitFromBack = true;
                     errorReportingService.EnableError("Remove probe tip filter");
                     // Setting SubmitAsIssue to false here does not submit by itself; the upload
-                    // runs when the cancelled RunSelfCheck returns and the IsCanceled branch calls
-                    // Submit.
+                    // runs when the cancelled RunSelfCheck returns and the submitFromBack branch
+                    // calls Submit, or here when the run had already ended.
                     SubmitAsIssue = false;
+                    if (runEnded)
+                    {
+                        await Submit();
+                    }
                 }
                 else
                 {
