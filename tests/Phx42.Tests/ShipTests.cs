@@ -82,6 +82,16 @@ namespace Phx42.Tests
             }
         }
 
+        /// <summary>The simulated phx21, which has no readings the first time it is asked.</summary>
+        public class FirstReadEmpty : DispatchProxy
+        {
+            public IPhxDeviceService Unit;
+            private int reads;
+
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == "GetData" && reads++ == 0 ? new Dictionary<string, string>() : method.Invoke(Unit, args);
+        }
+
         /// <summary>
         /// The app's delay service with its waits 600 times shorter, and its ticks only 20 times
         /// shorter: the service starts each tick's handler without waiting for it, so the ticks stay
@@ -129,6 +139,24 @@ namespace Phx42.Tests
                 Assert.Contains(h2, p => p > 0.75 && p < 1.0);
                 Assert.Contains(1.0, h2);
             }
+        }
+
+        [Fact]
+        public async Task ThePhx21DrainWaitsForAnH2ReadingItCouldNotTakeAtFirst()
+        {
+            RunningApp.Start();
+            var device = DispatchProxy.Create<IPhxDeviceService, FirstReadEmpty>();
+            var unit = new MockPhx21DeviceService("phx21-2000");
+            unit.GetData()["TankPressure"] = "50";
+            ((FirstReadEmpty)(object)device).Unit = unit;
+            var process = new Ship21Process(device, new PredicateRunner(), new ShortDelays(), StaticData.Container.Resolve<ILoggingService>());
+            var h2 = new List<double>();
+            process.H2ProgressChanged += (s, e) => { lock (h2) h2.Add(process.H2Progress); };
+
+            await process.Start();
+
+            // The first progress comes from the 50 psi reading, before the ten minute hold.
+            lock (h2) Assert.Equal((1800 - 50) / 1700.0 * 0.75, h2[0], 3);
         }
 
         [Fact]

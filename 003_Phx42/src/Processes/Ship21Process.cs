@@ -104,9 +104,14 @@ namespace Phx42.Processes
                                     {
                                         this.loggingService.Info("Starting step: " + action.Method.Name);
                                         // Cancellation is checked only between steps here. Of the
-                                        // steps, only the H2 wait checks it while running.
+                                        // steps, only the H2 wait checks it while running. The
+                                        // valves are closed again, as a step running when Cancel
+                                        // closed them may have opened them after it.
                                         if (this.IsCanceled)
+                                        {
+                                            this.TurnOffSolenoid();
                                             return;
+                                        }
                                         action();
                                     }
                                     this.h2Drained = true;
@@ -137,7 +142,7 @@ namespace Phx42.Processes
         }
         public virtual void WaitForH2ToBeLessThan100()
         {
-            double h2Value = 0.0;
+            double h2Value = double.NaN;
             Stopwatch watch = new Stopwatch();
             watch.Start();
             this.predicateRunner.LoopUntilTrue(() =>
@@ -169,7 +174,7 @@ namespace Phx42.Processes
                                                        this.loggingService.Error("Error waiting for H2 to be < 100", e);
                                                        // On an error the last parsed value decides the
                                                        // loop. Before any successful read that value is
-                                                       // 0.0, so an early failure ends the wait.
+                                                       // NaN, so an early failure does not end the wait.
                                                        return h2Value < 100;
                                                    }
                                                    return h2Value < 100;
@@ -211,7 +216,7 @@ namespace Phx42.Processes
         {
             this.loggingService.Info("Cancelling Ship Process");
             this.IsCanceled = true;
-            // The valves are closed at once rather than when the step loop next checks the flag.
+            // The valves are closed at once, and again when the step loop next checks the flag.
             this.TurnOffSolenoid();
         }
 

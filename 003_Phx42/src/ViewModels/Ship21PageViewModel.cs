@@ -5,6 +5,7 @@ using Prism.Navigation;
 using Phx42.Commands;
 using Phx42.Processes;
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Phx42.Services;
 using Cyvotro.Common.Services;
@@ -205,6 +206,7 @@ namespace Phx42.ViewModels
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             base.OnNavigatedFrom(parameters);
+            deviceService.PhxDataPolled -= DeviceServiceOnPhxDataPolled;
             // Leaving mid-run cancels the process so the device is not left part way through
             // shipping preparation.
             if (shipProcess.Status != "Done")
@@ -222,9 +224,8 @@ namespace Phx42.ViewModels
         private void DeviceServiceOnPhxDataPolled(object sender, DataPolledEventArgs dataPolledEventArgs)
         {
             var props = dataPolledEventArgs.PhxProperties;
-            // decimal.Parse uses the current culture and throws on a missing or non-numeric HPH2
-            // value, inside the poll callback.
-            HPH2 = decimal.Parse(props[PropertySelector.HPH2]);
+            // The unit reports dot-decimal text, read under the key this unit gives the H2 value.
+            HPH2 = decimal.Parse(props[PropertySelector.GetPropertyName(deviceService.SerialNumber, PropertySelector.HPH2)], CultureInfo.InvariantCulture);
         }
     }
 }

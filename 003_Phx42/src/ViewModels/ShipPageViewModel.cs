@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;
@@ -207,8 +208,8 @@ namespace Phx42.ViewModels
             IsDoneEnabled = false;
             deviceService = parameters["device"] as IPhx42DeviceService;
             SerialNumber = deviceService.SerialNumber;
-            // A fresh process is made for each visit, yet the old process keeps its handlers and
-            // the device keeps its earlier PhxDataPolled subscription.
+            // A fresh process is made for each visit, yet the old process keeps its handlers; the
+            // device's PhxDataPolled subscription is dropped when the page is left.
             shipProcess = shipProcessFunc(deviceService);
             StartEnabled = shipProcess.IsStartReady;
             StartCommand.RaiseCanExecuteChanged();
@@ -241,6 +242,7 @@ namespace Phx42.ViewModels
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             base.OnNavigatedFrom(parameters);
+            deviceService.PhxDataPolled -= DeviceServiceOnPhxDataPolled;
             // Any status other than "Done", including one not started yet, triggers Cancel.
             if (shipProcess.Status != "Done")
             {
@@ -258,10 +260,10 @@ namespace Phx42.ViewModels
         {
             var props = dataPolledEventArgs.PhxProperties;
             BatteryStatus = props[PropertySelector.BatteryStatus];
-            // Both numeric fields are parsed with the current culture and throw on a missing or
-            // malformed value; LPH2 and NeedleValve are shown as raw strings.
-            BatteryCharge = decimal.Parse(props[PropertySelector.BatteryCharge]);
-            HPH2 = decimal.Parse(props[PropertySelector.HPH2]);
+            // The unit reports dot-decimal text, so both numeric fields are parsed whatever the
+            // phone's culture; LPH2 and NeedleValve are shown as raw strings.
+            BatteryCharge = decimal.Parse(props[PropertySelector.BatteryCharge], CultureInfo.InvariantCulture);
+            HPH2 = decimal.Parse(props[PropertySelector.HPH2], CultureInfo.InvariantCulture);
             Lph2 = props["LPH2"];
             Steps = props["NeedleValve"];
         }
