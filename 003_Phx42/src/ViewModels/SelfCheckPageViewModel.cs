@@ -550,9 +550,8 @@ namespace Phx42.ViewModels
                             {
                                 loggingService.Error(ex.Message);
                                 loggingService.Error(ex.StackTrace);
-                                // If GetLogs throws, firmwareFileName is still null here, so this
-                                // write and the upload below get a null path.
-                                fileManager.WriteAllText(firmwareFileName, "Error retrieving logs");
+                                // If GetLogs throws, this text goes up as the firmware log.
+                                firmwareFileName = "Error retrieving logs";
                             }
 
                             try
