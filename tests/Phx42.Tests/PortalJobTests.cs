@@ -73,6 +73,32 @@ namespace Phx42.Tests
             return screen;
         }
 
+        /// <summary>
+        /// Starts a self check of the unit for the site and answers the probe check; gives the
+        /// number of issues filed before it.
+        /// </summary>
+        static int StartSelfCheckPastTheProbe(string unit, string site)
+        {
+            Connect(unit);
+            Menu("Self Check");
+            RunningApp.Login();
+            Do("wait SelfCheckPage");
+            Do("pick 2 " + site);
+            var before = Issues();
+            Do("tap Start Self Check");
+            WaitLong("Probe Check");
+            Do("tap OK");
+            return before;
+        }
+
+        /// <summary>Answers Continue to the Are you sure? that back shows over failed steps.</summary>
+        static string ContinueLeaving()
+        {
+            Do("wait Are you sure");
+            Do("answer Continue");
+            return Do("wait LimitedReadingsPage");
+        }
+
         static JObject[] Uploads() =>
             Enumerable.Range(1, int.MaxValue - 1).Select(i => Portal("uploads/" + i)).TakeWhile(u => u != null).ToArray();
 
@@ -156,9 +182,7 @@ namespace Phx42.Tests
             // The first back closes the probe check dialog without its OK.
             Do("back");
             Do("back");
-            Do("wait Are you sure");
-            Do("answer Continue");
-            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.Contains("=== LimitedReadingsPage ===", ContinueLeaving());
 
             // Leaving a run that has failed steps cancels it, even while it waits on that dialog;
             // it is still filed, with the logs.
@@ -186,41 +210,21 @@ namespace Phx42.Tests
         [Fact]
         public void SelfCheckOnAPhx42LeftAtTheNoFilterCheckFailureIsCancelledAndFiled()
         {
-            Connect("phx42-0003");
-            Menu("Self Check");
-            RunningApp.Login();
-            Do("wait SelfCheckPage");
-            Do("pick 2 EAST-COMPRESSOR");
-            var before = Issues();
-            Do("tap Start Self Check");
-            WaitLong("Probe Check");
-            Do("tap OK");
+            var before = StartSelfCheckPastTheProbe("phx42-0003", "EAST-COMPRESSOR");
             Assert.Contains("(Proceed with self check)", WaitLong("Filter calibration failed"));
             Do("back");
             Do("back");
-            Do("wait Are you sure");
-            Do("answer Continue");
-            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.Contains("=== LimitedReadingsPage ===", ContinueLeaving());
             Assert.Equal(new[] { "Non-Issue", "self check was cancelled" }, NewIssue(before)["Issues"].Select(i => (string)i));
         }
 
         [Fact]
         public void SelfCheckOnAPhx42LeftAfterItEndedWithFailuresIsFiled()
         {
-            Connect("phx42-0002");
-            Menu("Self Check");
-            RunningApp.Login();
-            Do("wait SelfCheckPage");
-            Do("pick 2 RIVERSIDE-TERMINAL");
-            var before = Issues();
-            Do("tap Start Self Check");
-            WaitLong("Probe Check");
-            Do("tap OK");
+            var before = StartSelfCheckPastTheProbe("phx42-0002", "RIVERSIDE-TERMINAL");
             Assert.Contains("ambient pA", WaitLong("(Submit Issue)"));
             Do("back");
-            Do("wait Are you sure");
-            Do("answer Continue");
-            Assert.Contains("=== LimitedReadingsPage ===", Do("wait LimitedReadingsPage"));
+            Assert.Contains("=== LimitedReadingsPage ===", ContinueLeaving());
             var issue = NewIssue(before);
             Assert.Equal("RIVERSIDE-TERMINAL", (string)issue["SiteId"]);
             Assert.Equal("Non-Issue", (string)issue["Issues"][0]);
