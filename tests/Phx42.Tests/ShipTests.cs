@@ -93,9 +93,9 @@ namespace Phx42.Tests
         }
 
         /// <summary>
-        /// The app's delay service with its waits 600 times shorter, and its ticks only 20 times
-        /// shorter: the service starts each tick's handler without waiting for it, so the ticks stay
-        /// far enough apart for each handler to end before the next starts, as with the app's ticks.
+        /// The app's delay service with its waits 600 times shorter. A delay with ticks runs as many
+        /// ticks as the app's delay holds, each 600 times shorter and each handler to its end before
+        /// the next, as the app's one-second ticks are; so the last tick counts the whole delay.
         /// </summary>
         private class ShortDelays : IDelayService
         {
@@ -103,8 +103,14 @@ namespace Phx42.Tests
 
             public void Delay(int milliseconds) => delays.Delay(milliseconds / 600);
 
-            public void DelayTick(int millisecondsDelay, int millisecondsTick, Action tickHandler, DelayCancellationToken token = null) =>
-                delays.DelayTick(millisecondsDelay / 600, millisecondsTick / 20, tickHandler, token);
+            public void DelayTick(int millisecondsDelay, int millisecondsTick, Action tickHandler, DelayCancellationToken token = null)
+            {
+                for (var elapsed = millisecondsTick; elapsed <= millisecondsDelay && token?.IsCancelled != true; elapsed += millisecondsTick)
+                {
+                    delays.Delay(Math.Max(1, millisecondsTick / 600));
+                    tickHandler();
+                }
+            }
         }
 
         private static (ShipProcess process, Recorded unit) NewProcess(string serial)
