@@ -107,7 +107,7 @@ namespace Phx42.Tests
             {
                 for (var elapsed = millisecondsTick; elapsed <= millisecondsDelay && token?.IsCancelled != true; elapsed += millisecondsTick)
                 {
-                    delays.Delay(Math.Max(1, millisecondsTick / 600));
+                    Delay(millisecondsTick);
                     tickHandler();
                 }
             }
