@@ -62,13 +62,6 @@ namespace Android.Bluetooth
         }
     }
 
-    public enum Bond
-    {
-        None = 10,
-        Bonding = 11,
-        Bonded = 12
-    }
-
     public class BluetoothDevice : Java.Lang.Object
     {
         public const string ActionFound = "android.bluetooth.device.action.FOUND";
@@ -85,8 +78,6 @@ namespace Android.Bluetooth
 
         /// <summary>host:port where the device listens.</summary>
         public string Address { get; }
-
-        public Bond BondState => Bond.None;
 
         public bool FetchUuidsWithSdp() => true;
 

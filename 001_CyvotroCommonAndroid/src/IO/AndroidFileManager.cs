@@ -166,7 +166,7 @@ namespace Cyvotro.Common.Android.IO
         /// <param name="directoryPath">Directory path.</param>
         public void CreateDirectory(string directoryPath)
         {
-                Directory.CreateDirectory(directoryPath);
+            Directory.CreateDirectory(directoryPath);
         }
 
         /// <summary>
@@ -196,11 +196,10 @@ namespace Cyvotro.Common.Android.IO
                 // emulated internal storage, and returns its parent. The list may hold null
                 // entries for unavailable volumes. The result is null when no such folder is
                 // mounted.
-                var externalDirectory = Path.GetDirectoryName(global::Android.App.Application.Context.GetExternalFilesDirs(null)
+                return Path.GetDirectoryName(global::Android.App.Application.Context.GetExternalFilesDirs(null)
                     .FirstOrDefault(dir => !string.IsNullOrWhiteSpace(dir?.AbsolutePath) && !dir.AbsolutePath.ToLowerInvariant().Contains("emulat")
                                                     && (dir.AbsolutePath.ToLowerInvariant().Contains("sdcard") || dir.AbsolutePath.ToLowerInvariant().Contains("freedom")))
                     ?.AbsolutePath);
-                return externalDirectory;
             }
         }
 
@@ -298,8 +297,7 @@ namespace Cyvotro.Common.Android.IO
             using (var fs = OpenRead(filePath))
             {
                 // Uppercase hex without dashes, so SHA-1 gives 40 characters.
-                var fileHash = BitConverter.ToString(sha1.ComputeHash(fs)).Replace("-", "");
-                return fileHash;
+                return BitConverter.ToString(sha1.ComputeHash(fs)).Replace("-", "");
             }
         }
 
@@ -359,7 +357,7 @@ namespace Cyvotro.Common.Android.IO
         public void BackupFile(string sourcePath, string filename = null, BackupFileLocations backupFileLocations = (BackupFileLocations.Internal), bool overwrite = true, bool compress = true)
         {
             var fn = filename ?? Path.GetFileName(sourcePath);
-             if (fn == null)
+            if (fn == null)
             {
                 throw new Exception("Source path must be a file.");
             }
@@ -454,10 +452,10 @@ namespace Cyvotro.Common.Android.IO
             // children are removed, but it stays until the next call.
             foreach (var d in Directory.GetDirectories(path))
             {
-                        if (IsDirectoryEmpty(d))
-                        {
-                            Directory.Delete(d, true);
-                        }
+                if (IsDirectoryEmpty(d))
+                {
+                    Directory.Delete(d, true);
+                }
                 else
                 {
                     PruneDirectoryTree(d);
@@ -476,10 +474,8 @@ namespace Cyvotro.Common.Android.IO
         {
             // Replaces any existing file; the caller owns and must dispose the returned stream.
             DeleteFile(filePath);
-            
-            var fileStream = File.Create(filePath);
-            
-            return fileStream;
+
+            return File.Create(filePath);
         }
 
         /// <summary>
@@ -490,8 +486,7 @@ namespace Cyvotro.Common.Android.IO
         public Stream OpenRead(string filePath)
         {
             // Returns null for a missing file rather than throwing.
-            var fileStream = FileExists(filePath) ? File.OpenRead(filePath) : null;
-            return fileStream;
+            return FileExists(filePath) ? File.OpenRead(filePath) : null;
         }
 
         public long GetStorageUsedBytes(string path)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
-using Android.Util;
 using Cyvotro.Common.Net;
 
 namespace Cyvotro.Common.Android.Net
@@ -17,12 +16,12 @@ namespace Cyvotro.Common.Android.Net
 
         public AndroidHttpWebRequestAdapter(Uri uri) : base(uri)
         {
-            _request = (HttpWebRequest)WebRequest.CreateHttp(uri);
+            _request = WebRequest.CreateHttp(uri);
         }
 
         public AndroidHttpWebRequestAdapter(string url) : base(url)
         {
-            _request = (HttpWebRequest)WebRequest.CreateHttp(url);
+            _request = WebRequest.CreateHttp(url);
         }
 
         public override string Method { get => _request.Method; set => _request.Method = value; }
@@ -48,9 +47,7 @@ namespace Cyvotro.Common.Android.Net
             var response = await _request.GetResponseAsync();
          
             // Requests made by CreateHttp yield HttpWebResponse, so this cast holds.
-            var r = (HttpWebResponse)response;
-
-            return r;
+            return (HttpWebResponse)response;
         }
     }
 }

@@ -1,10 +1,6 @@
-using System.CodeDom;
 using Cyvotro.Common.Services;
 using Android.Content;
 using Android.Provider;
-using Android.Runtime;
-using Android.Util;
-using Android.Content.PM;
 
 namespace Cyvotro.Common.Android.Services
 {

@@ -141,8 +141,6 @@ namespace Cyvotro.Common.Android.Services
             btd.FetchUuidsWithSdp();
             btd.GetUuids();
 
-            var state = btd.BondState;
-
             // An insecure RFCOMM socket does not require an authenticated, encrypted link. Connect
             // below blocks until it succeeds or throws. A socket from an earlier connect is closed.
             bluetoothSocket?.Close();

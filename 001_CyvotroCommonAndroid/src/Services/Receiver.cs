@@ -1,5 +1,4 @@
 using System;
-using Android.App;
 using Android.Content;
 using Android.Bluetooth;
 using Cyvotro.Common.Services;
@@ -14,13 +13,10 @@ namespace Cyvotro.Common.Android.Services
 
         public override void OnReceive(Context context, Intent intent)
         {
-            string action;
-            BluetoothDevice device;
-            short rssi;
-            switch (action = intent.Action)
+            switch (intent.Action)
             {
                 case BluetoothDevice.ActionFound:
-                    device = (BluetoothDevice) intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
+                    var device = (BluetoothDevice) intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
                     // Devices reporting no name are dropped and never reach the discovered
                     // callback.
                     if (string.IsNullOrEmpty(device.Name))
@@ -29,7 +25,7 @@ namespace Cyvotro.Common.Android.Services
                     }
 
                     // Without an RSSI extra, the strength is short.MinValue, -32768.
-                    rssi = intent.GetShortExtra(BluetoothDevice.ExtraRssi, short.MinValue);
+                    var rssi = intent.GetShortExtra(BluetoothDevice.ExtraRssi, short.MinValue);
                     // Unlike the completion callback, this one must be set, or a named device
                     // throws here.
                     OnDeviceDiscoveredFunc(new Device(device, rssi));
