@@ -38,7 +38,7 @@ namespace Phx42.Droid
                 {
                     if (page.CustomBackButtonAction != null)
                     {
-                        page?.CustomBackButtonAction();
+                        page.CustomBackButtonAction();
                         return false;
                     }
                 }
@@ -50,14 +50,13 @@ namespace Phx42.Droid
             return base.OnOptionsItemSelected(item);
         }
 
-        public override void
-            OnBackPressed()
+        public override void OnBackPressed()
         {
             var lastPage = Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.LastOrDefault();
             // A page-specific back action replaces the default back behaviour entirely.
             if (lastPage is CustomBackContentPage { CustomBackButtonAction: not null } page)
             {
-                page?.CustomBackButtonAction();
+                page.CustomBackButtonAction();
                 return;
             }
 
@@ -262,19 +261,16 @@ namespace Phx42.Droid
             // permission not granted to directory redirect user to manualy retrieve files via folder
             if (requestCode == 1150 && data?.Data != null)
             {
-                var flags = data.Flags & (ActivityFlags.GrantWriteUriPermission |
-                                          ActivityFlags.GrantReadUriPermission);
-
                 // Persisting the grant keeps read and write access to the picked tree across
                 // restarts.
                 ContentResolver.TakePersistableUriPermission(data.Data, ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
                 var surveyComponentsUri = global::Android.Net.Uri.Parse(
                     "content://com.android.externalstorage.documents/tree/primary%3ADocuments/document/primary%3ADocuments%2FCyvoTro%2FSurveyComponents");
                 var directory = global::AndroidX.DocumentFile.Provider.DocumentFile.FromTreeUri(this, data.Data);
-                var folder = directory.ListFiles();
+                directory.ListFiles();
                 var scDir = AndroidX.DocumentFile.Provider.DocumentFile.FromTreeUri(global::Android.App.Application.Context,
                     surveyComponentsUri);
-                var SCfolder = scDir.ListFiles();
+                scDir.ListFiles();
                 LoadApplication(new App(new AndroidInitializer()));
             }
             
