@@ -15,7 +15,7 @@ namespace Cyvotro.Common.Devices.Services
         /// Executes the specified device command.
         /// </summary>
         /// <param name="cmd">The cmd.</param>
-        new void Command(string cmd);
+        void Command(string cmd);
 
         event EventHandler<TvaErrorEventArgs> TvaError;
     }
