@@ -34,11 +34,11 @@ namespace Phx42.Views.SurveyComponents
                 // leaves grid null.
                 if (StaticData.SurveyCompType == SurveyCompType.FifteenSec)
                 {
-                    grid = grid2;
+                    grid = fifteenSecGrid;
                 }
                 else if (StaticData.SurveyCompType == SurveyCompType.TenSec)
                 {
-                    grid = grid3;
+                    grid = tenSecGrid;
                 }
             }
             catch (Exception)
