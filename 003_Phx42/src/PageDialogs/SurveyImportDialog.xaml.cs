@@ -54,17 +54,17 @@ namespace Phx42.PageDialogs
         /// </summary>
         IEnumerable<VisualElement> GetControlHierarchy(VisualElement root)
         {
-            var Q = new Queue<VisualElement>();
-            Q.Enqueue(root);
+            var queue = new Queue<VisualElement>();
+            queue.Enqueue(root);
             do
             {
-                var control = Q.Dequeue();
+                var control = queue.Dequeue();
                 yield return control;
                 foreach (var child in control.LogicalChildren.OfType<VisualElement>())
                 {
-                    Q.Enqueue(child);
+                    queue.Enqueue(child);
                 }
-            } while (Q.Count > 0);
+            } while (queue.Count > 0);
         }
 
 
