@@ -21,7 +21,7 @@ namespace Phx42.Views
 			count++;
 			if (count >= 10)
 			{
-				(base.BindingContext as ShipPageViewModel).StoreToggleVisible = true;
+				(BindingContext as ShipPageViewModel).StoreToggleVisible = true;
 			}
 		}
 	}
