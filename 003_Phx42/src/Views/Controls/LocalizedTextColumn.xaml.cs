@@ -10,7 +10,7 @@ namespace Phx42.Views.Controls
 		{
 			InitializeComponent ();
 
-			// defatult cell template
+			// default cell template
 			this.CellContentTemplate = new DataTemplate(() =>
 			{
 				var label = new Label() { Margin = new Thickness(4, 6), TextColor = Color.LightGray };
