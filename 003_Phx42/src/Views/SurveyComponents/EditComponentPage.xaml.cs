@@ -32,7 +32,7 @@ namespace Phx42.Views.SurveyComponents
                 await Task.Delay(250).ConfigureAwait(true);
             });
         }
-        System.Collections.Generic.IEnumerable<VisualElement> GetControlHierarchy(VisualElement root)
+        IEnumerable<VisualElement> GetControlHierarchy(VisualElement root)
         {
             Queue<VisualElement> queue = new Queue<VisualElement>();
             queue.Enqueue(root);
