@@ -30,8 +30,8 @@ namespace Phx42.ViewModels
             protected set => SetProperty(ref productSettingsVersion, value);
         }
 
-        UnitSettingSurmmary[] currentUnitSettings;
-        public UnitSettingSurmmary[] CurrentUnitSettings
+        UnitSettingSummary[] currentUnitSettings;
+        public UnitSettingSummary[] CurrentUnitSettings
         {
             get => currentUnitSettings;
             protected set => SetProperty(ref currentUnitSettings, value);
@@ -150,7 +150,7 @@ namespace Phx42.ViewModels
         {
             var unitSetting = unitSettingsRepository.GetAll();
             // Rows are ordered by the settings version date, oldest first.
-            CurrentUnitSettings = unitSetting.OrderBy(s => s.VersionDate).Select(s => new UnitSettingSurmmary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).ToArray();
+            CurrentUnitSettings = unitSetting.OrderBy(s => s.VersionDate).Select(s => new UnitSettingSummary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).ToArray();
         }
     }
 
@@ -158,12 +158,12 @@ namespace Phx42.ViewModels
     /// A display-only row for the settings list: a unit serial number and its settings version
     /// date, already formatted as text.
     /// </summary>
-    public class UnitSettingSurmmary
+    public class UnitSettingSummary
     {
         public string Phx42Sn { get; set; }
         public string DateTime { get; set; }
 
-        public UnitSettingSurmmary(string phx42Sn, string dateTime)
+        public UnitSettingSummary(string phx42Sn, string dateTime)
         {
             Phx42Sn = phx42Sn;
             DateTime = dateTime;

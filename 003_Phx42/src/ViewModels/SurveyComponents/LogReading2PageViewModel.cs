@@ -28,7 +28,7 @@ namespace Phx42.ViewModels.SurveyComponents
     public class LogReading2PageViewModel : BaseViewModel
     {
         private readonly IInspectionRepository inspectionRepository;
-        private readonly INavigationService navigationSerivce;
+        private readonly INavigationService navigationService;
         private readonly IPicklistRepository picklistRepository;
         private readonly IPickerDialogService pickerDialogService;
         private readonly ISettingsRepository settingsRepository;
@@ -138,7 +138,7 @@ namespace Phx42.ViewModels.SurveyComponents
         private string h2;
 
         public LogReading2PageViewModel(IInspectionRepository inspectionRepository,
-            INavigationService navigationSerivce,
+            INavigationService navigationService,
             IPicklistRepository picklistRepository,
             IPickerDialogService pickerDialogService,
             ISettingsRepository settingsRepository,
@@ -147,7 +147,7 @@ namespace Phx42.ViewModels.SurveyComponents
             PpmAverageService ppmAverageService)
         {
             this.inspectionRepository = inspectionRepository;
-            this.navigationSerivce = navigationSerivce;
+            this.navigationService = navigationService;
             this.picklistRepository = picklistRepository;
             this.pickerDialogService = pickerDialogService;
             this.settingsRepository = settingsRepository;
@@ -185,7 +185,7 @@ namespace Phx42.ViewModels.SurveyComponents
             // so the platform cancels the back navigation.
             if (BeginText != AppResources.Stop)
             {
-                navigationSerivce.GoBackAsync();
+                navigationService.GoBackAsync();
                 return true;
             }
             else
@@ -216,13 +216,13 @@ namespace Phx42.ViewModels.SurveyComponents
                 var parameters = new NavigationParameters();
                 parameters.Add("component", component);
 
-                navigationSerivce.GoBackAsync(parameters);
+                navigationService.GoBackAsync(parameters);
 
                 // Coming from the edit page means two pages must be popped to get back to the
                 // component.
                 if (cameFromCompEdit)
                 {
-                    navigationSerivce.GoBackAsync(parameters);
+                    navigationService.GoBackAsync(parameters);
                 }
             }
             else if (BeginText == AppResources.Stop)

@@ -25,7 +25,7 @@ namespace Phx42.ViewModels.SurveyComponents {
     /// </summary>
     public class LogReadingPageViewModel : BaseViewModel {
         private readonly IInspectionRepository inspectionRepository;
-        private readonly INavigationService navigationSerivce;
+        private readonly INavigationService navigationService;
         private readonly IPicklistRepository picklistRepository;
         private readonly IPickerDialogService pickerDialogService;
         private readonly ISettingsRepository settingsRepository;
@@ -90,13 +90,13 @@ namespace Phx42.ViewModels.SurveyComponents {
 
         public LogReadingPageViewModel(
             IInspectionRepository inspectionRepository,
-            INavigationService navigationSerivce,
+            INavigationService navigationService,
             IPicklistRepository picklistRepository,
             IPickerDialogService pickerDialogService,
             ISettingsRepository settingsRepository,
             ILoggingService loggingService) {
             this.inspectionRepository = inspectionRepository;
-            this.navigationSerivce = navigationSerivce;
+            this.navigationService = navigationService;
             this.picklistRepository = picklistRepository;
             this.pickerDialogService = pickerDialogService;
             this.settingsRepository = settingsRepository;
@@ -154,10 +154,10 @@ namespace Phx42.ViewModels.SurveyComponents {
                 parameters.Add("component", component);
                 
 
-                navigationSerivce.GoBackAsync(parameters);
+                navigationService.GoBackAsync(parameters);
                 // When the user arrived from component edit, going back twice skips that edit page
                 // too. Both calls get the same parameters and neither is awaited.
-                if (cameFromCompEdit) navigationSerivce.GoBackAsync(parameters);
+                if (cameFromCompEdit) navigationService.GoBackAsync(parameters);
             }
             else {
                 // BeginText acts as a three-state machine: Start goes to Stop, Stop goes to

@@ -37,7 +37,7 @@ namespace Phx42.ViewModels.SurveyComponents {
             this.navigationService = navigationService;
             this.fileManager = fileManager;
             this.dialogService = dialogService;
-            OkCommand = new DelegateCommand(ExecuteOkCommnad);
+            OkCommand = new DelegateCommand(ExecuteOkCommand);
             CancelCommand = new DelegateCommand(ExecuteCancelCommand);
         }
 
@@ -45,7 +45,7 @@ namespace Phx42.ViewModels.SurveyComponents {
             navigationService.GoBackAsync();
         }
 
-        private async void ExecuteOkCommnad() {
+        private async void ExecuteOkCommand() {
             try {
                 // The survey file is Name plus .sqlite in the survey components directory. A null
                 // Name gives just ".sqlite".
