@@ -70,14 +70,14 @@ namespace Phx42.ViewModels
             {
                 if (selectedDevice != null)
                 {
-                    ((IDeviceService)selectedDevice).Connected -= SelectedDeviceOnConnected;
+                    selectedDevice.Connected -= SelectedDeviceOnConnected;
                 }
 
                 selectedDevice = value;
 
                 if (selectedDevice != null)
                 {
-                    ((IDeviceService)selectedDevice).Connected += SelectedDeviceOnConnected;
+                    selectedDevice.Connected += SelectedDeviceOnConnected;
                 }
 
                 CanConnect = selectedDevice != null;
@@ -213,7 +213,7 @@ namespace Phx42.ViewModels
                 {
                     var lastSeen = new Phx42LastSeen
                     {
-                        SerialId = ((IDeviceService)newDevice).SerialNumber,
+                        SerialId = newDevice.SerialNumber,
                         LastSeen = date,
                         Latitude = (decimal)lat,
                         Longitude = (decimal)lon
@@ -233,7 +233,7 @@ namespace Phx42.ViewModels
         {
             bool internetConnection = false;
 
-            ((IDeviceService)selectedDevice).Application = "phxApp";
+            selectedDevice.Application = "phxApp";
 
             if (!(selectedDevice is IPhx42DeviceService))
             {
@@ -268,7 +268,7 @@ namespace Phx42.ViewModels
             else
             {
                 // A serial number containing "SIM" skips all settings work.
-                if (((IDeviceService)SelectedDevice).SerialNumber.Contains("SIM"))
+                if (SelectedDevice.SerialNumber.Contains("SIM"))
                 {
                     StaticData.IsPhx42 = selectedDevice is IPhx42DeviceService;
                     StaticData.CurrentDevice = selectedDevice;
@@ -291,7 +291,7 @@ namespace Phx42.ViewModels
             bool sendInfoToPhx = false;
             // A serial number containing "--" marks a unit whose bluetooth name must be replaced
             // from the portal before any settings can be written.
-            bool wrongSerial = ((IDeviceService)selectedDevice).SerialNumber
+            bool wrongSerial = selectedDevice.SerialNumber
                 .Contains("--");
             bool newSerialSet = false;
             string newSerial = "";
@@ -322,7 +322,7 @@ namespace Phx42.ViewModels
                             // The last four characters of the current name are sent as the lookup
                             // key; for a name ending in "A1B2", the key is "A1B2".
                             newSerial = ewService.GetSerialNumber(
-                 ((IDeviceService)selectedDevice).SerialNumber.Substring(((IDeviceService)selectedDevice).SerialNumber.Length - 4, 4));
+                 selectedDevice.SerialNumber.Substring(selectedDevice.SerialNumber.Length - 4, 4));
 
                             Status = "Setting correct serial number.";
 
@@ -338,7 +338,7 @@ namespace Phx42.ViewModels
                         }
 
 
-                        unitSettings = ewService.GetUnitSettings(((IDeviceService)selectedDevice).SerialNumber);
+                        unitSettings = ewService.GetUnitSettings(selectedDevice.SerialNumber);
                         // Pressure limits are rounded to 4 decimals before they are stored and
                         // sent, so later comparisons match what the unit can hold.
                         unitSettings.P1InHMax = Math.Round(unitSettings.P1InHMax, 4);
@@ -431,7 +431,7 @@ namespace Phx42.ViewModels
                     // stored, and GetBySerial must find a row for this serial. Either failure
                     // drops into the wifi retry below.
                     productSettings = productSettingsRepository.GetAll()[0];
-                    unitSettings = unitSettingsRepository.GetBySerial(((IDeviceService)selectedDevice).SerialNumber);
+                    unitSettings = unitSettingsRepository.GetBySerial(selectedDevice.SerialNumber);
 
                     loggingService.Info("Settings successfully retrieved from database");
 
@@ -458,7 +458,7 @@ namespace Phx42.ViewModels
 
                         loggingService.Info("Status = Initializing Device - 20%");
 
-                        unitSettings = ewService.GetUnitSettings(((IDeviceService)selectedDevice).SerialNumber);
+                        unitSettings = ewService.GetUnitSettings(selectedDevice.SerialNumber);
 
                         Status = AppResources.InitializingDevice
                         + " 40%";
@@ -530,33 +530,33 @@ namespace Phx42.ViewModels
                 int tries = 1;
                 bool settingsMatch = false;
                 bool success = true;
-                ((IPhx42DeviceService)selectedPhx42Device).SetTime(DateTime.Now);
+                selectedPhx42Device.SetTime(DateTime.Now);
 
-                PpmCalibrationInfo[] phxCals = ((IPhxDeviceService)selectedPhx42Device).GetAllCalibrations();
+                PpmCalibrationInfo[] phxCals = selectedPhx42Device.GetAllCalibrations();
 
                 // Calibrations move in one direction per connect. If the unit has none, or none
                 // are valid, the stored copy is pushed to it; otherwise the unit's table
                 // overwrites the stored copy for this serial.
                 if (phxCals.Length == 0 || phxCals.All(c => !c.IsValid))
                 {
-                    var caldb = calibrationInfoRepository.GetCalibrations(((IDeviceService)selectedPhx42Device).SerialNumber);
+                    var caldb = calibrationInfoRepository.GetCalibrations(selectedPhx42Device.SerialNumber);
 
                     foreach (var cal in caldb)
                     {
-                        ((IPhxDeviceService)selectedPhx42Device).SetCalibrationAtIndex((int)cal.Ppm, (decimal)cal.FidCurrent, cal.Index,
+                        selectedPhx42Device.SetCalibrationAtIndex((int)cal.Ppm, (decimal)cal.FidCurrent, cal.Index,
                             cal.Timestamp, cal.IsFactoryCal);
                     }
                 }
                 else
                 {
-                    calibrationInfoRepository.SaveAll(((IDeviceService)selectedPhx42Device).SerialNumber, phxCals.Select(c => new CalibrationInfo()
+                    calibrationInfoRepository.SaveAll(selectedPhx42Device.SerialNumber, phxCals.Select(c => new CalibrationInfo()
                     {
                         FidCurrent = c.FidCurrent,
                         H2Pressure = c.H2Pressure,
                         Index = c.Index,
                         IsFactoryCal = c.IsFactoryCal,
                         IsValid = c.IsValid,
-                        Phx42Serial = ((IDeviceService)selectedPhx42Device).SerialNumber,
+                        Phx42Serial = selectedPhx42Device.SerialNumber,
                         Ppm = c.Ppm,
                         Timestamp = c.Timestamp
                     }).ToArray());
@@ -635,7 +635,7 @@ namespace Phx42.ViewModels
                                 // Battery parameters are removed from the portal only after every
                                 // register verified, so they are applied once and not rewritten on
                                 // the next connect.
-                                ewService.DeleteBatteryParams(((IDeviceService)selectedDevice).SerialNumber);
+                                ewService.DeleteBatteryParams(selectedDevice.SerialNumber);
                             }
                         }
                         else
@@ -655,7 +655,7 @@ namespace Phx42.ViewModels
                     {
                         try
                         {
-                            var caldates = ((IPhxDeviceService)selectedPhx42Device).GetAllCalibrations();
+                            var caldates = selectedPhx42Device.GetAllCalibrations();
 
                             loggingService.Info("Calibrations from device");
                             foreach (PpmCalibrationInfo cal in caldates)
@@ -675,7 +675,7 @@ namespace Phx42.ViewModels
                             // from the unit is never sent.
                             if (max > unitSettings.DateLastCal)
                             {
-                                ewService.UpdateLastCalDate(((IDeviceService)selectedDevice).SerialNumber, max);
+                                ewService.UpdateLastCalDate(selectedDevice.SerialNumber, max);
                             }
                         }
                         catch (Exception e)
@@ -1035,7 +1035,7 @@ namespace Phx42.ViewModels
                         AppResources.ErrorInitializingPhx42 + ex.Message,
                         AppResources.OK);
 
-                    ((IDeviceService)SelectedDevice).Disconnect();
+                    SelectedDevice.Disconnect();
 
                     Status = AppResources.Disconnected;
 
@@ -1077,7 +1077,7 @@ namespace Phx42.ViewModels
                     else
                     {
                         loggingService.Info("Mac null.  Updating Support Portal");
-                        ewService.UpdateMacAddress(((IDeviceService)selectedDevice).SerialNumber,
+                        ewService.UpdateMacAddress(selectedDevice.SerialNumber,
                             selectedPhx42Device.MacAddress.Substring(selectedPhx42Device.MacAddress.Length - 4, 4));
                     }
                 }
@@ -1095,7 +1095,7 @@ namespace Phx42.ViewModels
                     // shutdownThresholds holds what the unit reported before any thresholds were
                     // written in this session; if the read failed, it is the default-constructed
                     // instance.
-                    ewService.UpdateP2InH(((IDeviceService)selectedDevice).SerialNumber,
+                    ewService.UpdateP2InH(selectedDevice.SerialNumber,
                         shutdownThresholds.P2InH);
 
                 }
@@ -1113,7 +1113,7 @@ namespace Phx42.ViewModels
                 try
                 {
                     var firmware = selectedDevice.GetFirmwareVersion();
-                    var serial = ((IDeviceService)selectedDevice).SerialNumber;
+                    var serial = selectedDevice.SerialNumber;
                     // The firmware version is sent only when it differs from the version recorded
                     // in the settings.
                     if (unitSettings.Firmware != firmware)

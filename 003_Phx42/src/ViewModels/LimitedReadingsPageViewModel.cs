@@ -399,7 +399,7 @@ namespace Phx42.ViewModels
             Device.StartPollingData(333);
             if (Phx42Device != null)
             {
-                ((IDeviceService)Phx42Device).CommandError += DeviceOnCommandError;
+                Phx42Device.CommandError += DeviceOnCommandError;
             }
             Name = Device.SerialNumber;
 

@@ -225,9 +225,7 @@ namespace Phx42.ViewModels.SurveyComponents {
             if (currentPpmNum > highestPpmNum) HighestPpm = CurrentPpm;
 
             var tempEnabled = IgniteEnabled;
-            // This assumes the device also implements IAnalyzerDeviceService, and the cast throws
-            // if it does not.
-            bool isRunning = ((IAnalyzerDeviceService) device).IsRunning;
+            bool isRunning = device.IsRunning;
             IgniteEnabled = !isRunning;
             // The event is raised only when the value flips, because the auto-property does not
             // raise it on its own.
@@ -237,7 +235,7 @@ namespace Phx42.ViewModels.SurveyComponents {
         private async Task ExecuteIgniteCommand() {
             await Task.Run(() => { 
                 try {
-                ((IAnalyzerDeviceService) device).Start();
+                device.Start();
                 }
                 catch (Exception e) {
                     loggingService.Error(e);
