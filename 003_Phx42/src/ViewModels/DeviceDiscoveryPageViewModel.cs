@@ -50,7 +50,7 @@ namespace Phx42.ViewModels
         private string status;
 
         // Used for secret settings page
-        int numSecret;
+        int secretTapCount;
 
         private bool shouldStop;
         private bool refresh;
@@ -160,11 +160,11 @@ namespace Phx42.ViewModels
 
         private void ExecuteSecretCommand()
         {
-            numSecret++;
+            secretTapCount++;
             // Eight taps open the hidden page, and the count then starts over.
-            if (numSecret >= 8)
+            if (secretTapCount >= 8)
             {
-                numSecret = 0;
+                secretTapCount = 0;
                 navigationService.NavigateAsync(KnownUris.SecretPage);
             }
         }
@@ -241,9 +241,7 @@ namespace Phx42.ViewModels
                 StaticData.CurrentDevice = selectedDevice;
                 var navParams = new NavigationParameters();
 
-                DeviceDiscoveryPageViewModel self = this;
-                var currentDevice = self.SelectedDevice;
-                StaticData.CurrentDevice = currentDevice;
+                StaticData.CurrentDevice = SelectedDevice;
 
                 try
                 {
@@ -262,7 +260,7 @@ namespace Phx42.ViewModels
 
                 navParams.Add("device", selectedDevice);
                 mainThreadInvoker.BeginInvoke(() =>
-                    self.navigationService.NavigateAsync("LimitedReadingsPage", navParams));
+                    navigationService.NavigateAsync("LimitedReadingsPage", navParams));
                 return;
             }
             else
@@ -539,9 +537,9 @@ namespace Phx42.ViewModels
                 // overwrites the stored copy for this serial.
                 if (phxCals.Length == 0 || phxCals.All(c => !c.IsValid))
                 {
-                    var caldb = calibrationInfoRepository.GetCalibrations(selectedPhx42Device.SerialNumber);
+                    var storedCals = calibrationInfoRepository.GetCalibrations(selectedPhx42Device.SerialNumber);
 
-                    foreach (var cal in caldb)
+                    foreach (var cal in storedCals)
                     {
                         selectedPhx42Device.SetCalibrationAtIndex((int)cal.Ppm, (decimal)cal.FidCurrent, cal.Index,
                             cal.Timestamp, cal.IsFactoryCal);
@@ -601,9 +599,9 @@ namespace Phx42.ViewModels
                             loggingService.Info("Battery Fuel settings found");
                             foreach (System.Collections.Generic.KeyValuePair<string, string> pair in unitSettings.BatteryFuelSettings)
                             {
-                                int tries1 = 0;
-                                bool success1 = false;
-                                for (; !success1 && tries1 < 3; tries1++)
+                                int registerTries = 0;
+                                bool registerVerified = false;
+                                for (; !registerVerified && registerTries < 3; registerTries++)
                                 {
                                     // Keys are hex register addresses, so "10" means register 16.
                                     // The read length is half the value length because each byte
@@ -616,13 +614,13 @@ namespace Phx42.ViewModels
                                     // removed so it can be compared with the written hex string.
                                     response = response.Replace(" ", "");
                                     loggingService.Info($"Received from battery chip: {register} - {response}");
-                                    success1 = response == pair.Value;
+                                    registerVerified = response == pair.Value;
                                 }
 
                                 // Any register that fails to verify after 3 writes aborts the
                                 // whole battery block. The portal copy of the battery parameters
                                 // is then kept, and sendInfoToPhx shows a warning later.
-                                if (!success1)
+                                if (!registerVerified)
                                 {
                                     success = false;
                                     throw new Exception("Error writing battery fuel settings");
@@ -655,10 +653,10 @@ namespace Phx42.ViewModels
                     {
                         try
                         {
-                            var caldates = selectedPhx42Device.GetAllCalibrations();
+                            var deviceCals = selectedPhx42Device.GetAllCalibrations();
 
                             loggingService.Info("Calibrations from device");
-                            foreach (PpmCalibrationInfo cal in caldates)
+                            foreach (PpmCalibrationInfo cal in deviceCals)
                             {
                                 loggingService.Info(cal.Timestamp);
                             }
@@ -667,15 +665,15 @@ namespace Phx42.ViewModels
                             // "2020/03/14_09:26:53". Null entries count as 1900-01-01 so they
                             // never win the Max. Max throws on an empty array, which the catch
                             // below logs.
-                            DateTime max = caldates.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
+                            DateTime maxCalDate = deviceCals.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
 
-                            loggingService.Info("Max cal date: " + max.ToString());
+                            loggingService.Info("Max cal date: " + maxCalDate.ToString());
                             loggingService.Info("unit settings cal date: " + unitSettings.DateLastCal.ToString());
                             // The portal's last calibration date only moves forward; an older date
                             // from the unit is never sent.
-                            if (max > unitSettings.DateLastCal)
+                            if (maxCalDate > unitSettings.DateLastCal)
                             {
-                                ewService.UpdateLastCalDate(selectedDevice.SerialNumber, max);
+                                ewService.UpdateLastCalDate(selectedDevice.SerialNumber, maxCalDate);
                             }
                         }
                         catch (Exception e)
