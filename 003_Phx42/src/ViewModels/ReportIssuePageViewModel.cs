@@ -17,7 +17,7 @@ using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;
-using IPhxDeviceService = Cyvotro.Common.Devices.Services.IPhx42DeviceService;
+using Cyvotro.Common.Devices.Services;
 
 namespace Phx42.ViewModels
 {
@@ -61,7 +61,7 @@ namespace Phx42.ViewModels
                 UpdateIsSubmitEnabled();
             }
         }
-        IPhxDeviceService device;
+        IPhx42DeviceService device;
 
         const string SitesFile = "sites.json";
 
@@ -168,12 +168,12 @@ namespace Phx42.ViewModels
                             loggingService.Error(e.StackTrace);
                             // The whole InnerException chain is logged, because the outer message
                             // alone often hides the real network or IO cause.
-                            var b = e;
-                            while (b.InnerException != null)
+                            var inner = e;
+                            while (inner.InnerException != null)
                             {
-                                b = b.InnerException;
-                                loggingService.Error(b.Message);
-                                loggingService.Error(b.StackTrace);
+                                inner = inner.InnerException;
+                                loggingService.Error(inner.Message);
+                                loggingService.Error(inner.StackTrace);
                             }
                         }
                     });
@@ -232,7 +232,7 @@ namespace Phx42.ViewModels
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
             loggingService.Info("ReportIssueViewModel OnNavigatedTo");
-            device = parameters["device"] as IPhxDeviceService;
+            device = parameters["device"] as IPhx42DeviceService;
             try
             {
                 // RefreshSites calls the support portal synchronously on the navigation thread.
