@@ -43,7 +43,7 @@ namespace Phx42.ViewModels
         private decimal responseFactor;
         private bool solLph2Visible;
         private string h2;
-        private int count;
+        private int secretTapCount;
         private int batsErrCount;
         private bool stopPollingBats;
         private string internalTemp;
@@ -338,8 +338,8 @@ namespace Phx42.ViewModels
         {
             // Five or more taps switch Korean mode on. The count is never reset, and nothing here
             // switches the mode off.
-            count++;
-            if (count >= 5)
+            secretTapCount++;
+            if (secretTapCount >= 5)
                 IsKoreanMode = true;
         }
 
@@ -473,7 +473,7 @@ namespace Phx42.ViewModels
                 ppl = dataArgs.PhxProperties["PumpPower"];
             }
 
-           var lph2Temp = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.LPH2)], CultureInfo.InvariantCulture);
+           var lph2Reading = decimal.Parse(dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.LPH2)], CultureInfo.InvariantCulture);
            var tgt = default(decimal);
            var hasTgt = false;
             try
@@ -484,23 +484,23 @@ namespace Phx42.ViewModels
             catch (Exception)
             { }
 
-            var h2Temp = dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.HPH2)];
+            var hph2Text = dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.HPH2)];
             
             batteryCharge = dataArgs.PhxProperties[PropertySelector.GetPropertyName(Device.SerialNumber, PropertySelector.BatteryCharge)];
 
             // Pressure is capped for display: anything above 1200 shows as "1200+", and a value
             // that is not a number shows as sent. This value is replaced below for phx42 devices.
-            h2 = decimal.TryParse(h2Temp, NumberStyles.Number, CultureInfo.InvariantCulture, out var h2Value) && h2Value > 1200 ? "1200+" : h2Temp;
+            h2 = decimal.TryParse(hph2Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var h2Value) && h2Value > 1200 ? "1200+" : hph2Text;
             h2 += " PSI";
 
-            lph2 = lph2Temp.ToString();
+            lph2 = lph2Reading.ToString();
 
             if (Phx42Device != null)
             {
                 if (!hasTgt)
                     lph2 = AppResources.Standby;
                 else
-                    lph2 = lph2Temp >= tgt - unitSettings.LPH2Tolerance && lph2Temp <= tgt + unitSettings.LPH2Tolerance ?
+                    lph2 = lph2Reading >= tgt - unitSettings.LPH2Tolerance && lph2Reading <= tgt + unitSettings.LPH2Tolerance ?
                            AppResources.OK : AppResources.Standby;
 
                 // A closed solenoid overrides the tolerance result.
@@ -537,12 +537,12 @@ namespace Phx42.ViewModels
                         break;
                 }
 
-                if (double.TryParse(dataArgs.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
+                if (double.TryParse(dataArgs.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var hph2Value))
                 {
                     // Negative pressure readings are clamped to 0 before the 1200 cap is applied.
-                    if (val < 0)
-                        val = 0;
-                    h2 = val > 1200 ? "1200+" : val.ToString();
+                    if (hph2Value < 0)
+                        hph2Value = 0;
+                    h2 = hph2Value > 1200 ? "1200+" : hph2Value.ToString();
                     h2 += "PSI";
                 }
                 else
