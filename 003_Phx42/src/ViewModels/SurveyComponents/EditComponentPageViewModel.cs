@@ -313,19 +313,19 @@ namespace Phx42.ViewModels.SurveyComponents
             {
                 // A null entry is taken out of the list before it is shown in the picker.
                 var values = picklistRepository.GetValues(property).Remove((string)null);
-                var s = await pickerDialogService.DisplayEditableActionSheetTask(
+                var result = await pickerDialogService.DisplayEditableActionSheetTask(
                     Translator.Translate(property), this.GetProperty(property)?.ToString(),
                     AppResources.Cancel, AppResources.OK, values);
                 // Cancel is told apart from a choice by comparing the returned text, so a value
                 // that equals the Cancel caption is read as cancel.
-                if (s == AppResources.Cancel)
+                if (result == AppResources.Cancel)
                 {
                     return;
                 }
 
                 // Sets the property named by the command parameter by reflection, so the parameter
                 // must match a property name here exactly.
-                this.SetProperty(property, s);
+                this.SetProperty(property, result);
             }
             catch (Exception)
             {

@@ -69,8 +69,8 @@ namespace Phx42.ViewModels.SurveyComponents
             var dbPath = Path.Combine(KnownFilePaths.GetSurveyComponentsDirectory(fileManager), $"{SurveyName}.sqlite");
             if (fileManager.FileExists(dbPath))
             {
-                var r = await dialogService.DisplayAlertAsync(AppResources.Overwrite, AppResources.SurveyFileAlreadyExists.Replace("{fileName}", SurveyName), AppResources.OK, AppResources.Cancel);
-                if (!r)
+                var overwrite = await dialogService.DisplayAlertAsync(AppResources.Overwrite, AppResources.SurveyFileAlreadyExists.Replace("{fileName}", SurveyName), AppResources.OK, AppResources.Cancel);
+                if (!overwrite)
                 {
                     return;
                 }
@@ -108,15 +108,15 @@ namespace Phx42.ViewModels.SurveyComponents
         {
             try
             {
-                var f = await filePicker.PickFile();
-                if (f == null)
+                var pickedFile = await filePicker.PickFile();
+                if (pickedFile == null)
                 {
                     return;
                 }
-                Filepath = f;
+                Filepath = pickedFile;
                 if (!string.IsNullOrEmpty(Filepath))
                 {
-                    if (!f.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
+                    if (!pickedFile.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                     {
                         await dialogService.DisplayAlertAsync("Incorrect file", "Please choose a .csv file", "OK");
                         SurveyName = null;

@@ -199,14 +199,14 @@ namespace Phx42.ViewModels.SurveyComponents
         private async Task ExecutePickerCommand(string property)
         {
             var values = picklistRepository.GetValues(property);
-            var s = await pickerDialogService.DisplayEditableActionSheetTask(AppResources.EmissionPt, this.GetProperty(property)?.ToString(),
+            var result = await pickerDialogService.DisplayEditableActionSheetTask(AppResources.EmissionPt, this.GetProperty(property)?.ToString(),
                 AppResources.Cancel, AppResources.OK, values);
-            if (s == AppResources.Cancel)
+            if (result == AppResources.Cancel)
             {
                 return;
             }
 
-            this.SetProperty(property, s);
+            this.SetProperty(property, result);
         }
 
         private void ExecuteBeginCommand()
@@ -257,7 +257,7 @@ namespace Phx42.ViewModels.SurveyComponents
                     intervalPoller.Polled += IntervalPollerOnPolled;
                 }
 
-                Action action = delegate ()
+                Action elapsedTimeUpdater = delegate ()
                 {
                     TimeSpan interval = DateTime.Now - monitorStartTime;
                     this.ElapsedTime = interval.ToString("hh\\:mm\\:ss\\.ff");
@@ -265,7 +265,7 @@ namespace Phx42.ViewModels.SurveyComponents
 
                 monitorStartTime = DateTime.Now;
                 // Updates the elapsed time every 100 ms on a thread-pool thread.
-                monitorTimer = new Timer(s => action.Invoke(), null, 100, 100);
+                monitorTimer = new Timer(s => elapsedTimeUpdater.Invoke(), null, 100, 100);
             }
         }
 
@@ -336,23 +336,23 @@ namespace Phx42.ViewModels.SurveyComponents
         private void DeviceOnPhxDataPolled(object sender, DataPolledEventArgs args)
         {            
             var now = DateTime.Now;
-            var myHp = (HighestPpm == null) ? 0 : decimal.Parse(HighestPpm);
-            var myPpm = decimal.Parse(args.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture);
+            var highestPpmNum = (HighestPpm == null) ? 0 : decimal.Parse(HighestPpm);
+            var currentPpmNum = decimal.Parse(args.PhxProperties[PropertySelector.PPM], CultureInfo.InvariantCulture);
             // The raw reading is scaled before display and averaging, for example 40 ppm × 1.5 =
             // 60.
-            myPpm *= responseFactor;
-            var formatted = $"{myPpm:0.00}";
+            currentPpmNum *= responseFactor;
+            var formatted = $"{currentPpmNum:0.00}";
             InternalTemp = args.PhxProperties[PropertySelector.InternalTemp];
             // Readings below 100 show two decimals, for example 60.00; readings of 100 or more are
             // rounded, for example 123.6 shows as 124.
-            if (myPpm >= 100)
+            if (currentPpmNum >= 100)
             {
-                formatted = Math.Round(myPpm).ToString();
+                formatted = Math.Round(currentPpmNum).ToString();
             }
 
             // The highest value is compared as a raw number, but it is stored as a formatted
             // string.
-            if (myPpm > myHp)
+            if (currentPpmNum > highestPpmNum)
             {
                 HighestPpm = formatted;
             }
@@ -372,12 +372,12 @@ namespace Phx42.ViewModels.SurveyComponents
             {
                 // Other survey types show a rolling average of the last three seconds. Older
                 // samples are removed, so ppmList never holds more than that window.
-                ppmList.Add(now, myPpm);
+                ppmList.Add(now, currentPpmNum);
                 decimal total = 0;
                 foreach (var ppm in ppmList.ToList())
                 {
-                    var _3sec = now.AddSeconds(-3);
-                    if (ppm.Key > _3sec)
+                    var windowStart = now.AddSeconds(-3);
+                    if (ppm.Key > windowStart)
                     {
                         total += ppm.Value;
                     }
@@ -416,16 +416,16 @@ namespace Phx42.ViewModels.SurveyComponents
                     BatteryCharge = $"{percentCharged}%";
                 }
 
-                if(double.TryParse(args.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var max))
+                if(double.TryParse(args.PhxProperties["HPH2"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var hph2Value))
                 {
-                    if(max<0)
+                    if(hph2Value<0)
                     {
-                        max = 0;
+                        hph2Value = 0;
                     }
 
                     // Negative hydrogen values show as 0 and values above 1200 as "1200+". Text
                     // that does not parse is shown as it came.
-                    H2 = max > 1200 ? "1200+" : max.ToString();
+                    H2 = hph2Value > 1200 ? "1200+" : hph2Value.ToString();
                 }
                 else
                 {
