@@ -248,8 +248,7 @@ namespace Phx42.ViewModels
             // sections from loading. A failed query leaves its fields at their previous values.
             try
             {
-                var battery = Device.GetBatterySN();
-                BatterySN = battery;
+                BatterySN = Device.GetBatterySN();
             }
             catch (Exception ex)
             {

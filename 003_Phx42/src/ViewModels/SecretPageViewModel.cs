@@ -148,9 +148,9 @@ namespace Phx42.ViewModels
 
         void RefreshCurrentUnitSettings()
         {
-            var unitSetting = unitSettingsRepository.GetAll();
+            var unitSettings = unitSettingsRepository.GetAll();
             // Rows are ordered by the settings version date, oldest first.
-            CurrentUnitSettings = unitSetting.OrderBy(s => s.VersionDate).Select(s => new UnitSettingSummary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).ToArray();
+            CurrentUnitSettings = unitSettings.OrderBy(s => s.VersionDate).Select(s => new UnitSettingSummary(s.Phx42SerialNumber, s.VersionDate.ToString("d"))).ToArray();
         }
     }
 

@@ -509,9 +509,9 @@ namespace Phx42.ViewModels
                             if (selfCheckProcess.PassedNoFilterCheck)
                             {
                                 ewService.UpdateNoFilterInfoWithReset(device.SerialNumber, selfCheckProcess.NewVacuum);
-                                var tmpSettings = unitSettingsRepository.GetBySerial(device.SerialNumber);
-                                tmpSettings.P2InHigh = selfCheckProcess.NewVacuum;
-                                unitSettingsRepository.InsertOrUpdate(tmpSettings);
+                                var storedUnitSettings = unitSettingsRepository.GetBySerial(device.SerialNumber);
+                                storedUnitSettings.P2InHigh = selfCheckProcess.NewVacuum;
+                                unitSettingsRepository.InsertOrUpdate(storedUnitSettings);
                             }
 
                         }
@@ -603,9 +603,9 @@ namespace Phx42.ViewModels
                                 if (selfCheckProcess.PassedNoFilterCheck)
                                 {
                                     ewService.UpdateNoFilterInfoWithReset(device.SerialNumber, selfCheckProcess.NewVacuum);
-                                    var tmpSettings = unitSettingsRepository.GetBySerial(device.SerialNumber);
-                                    tmpSettings.P2InHigh = selfCheckProcess.NewVacuum;
-                                    unitSettingsRepository.InsertOrUpdate(tmpSettings);
+                                    var storedUnitSettings = unitSettingsRepository.GetBySerial(device.SerialNumber);
+                                    storedUnitSettings.P2InHigh = selfCheckProcess.NewVacuum;
+                                    unitSettingsRepository.InsertOrUpdate(storedUnitSettings);
                                 }
 
                                 if (!string.IsNullOrEmpty(issueId))
@@ -992,14 +992,14 @@ namespace Phx42.ViewModels
             if (string.IsNullOrWhiteSpace(lastSite))
                 return;
 
-            var si = Sites.FirstOrDefault(s => s.SiteId == lastSite);
-            if (si == null)
+            var site = Sites.FirstOrDefault(s => s.SiteId == lastSite);
+            if (site == null)
                 return;
 
             // The flag stops SaveLastSelectedSites from writing the file back while a remembered
             // site is being restored.
             _refreshingSites = true;
-            SelectedSite = si;
+            SelectedSite = site;
             _refreshingSites = false;
         }
         private void SaveLastSelectedSites()

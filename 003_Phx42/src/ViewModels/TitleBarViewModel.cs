@@ -289,10 +289,10 @@ namespace Phx42.ViewModels
         /// parameters, such as "chosenFirmware". This method is async void, so callers do not wait
         /// for it to finish.
         /// </summary>
-        private async void NavigateToUpdateFirmware(IPhxDeviceService Device, params (string, object)[] otherNavParams)
+        private async void NavigateToUpdateFirmware(IPhxDeviceService device, params (string, object)[] otherNavParams)
         {
             NavigationParameters navParams = new NavigationParameters();
-            navParams.Add("device", Device);
+            navParams.Add("device", device);
             otherNavParams.ForEach(p => navParams.Add(p.Item1, p.Item2));
             await navigationService.NavigateAsync($"/NavigationPage/LimitedReadingsPage/{KnownUris.UpdateFirmware}", navParams);
         }

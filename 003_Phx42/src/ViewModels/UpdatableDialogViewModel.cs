@@ -359,13 +359,13 @@ namespace Phx42.ViewModels
                 {
                     try
                     {
-                        var vis = IsChoiceListVisible;
+                        var wasVisible = IsChoiceListVisible;
                         // The list is hidden while both collections are cleared, then its previous
                         // visibility is restored. Restoring true also hides the choice picker.
                         IsChoiceListVisible = false;
                         AllChoices.Clear();
                         Choices.Clear();
-                        IsChoiceListVisible = vis;
+                        IsChoiceListVisible = wasVisible;
                     }
                     catch (Exception)
                     {
