@@ -58,9 +58,9 @@ namespace Phx42.ViewModels
 
         private void OnSelectCommand(string filePath)
         {
-            var p = new DialogParameters();
-            p.Add("filePath", filePath);
-            RequestClose(p);
+            var parameters = new DialogParameters();
+            parameters.Add("filePath", filePath);
+            RequestClose(parameters);
         }
 
         public bool CanCloseDialog()

@@ -165,7 +165,7 @@ namespace Phx42.ViewModels
                     Status = RetrievingFirmwareStatus;
                     // The file is fetched before the device is stopped, so a download failure
                     // leaves the phx42 running.
-                    var builtInFirmwareFile = ewService.GetFirmwareFile(SelectedFirmwareVersion.Id, SelectedFirmwareVersion.CheckSum);
+                    var firmwareFileBytes = ewService.GetFirmwareFile(SelectedFirmwareVersion.Id, SelectedFirmwareVersion.CheckSum);
                     Status = "Flaming out the phx42";
 
                     loggingService.Info("Stopping phx42");
@@ -176,7 +176,7 @@ namespace Phx42.ViewModels
                     Device.StopPollingData();
 
                     loggingService.Info("Sending firmware to phx42");
-                    Device.UpdateFirmware(builtInFirmwareFile);
+                    Device.UpdateFirmware(firmwareFileBytes);
 
                     loggingService.Info($"Updated firmwared successfully.");
 
