@@ -50,7 +50,7 @@ namespace Phx42.ViewModels
         private string status;
 
         // Used for secret settings page
-        int numSecret;
+        int secretTapCount;
 
         private bool shouldStop;
         private bool refresh;
@@ -70,14 +70,14 @@ namespace Phx42.ViewModels
             {
                 if (selectedDevice != null)
                 {
-                    ((IDeviceService)selectedDevice).Connected -= SelectedDeviceOnConnected;
+                    selectedDevice.Connected -= SelectedDeviceOnConnected;
                 }
 
                 selectedDevice = value;
 
                 if (selectedDevice != null)
                 {
-                    ((IDeviceService)selectedDevice).Connected += SelectedDeviceOnConnected;
+                    selectedDevice.Connected += SelectedDeviceOnConnected;
                 }
 
                 CanConnect = selectedDevice != null;
@@ -160,11 +160,11 @@ namespace Phx42.ViewModels
 
         private void ExecuteSecretCommand()
         {
-            numSecret++;
+            secretTapCount++;
             // Eight taps open the hidden page, and the count then starts over.
-            if (numSecret >= 8)
+            if (secretTapCount >= 8)
             {
-                numSecret = 0;
+                secretTapCount = 0;
                 navigationService.NavigateAsync(KnownUris.SecretPage);
             }
         }
@@ -213,7 +213,7 @@ namespace Phx42.ViewModels
                 {
                     var lastSeen = new Phx42LastSeen
                     {
-                        SerialId = ((IDeviceService)newDevice).SerialNumber,
+                        SerialId = newDevice.SerialNumber,
                         LastSeen = date,
                         Latitude = (decimal)lat,
                         Longitude = (decimal)lon
@@ -233,7 +233,7 @@ namespace Phx42.ViewModels
         {
             bool internetConnection = false;
 
-            ((IDeviceService)selectedDevice).Application = "phxApp";
+            selectedDevice.Application = "phxApp";
 
             if (!(selectedDevice is IPhx42DeviceService))
             {
@@ -241,9 +241,7 @@ namespace Phx42.ViewModels
                 StaticData.CurrentDevice = selectedDevice;
                 var navParams = new NavigationParameters();
 
-                DeviceDiscoveryPageViewModel self = this;
-                var currentDevice = self.SelectedDevice;
-                StaticData.CurrentDevice = currentDevice;
+                StaticData.CurrentDevice = SelectedDevice;
 
                 try
                 {
@@ -262,13 +260,13 @@ namespace Phx42.ViewModels
 
                 navParams.Add("device", selectedDevice);
                 mainThreadInvoker.BeginInvoke(() =>
-                    self.navigationService.NavigateAsync("LimitedReadingsPage", navParams));
+                    navigationService.NavigateAsync("LimitedReadingsPage", navParams));
                 return;
             }
             else
             {
                 // A serial number containing "SIM" skips all settings work.
-                if (((IDeviceService)SelectedDevice).SerialNumber.Contains("SIM"))
+                if (SelectedDevice.SerialNumber.Contains("SIM"))
                 {
                     StaticData.IsPhx42 = selectedDevice is IPhx42DeviceService;
                     StaticData.CurrentDevice = selectedDevice;
@@ -291,7 +289,7 @@ namespace Phx42.ViewModels
             bool sendInfoToPhx = false;
             // A serial number containing "--" marks a unit whose bluetooth name must be replaced
             // from the portal before any settings can be written.
-            bool wrongSerial = ((IDeviceService)selectedDevice).SerialNumber
+            bool wrongSerial = selectedDevice.SerialNumber
                 .Contains("--");
             bool newSerialSet = false;
             string newSerial = "";
@@ -322,7 +320,7 @@ namespace Phx42.ViewModels
                             // The last four characters of the current name are sent as the lookup
                             // key; for a name ending in "A1B2", the key is "A1B2".
                             newSerial = ewService.GetSerialNumber(
-                 ((IDeviceService)selectedDevice).SerialNumber.Substring(((IDeviceService)selectedDevice).SerialNumber.Length - 4, 4));
+                 selectedDevice.SerialNumber.Substring(selectedDevice.SerialNumber.Length - 4, 4));
 
                             Status = "Setting correct serial number.";
 
@@ -338,7 +336,7 @@ namespace Phx42.ViewModels
                         }
 
 
-                        unitSettings = ewService.GetUnitSettings(((IDeviceService)selectedDevice).SerialNumber);
+                        unitSettings = ewService.GetUnitSettings(selectedDevice.SerialNumber);
                         // Pressure limits are rounded to 4 decimals before they are stored and
                         // sent, so later comparisons match what the unit can hold.
                         unitSettings.P1InHMax = Math.Round(unitSettings.P1InHMax, 4);
@@ -431,7 +429,7 @@ namespace Phx42.ViewModels
                     // stored, and GetBySerial must find a row for this serial. Either failure
                     // drops into the wifi retry below.
                     productSettings = productSettingsRepository.GetAll()[0];
-                    unitSettings = unitSettingsRepository.GetBySerial(((IDeviceService)selectedDevice).SerialNumber);
+                    unitSettings = unitSettingsRepository.GetBySerial(selectedDevice.SerialNumber);
 
                     loggingService.Info("Settings successfully retrieved from database");
 
@@ -458,7 +456,7 @@ namespace Phx42.ViewModels
 
                         loggingService.Info("Status = Initializing Device - 20%");
 
-                        unitSettings = ewService.GetUnitSettings(((IDeviceService)selectedDevice).SerialNumber);
+                        unitSettings = ewService.GetUnitSettings(selectedDevice.SerialNumber);
 
                         Status = AppResources.InitializingDevice
                         + " 40%";
@@ -530,33 +528,33 @@ namespace Phx42.ViewModels
                 int tries = 1;
                 bool settingsMatch = false;
                 bool success = true;
-                ((IPhx42DeviceService)selectedPhx42Device).SetTime(DateTime.Now);
+                selectedPhx42Device.SetTime(DateTime.Now);
 
-                PpmCalibrationInfo[] phxCals = ((IPhxDeviceService)selectedPhx42Device).GetAllCalibrations();
+                PpmCalibrationInfo[] phxCals = selectedPhx42Device.GetAllCalibrations();
 
                 // Calibrations move in one direction per connect. If the unit has none, or none
                 // are valid, the stored copy is pushed to it; otherwise the unit's table
                 // overwrites the stored copy for this serial.
                 if (phxCals.Length == 0 || phxCals.All(c => !c.IsValid))
                 {
-                    var caldb = calibrationInfoRepository.GetCalibrations(((IDeviceService)selectedPhx42Device).SerialNumber);
+                    var storedCals = calibrationInfoRepository.GetCalibrations(selectedPhx42Device.SerialNumber);
 
-                    foreach (var cal in caldb)
+                    foreach (var cal in storedCals)
                     {
-                        ((IPhxDeviceService)selectedPhx42Device).SetCalibrationAtIndex((int)cal.Ppm, (decimal)cal.FidCurrent, cal.Index,
+                        selectedPhx42Device.SetCalibrationAtIndex((int)cal.Ppm, (decimal)cal.FidCurrent, cal.Index,
                             cal.Timestamp, cal.IsFactoryCal);
                     }
                 }
                 else
                 {
-                    calibrationInfoRepository.SaveAll(((IDeviceService)selectedPhx42Device).SerialNumber, phxCals.Select(c => new CalibrationInfo()
+                    calibrationInfoRepository.SaveAll(selectedPhx42Device.SerialNumber, phxCals.Select(c => new CalibrationInfo()
                     {
                         FidCurrent = c.FidCurrent,
                         H2Pressure = c.H2Pressure,
                         Index = c.Index,
                         IsFactoryCal = c.IsFactoryCal,
                         IsValid = c.IsValid,
-                        Phx42Serial = ((IDeviceService)selectedPhx42Device).SerialNumber,
+                        Phx42Serial = selectedPhx42Device.SerialNumber,
                         Ppm = c.Ppm,
                         Timestamp = c.Timestamp
                     }).ToArray());
@@ -601,9 +599,9 @@ namespace Phx42.ViewModels
                             loggingService.Info("Battery Fuel settings found");
                             foreach (System.Collections.Generic.KeyValuePair<string, string> pair in unitSettings.BatteryFuelSettings)
                             {
-                                int tries1 = 0;
-                                bool success1 = false;
-                                for (; !success1 && tries1 < 3; tries1++)
+                                int registerTries = 0;
+                                bool registerVerified = false;
+                                for (; !registerVerified && registerTries < 3; registerTries++)
                                 {
                                     // Keys are hex register addresses, so "10" means register 16.
                                     // The read length is half the value length because each byte
@@ -616,13 +614,13 @@ namespace Phx42.ViewModels
                                     // removed so it can be compared with the written hex string.
                                     response = response.Replace(" ", "");
                                     loggingService.Info($"Received from battery chip: {register} - {response}");
-                                    success1 = response == pair.Value;
+                                    registerVerified = response == pair.Value;
                                 }
 
                                 // Any register that fails to verify after 3 writes aborts the
                                 // whole battery block. The portal copy of the battery parameters
                                 // is then kept, and sendInfoToPhx shows a warning later.
-                                if (!success1)
+                                if (!registerVerified)
                                 {
                                     success = false;
                                     throw new Exception("Error writing battery fuel settings");
@@ -635,7 +633,7 @@ namespace Phx42.ViewModels
                                 // Battery parameters are removed from the portal only after every
                                 // register verified, so they are applied once and not rewritten on
                                 // the next connect.
-                                ewService.DeleteBatteryParams(((IDeviceService)selectedDevice).SerialNumber);
+                                ewService.DeleteBatteryParams(selectedDevice.SerialNumber);
                             }
                         }
                         else
@@ -655,10 +653,10 @@ namespace Phx42.ViewModels
                     {
                         try
                         {
-                            var caldates = ((IPhxDeviceService)selectedPhx42Device).GetAllCalibrations();
+                            var deviceCals = selectedPhx42Device.GetAllCalibrations();
 
                             loggingService.Info("Calibrations from device");
-                            foreach (PpmCalibrationInfo cal in caldates)
+                            foreach (PpmCalibrationInfo cal in deviceCals)
                             {
                                 loggingService.Info(cal.Timestamp);
                             }
@@ -667,15 +665,15 @@ namespace Phx42.ViewModels
                             // "2020/03/14_09:26:53". Null entries count as 1900-01-01 so they
                             // never win the Max. Max throws on an empty array, which the catch
                             // below logs.
-                            DateTime max = caldates.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
+                            DateTime maxCalDate = deviceCals.Max((p) => p != null && p.Timestamp != null ? DateTime.ParseExact(p.Timestamp, "yyyy/MM/dd_HH:mm:ss", CultureInfo.InvariantCulture) : new DateTime(1900, 1, 1));
 
-                            loggingService.Info("Max cal date: " + max.ToString());
+                            loggingService.Info("Max cal date: " + maxCalDate.ToString());
                             loggingService.Info("unit settings cal date: " + unitSettings.DateLastCal.ToString());
                             // The portal's last calibration date only moves forward; an older date
                             // from the unit is never sent.
-                            if (max > unitSettings.DateLastCal)
+                            if (maxCalDate > unitSettings.DateLastCal)
                             {
-                                ewService.UpdateLastCalDate(((IDeviceService)selectedDevice).SerialNumber, max);
+                                ewService.UpdateLastCalDate(selectedDevice.SerialNumber, maxCalDate);
                             }
                         }
                         catch (Exception e)
@@ -1035,7 +1033,7 @@ namespace Phx42.ViewModels
                         AppResources.ErrorInitializingPhx42 + ex.Message,
                         AppResources.OK);
 
-                    ((IDeviceService)SelectedDevice).Disconnect();
+                    SelectedDevice.Disconnect();
 
                     Status = AppResources.Disconnected;
 
@@ -1077,7 +1075,7 @@ namespace Phx42.ViewModels
                     else
                     {
                         loggingService.Info("Mac null.  Updating Support Portal");
-                        ewService.UpdateMacAddress(((IDeviceService)selectedDevice).SerialNumber,
+                        ewService.UpdateMacAddress(selectedDevice.SerialNumber,
                             selectedPhx42Device.MacAddress.Substring(selectedPhx42Device.MacAddress.Length - 4, 4));
                     }
                 }
@@ -1095,7 +1093,7 @@ namespace Phx42.ViewModels
                     // shutdownThresholds holds what the unit reported before any thresholds were
                     // written in this session; if the read failed, it is the default-constructed
                     // instance.
-                    ewService.UpdateP2InH(((IDeviceService)selectedDevice).SerialNumber,
+                    ewService.UpdateP2InH(selectedDevice.SerialNumber,
                         shutdownThresholds.P2InH);
 
                 }
@@ -1113,7 +1111,7 @@ namespace Phx42.ViewModels
                 try
                 {
                     var firmware = selectedDevice.GetFirmwareVersion();
-                    var serial = ((IDeviceService)selectedDevice).SerialNumber;
+                    var serial = selectedDevice.SerialNumber;
                     // The firmware version is sent only when it differs from the version recorded
                     // in the settings.
                     if (unitSettings.Firmware != firmware)

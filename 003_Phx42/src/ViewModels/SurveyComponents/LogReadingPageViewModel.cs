@@ -25,7 +25,7 @@ namespace Phx42.ViewModels.SurveyComponents {
     /// </summary>
     public class LogReadingPageViewModel : BaseViewModel {
         private readonly IInspectionRepository inspectionRepository;
-        private readonly INavigationService navigationSerivce;
+        private readonly INavigationService navigationService;
         private readonly IPicklistRepository picklistRepository;
         private readonly IPickerDialogService pickerDialogService;
         private readonly ISettingsRepository settingsRepository;
@@ -90,13 +90,13 @@ namespace Phx42.ViewModels.SurveyComponents {
 
         public LogReadingPageViewModel(
             IInspectionRepository inspectionRepository,
-            INavigationService navigationSerivce,
+            INavigationService navigationService,
             IPicklistRepository picklistRepository,
             IPickerDialogService pickerDialogService,
             ISettingsRepository settingsRepository,
             ILoggingService loggingService) {
             this.inspectionRepository = inspectionRepository;
-            this.navigationSerivce = navigationSerivce;
+            this.navigationService = navigationService;
             this.picklistRepository = picklistRepository;
             this.pickerDialogService = pickerDialogService;
             this.settingsRepository = settingsRepository;
@@ -154,10 +154,10 @@ namespace Phx42.ViewModels.SurveyComponents {
                 parameters.Add("component", component);
                 
 
-                navigationSerivce.GoBackAsync(parameters);
+                navigationService.GoBackAsync(parameters);
                 // When the user arrived from component edit, going back twice skips that edit page
                 // too. Both calls get the same parameters and neither is awaited.
-                if (cameFromCompEdit) navigationSerivce.GoBackAsync(parameters);
+                if (cameFromCompEdit) navigationService.GoBackAsync(parameters);
             }
             else {
                 // BeginText acts as a three-state machine: Start goes to Stop, Stop goes to
@@ -225,9 +225,7 @@ namespace Phx42.ViewModels.SurveyComponents {
             if (currentPpmNum > highestPpmNum) HighestPpm = CurrentPpm;
 
             var tempEnabled = IgniteEnabled;
-            // This assumes the device also implements IAnalyzerDeviceService, and the cast throws
-            // if it does not.
-            bool isRunning = ((IAnalyzerDeviceService) device).IsRunning;
+            bool isRunning = device.IsRunning;
             IgniteEnabled = !isRunning;
             // The event is raised only when the value flips, because the auto-property does not
             // raise it on its own.
@@ -237,7 +235,7 @@ namespace Phx42.ViewModels.SurveyComponents {
         private async Task ExecuteIgniteCommand() {
             await Task.Run(() => { 
                 try {
-                ((IAnalyzerDeviceService) device).Start();
+                device.Start();
                 }
                 catch (Exception e) {
                     loggingService.Error(e);
