@@ -33,7 +33,7 @@ namespace Phx42.Processes
 
         public const int MaxStepTimeout = 3000;
         public const int MaxStabilizationTimeout = 5000;
-        public const int MaxSamplePlumpShutDownTimeout = 30000;
+        public const int MaxSamplePumpShutDownTimeout = 30000;
         public const int MaxLph2StabilizationTimeout = 5000;
 
         public ProductSettings Settings { get; }
@@ -1118,7 +1118,7 @@ namespace Phx42.Processes
                 }
 
                 return isComplete ;
-            }, MaxSamplePlumpShutDownTimeout);
+            }, MaxSamplePumpShutDownTimeout);
             StopTimer();
 
             if (IsCanceled)
@@ -1132,17 +1132,17 @@ namespace Phx42.Processes
             {
                 loggingService.Info("Getting min vac over the next 500 ms");
                 vac = decimal.Parse(deviceService.GetData()["Vacuum"]);
-                var vacValues1 = new List<decimal>();
+                var vacValues = new List<decimal>();
                 // The predicate always returns false, so this samples Vacuum continuously for the
                 // full 750 ms.
                 predicateRunner.LoopUntilTrue(() =>
                 {
-                    vacValues1.Add(decimal.Parse(deviceService.GetData()["Vacuum"]));
+                    vacValues.Add(decimal.Parse(deviceService.GetData()["Vacuum"]));
                     return false;
                 }, 750);
 
                 // This keeps the largest of the sampled readings.
-                vac = vacValues1.Max();
+                vac = vacValues.Max();
 
                 loggingService.Info($"Min vac value is: {vac}");
             }
@@ -1186,7 +1186,7 @@ namespace Phx42.Processes
                 // setpoint or lower. For example, a setpoint of 4 passes at 2 or below.
                 return decimal.Parse(data["SamplePressure"]) <=
                        (decimal)(autoIgnitionParameters.SampleSetpoint / 2);
-            }, MaxSamplePlumpShutDownTimeout);
+            }, MaxSamplePumpShutDownTimeout);
 
             StopTimer();
 
@@ -1222,24 +1222,24 @@ namespace Phx42.Processes
             AddStep(step);
 
             var data = deviceService.GetData();
-            var CombustionPpl = decimal.Parse(BaselineValues["CombustionPPL"]);
+            var combustionPpl = decimal.Parse(BaselineValues["CombustionPPL"]);
 
             step.Passed = predicateRunner.LoopUntilTrue(() =>
             {
                 data = deviceService.GetData();
-                CombustionPpl = decimal.Parse(data["CombustionPPL"]);
+                combustionPpl = decimal.Parse(data["CombustionPPL"]);
 
-                return CombustionPpl >=
+                return combustionPpl >=
                        Settings.CombustionPplMin &&
-                       CombustionPpl <=
+                       combustionPpl <=
                        Settings.CombustionPplMax;
-            }, MaxSamplePlumpShutDownTimeout);
+            }, MaxSamplePumpShutDownTimeout);
 
             if (!step.Passed)
             {
                 step.ErrorID = 214;
                 step.Comment =
-                    $"Combustion PPL ({CombustionPpl}) should be between {Settings.CombustionPplMin} and {Settings.CombustionPplMax}";
+                    $"Combustion PPL ({combustionPpl}) should be between {Settings.CombustionPplMin} and {Settings.CombustionPplMax}";
             }
         }
 
@@ -1251,7 +1251,7 @@ namespace Phx42.Processes
 
             var autoIgnitionParameters = deviceService.GetAutoIgnitionParameters();
             var data = deviceService.GetData();
-            var CombustionPressure = decimal.Parse(BaselineValues["CombustionPressure"]);
+            var combustionPressure = decimal.Parse(BaselineValues["CombustionPressure"]);
             // The window is centred on the device's combustion setpoint. Low and high offsets come
             // from the product settings.
             var low = (decimal)autoIgnitionParameters.CombustionSetpoint - Settings.CombustionPressureLow;
@@ -1260,19 +1260,19 @@ namespace Phx42.Processes
             step.Passed = predicateRunner.LoopUntilTrue(() =>
             {
                 data = deviceService.GetData();
-                CombustionPressure = decimal.Parse(data["CombustionPressure"]);
+                combustionPressure = decimal.Parse(data["CombustionPressure"]);
 
-                return CombustionPressure >=
+                return combustionPressure >=
                        low &&
-                       CombustionPressure <=
+                       combustionPressure <=
                        high;
-            }, MaxSamplePlumpShutDownTimeout);
+            }, MaxSamplePumpShutDownTimeout);
 
             if (!step.Passed)
             {
                 step.ErrorID = 215;
                 step.Comment =
-                    $"Combustion Pressure ({CombustionPressure}) should be between {low} and {high}";
+                    $"Combustion Pressure ({combustionPressure}) should be between {low} and {high}";
             }
         }
 
@@ -1324,16 +1324,16 @@ namespace Phx42.Processes
             AddStep(step);
 
             var data = deviceService.GetData();
-            var AmbientPa = decimal.Parse(BaselineValues["PicoAmps"]);
+            var ambientPa = decimal.Parse(BaselineValues["PicoAmps"]);
 
             step.Passed = predicateRunner.LoopUntilTrue(() =>
             {
                 data = deviceService.GetData();
-                AmbientPa = decimal.Parse(data["PicoAmps"]);
+                ambientPa = decimal.Parse(data["PicoAmps"]);
 
-                return AmbientPa >=
+                return ambientPa >=
                        Settings.AmbientPaMin &&
-                       AmbientPa <=
+                       ambientPa <=
                        Settings.AmbientPaMax;
             }, MaxStepTimeout);
 
@@ -1341,7 +1341,7 @@ namespace Phx42.Processes
             {
                 step.ErrorID = 217;
                 step.Comment =
-                    $"Ambient pA ({AmbientPa}) should be between {Settings.AmbientPaMin} and {Settings.AmbientPaMax}";
+                    $"Ambient pA ({ambientPa}) should be between {Settings.AmbientPaMin} and {Settings.AmbientPaMax}";
             }
         }
 
@@ -1490,21 +1490,21 @@ namespace Phx42.Processes
             // those thresholds as they are, and false keeps filter-calibration mode off.
             deviceService.SetShutdownThresholds(unitSettings.P1NLSelfCheck, 2, null, null, null, false);
 
-            var initialdriveLevels = deviceService.GetDriveLevels();
+            var initialDriveLevels = deviceService.GetDriveLevels();
 
             loggingService.Info("Initializing self check");
-            loggingService.Info(string.Join(",", initialdriveLevels.Select(d => $"{d.Key}={d.Value}")));
+            loggingService.Info(string.Join(",", initialDriveLevels.Select(d => $"{d.Key}={d.Value}")));
 
-            if (initialdriveLevels.ContainsKey("Solenoid"))
+            if (initialDriveLevels.ContainsKey("Solenoid"))
             {
                 // The loop repeats until the device reports the solenoid drive as "0", with no
                 // retry limit. It runs only if the device reports a Solenoid entry at all.
-                while (initialdriveLevels["Solenoid"] != "0")
+                while (initialDriveLevels["Solenoid"] != "0")
                 {
                     deviceService.SetSolenoid(false);
                     Task.Delay(100).Wait();
-                    initialdriveLevels = deviceService.GetDriveLevels();
-                    loggingService.Info(string.Join(",", initialdriveLevels.Select(d => $"{d.Key}={d.Value}")));
+                    initialDriveLevels = deviceService.GetDriveLevels();
+                    loggingService.Info(string.Join(",", initialDriveLevels.Select(d => $"{d.Key}={d.Value}")));
                 }
             }
 
