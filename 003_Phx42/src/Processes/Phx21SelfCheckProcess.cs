@@ -42,7 +42,7 @@ namespace Phx42.Processes
         private bool _samplePumpShutdownComplete;
         private bool _isCancelled;
         private string _status;
-        public const int MaxSamplePlumpShutDownTimeout = 30000;
+        public const int MaxSamplePumpShutDownTimeout = 30000;
         private bool _stopTimer;
 
         public bool IsCancelled
@@ -133,7 +133,7 @@ namespace Phx42.Processes
                 // The device is stopped before any check, so the readings are taken with it not
                 // running.
                 _deviceService.Stop();
-                stepActions.Add(CheckBatterVoltage);
+                stepActions.Add(CheckBatteryVoltage);
                 stepActions.Add(CheckHydrogenLevel);
                 stepActions.Add(CheckGlowPlug1);
                 stepActions.Add(CheckGlowPlug2);
@@ -343,7 +343,7 @@ namespace Phx42.Processes
                 // The step passes once the sample pressure is at or below 0.2. decimal.Parse
                 // throws if the key is missing or the text is not a number.
                 return decimal.Parse(data["SamplePressure"]) <= .2M;
-            }, MaxSamplePlumpShutDownTimeout);
+            }, MaxSamplePumpShutDownTimeout);
 
             dialog.Close();
             if (!step.Passed)
@@ -381,7 +381,7 @@ namespace Phx42.Processes
         private void CheckGlowPlug1()
         {
             Status = "Checking Battery Voltage";
-            var step = new ProcessStep("Glow Plug 1", false);
+            var step = new ProcessStep(SelfCheck21Steps.GlowPlug1, false);
             AddStep(step);
             step.Information = "Igniting glow plug 1";
             Task.Delay(500).Wait();
@@ -423,7 +423,7 @@ namespace Phx42.Processes
         private void CheckGlowPlug2()
         {
             Status = "Checking Battery Voltage";
-            var step = new ProcessStep("Glow Plug 2", false);
+            var step = new ProcessStep(SelfCheck21Steps.GlowPlug2, false);
             AddStep(step);
             step.Information = "Igniting glow plug 2";
             Task.Delay(500).Wait();
@@ -460,11 +460,11 @@ namespace Phx42.Processes
             }
         }
 
-        private void CheckBatterVoltage()
+        private void CheckBatteryVoltage()
         {
             _loggingService.Info("Check Battery start");
             Status = "Checking Battery Voltage";
-            var step = new ProcessStep("Battery Voltage", false);
+            var step = new ProcessStep(SelfCheck21Steps.BatteryVoltage, false);
             AddStep(step);
             _device.Stop();
             object syncObject = new object();
@@ -664,7 +664,7 @@ namespace Phx42.Processes
         private void CheckHydrogenLevel()
         {
             Status = "Checking Hydrogen Level";
-            ProcessStep step = new ProcessStep("Hydrogen Level", false);
+            ProcessStep step = new ProcessStep(SelfCheck21Steps.HydrogenLevel, false);
             AddStep(step);
             try
             {
@@ -696,17 +696,17 @@ namespace Phx42.Processes
         private void TurnOnPump()
         {
             Status = "Turning on pump";
-            ProcessStep step = new ProcessStep("Turning on Pump", false);
+            ProcessStep step = new ProcessStep(SelfCheck21Steps.TurnOnPump, false);
             AddStep(step);
             try
             {
                 _deviceService.TurnOnPump();
                 step.Passed = _predicateRunner.LoopUntilTrue(() =>
                 {
-                    var t = _deviceService.GetData();
+                    var data = _deviceService.GetData();
                     // A plain string comparison with bool.TrueString ("True"), so it is
                     // case-sensitive and "true" does not match. A missing key counts as not on.
-                    return t.ContainsKey("IsPumpAOn") && t["IsPumpAOn"] == bool.TrueString;
+                    return data.ContainsKey("IsPumpAOn") && data["IsPumpAOn"] == bool.TrueString;
                 }, MaxStepTimeout);
                 if (!step.Passed)
                 {
@@ -726,7 +726,7 @@ namespace Phx42.Processes
         private void CheckPpl()
         {
             Status = "Checking Pump Power Level";
-            ProcessStep step = new ProcessStep("PPL", false);
+            ProcessStep step = new ProcessStep(SelfCheck21Steps.Ppl, false);
             AddStep(step);
             try
             {
@@ -758,7 +758,7 @@ namespace Phx42.Processes
         private void CheckLPH2()
         {
             Status = "Checking LPH2";
-            ProcessStep step = new ProcessStep("LPH2", false);
+            ProcessStep step = new ProcessStep(SelfCheck21Steps.Lph2, false);
             AddStep(step);
             // Solenoid A is opened for the LPH2 reading only. It is closed below after the
             // try/catch, so an exception while reading still leaves it off.
@@ -795,7 +795,7 @@ namespace Phx42.Processes
         {
             Status = "Pump Shutdown. Please block the probe.";
             
-            ProcessStep step = new ProcessStep("Pump Shutdown. Please block the probe.", false);
+            ProcessStep step = new ProcessStep(SelfCheck21Steps.PumpShutdown, false);
             AddStep(step);
             _loggingService.Info($"Starting pump shutdown test for {Name}");
             try
@@ -804,9 +804,9 @@ namespace Phx42.Processes
                 // missing key counts as not yet off.
                 step.Passed = _predicateRunner.LoopUntilTrue(() =>
                 {
-                    var t = _deviceService.GetData();
-                    return t.ContainsKey("IsPumpAOn") && t["IsPumpAOn"] == bool.FalseString;
-                }, 30000);
+                    var data = _deviceService.GetData();
+                    return data.ContainsKey("IsPumpAOn") && data["IsPumpAOn"] == bool.FalseString;
+                }, MaxPumpShutDownTimeout);
             }
             catch (Exception e)
             {
