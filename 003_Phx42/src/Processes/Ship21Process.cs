@@ -23,10 +23,10 @@ namespace Phx42.Processes
         private readonly ILoggingService loggingService;
 
         private string status;
-        private bool IsCanceled = false;
+        private bool isCanceled = false;
         private bool storeToggle = false;
 
-        private static bool IsCanceling = false;
+        private static bool isCanceling = false;
         private bool h2Drained = false;
         private double h2Progress = 0.0;
 
@@ -107,7 +107,7 @@ namespace Phx42.Processes
                                         // steps, only the H2 wait checks it while running. The
                                         // valves are closed again, as a step running when Cancel
                                         // closed them may have opened them after it.
-                                        if (this.IsCanceled)
+                                        if (this.isCanceled)
                                         {
                                             this.TurnOffSolenoid();
                                             return;
@@ -149,7 +149,7 @@ namespace Phx42.Processes
                                                {
                                                    try
                                                    {
-                                                       if (this.IsCanceled)
+                                                       if (this.isCanceled)
                                                            return true;
                                                        // While waiting, both solenoids are switched on
                                                        // again about every 9 seconds.
@@ -215,7 +215,7 @@ namespace Phx42.Processes
         public void Cancel()
         {
             this.loggingService.Info("Cancelling Ship Process");
-            this.IsCanceled = true;
+            this.isCanceled = true;
             // The valves are closed at once, and again when the step loop next checks the flag.
             this.TurnOffSolenoid();
         }
