@@ -77,19 +77,19 @@ namespace Phx42.Services
 				//don't show this one
 				return;
 			}
-			var errorTuple = errorEventArgs.ErrorType + errorEventArgs.Error;
+			var errorKey = errorEventArgs.ErrorType + errorEventArgs.Error;
 			// Only "remove probe tip filter" errors are throttled: the same type and text is shown
 			// at most once every 10 seconds. Other errors are shown every time, but their time is
 			// still recorded.
-			if (errors.ContainsKey(errorTuple) && errorTuple.ToLower().Contains("remove probe tip filter"))
+			if (errors.ContainsKey(errorKey) && errorKey.ToLower().Contains("remove probe tip filter"))
 			{
 				//if it is the same error then don't spam
-				if ((DateTime.Now - errors[errorTuple]).TotalSeconds < 10)
+				if ((DateTime.Now - errors[errorKey]).TotalSeconds < 10)
 				{
 					return;
 				}
 			}
-			errors[errorTuple] = DateTime.Now;
+			errors[errorKey] = DateTime.Now;
 
 			loggingService.Info($"ErrorReportingService showing dialog for {errorEventArgs.ErrorType} {errorEventArgs.Error}");
 			// The alert runs on the main thread. It is not awaited, so this handler returns before
