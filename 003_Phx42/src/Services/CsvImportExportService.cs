@@ -67,7 +67,7 @@ namespace Phx42.Services
 			{"Tech ID",(i,s)=>i.TechId=s }
 		};
 
-		private Dictionary<string, Func<Component, string>> exportComptFuncDict = new Dictionary<string, Func<Component, string>>
+		private Dictionary<string, Func<Component, string>> exportCompFuncDict = new Dictionary<string, Func<Component, string>>
 		{
 			{"ID",c=>c.Id.ToString() },
 			{"Tag ID",c=>c.TagId?.ToString() },
@@ -116,18 +116,17 @@ namespace Phx42.Services
 		{
 
 
-			List<string> list = new List<string>();
-			string curr = null;
+			List<string> fields = new List<string>();
 			foreach (Match match in csvSplit.Matches(input))
 			{
-				curr = match.Value;
+				var curr = match.Value;
 				if (curr.StartsWith("\"") && curr.Contains(","))
 				{
 					curr = curr.Substring(1, curr.Length - 2).Replace("\"\"", "\"");
 				}
-				list.Add(curr);
+				fields.Add(curr);
 			}
-			return list.ToArray();
+			return fields.ToArray();
 		}
 
 		/// <summary>
@@ -153,12 +152,12 @@ namespace Phx42.Services
 			picklistRepository.ChangeConnection(sqlitePath);
 
 			// Blank lines are dropped, whether lines end in "\n" or "\r\n".
-			var arr = csvString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+			var lines = csvString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 			// Header cells are split on plain commas, so a header must not contain a quoted comma.
-			var headers = arr[0].Split(',');
-			for (int i = 1; i < arr.Length; i++)
+			var headers = lines[0].Split(',');
+			for (int i = 1; i < lines.Length; i++)
 			{
-				var tokens = SplitCSV(arr[i]);
+				var tokens = SplitCSV(lines[i]);
 				var component = new Component();
 				var inspection = new Inspection();
 				//if there is a date to parse each of these are set
@@ -212,14 +211,14 @@ namespace Phx42.Services
 			}
 			// Adds each distinct new value once per picklist. The local list prevents duplicates
 			// within a file and against values already stored.
-			foreach (var key in pickListValues)
+			foreach (var pickListEntry in pickListValues)
 			{
-				var picklist = picklistRepository.GetValues(key.Key).ToList();
-				foreach (var val in key.Value)
+				var picklist = picklistRepository.GetValues(pickListEntry.Key).ToList();
+				foreach (var val in pickListEntry.Value)
 				{
 					if (!picklist.Contains(val))
 					{
-						picklistRepository.SaveValue(key.Key, val);
+						picklistRepository.SaveValue(pickListEntry.Key, val);
 						picklist.Add(val);
 					}
 				}
@@ -240,11 +239,11 @@ namespace Phx42.Services
 
 			// Loads every component with its inspections before writing. Each component must have
 			// an Id.
-			var arr = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
+			var components = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
 			var header = new[] { "ID", "Tag ID", "Equipment", "PPM", "Net", "Background", "Comments", "Analyzer", "Tech ID", "Type", "Size", "Location", "Area", "Leaking Part", "Responsible Party", "Date", "Time" };
 			var sb = new StringBuilder();
 			sb.AppendLine(string.Join(separator, header));
-			foreach (var item in arr)
+			foreach (var item in components)
 			{
 				if (!item.Inspections.Any())
 				{
@@ -253,9 +252,9 @@ namespace Phx42.Services
 					{
 						//determine if a component or ispection needs to be exported
 						//and then translate mutliple items in a collection at a time
-						if (exportComptFuncDict.ContainsKey(column))
+						if (exportCompFuncDict.ContainsKey(column))
 						{
-							row.Add(exportComptFuncDict[column](item.Component));
+							row.Add(exportCompFuncDict[column](item.Component));
 						}
 						else
 						{
@@ -273,9 +272,9 @@ namespace Phx42.Services
 						{
 							//determine if a component or ispection needs to be exported
 							//and then translate mutliple items in a collection at a time
-							if (exportComptFuncDict.ContainsKey(column))
+							if (exportCompFuncDict.ContainsKey(column))
 							{
-								row.Add(exportComptFuncDict[column](item.Component));
+								row.Add(exportCompFuncDict[column](item.Component));
 							}
 							else if (exportInspectionFuncDict.ContainsKey(column))
 							{
@@ -309,11 +308,11 @@ namespace Phx42.Services
 			componentRepository.ChangeConnection(sqlitePath);
 			inspectionRepository.ChangeConnection(sqlitePath);
 
-			var arr = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
+			var components = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
 			var header = new[] { "ID", "Tag ID", "Equipment", "PPM", "Net", "Background", "InternalTemp", "Comments", "Analyzer", "Tech ID", "Type", "Size", "Location", "Area", "Leaking Part", "Responsible Party", "Date", "Time" };
 			var sb = new StringBuilder();
 			sb.AppendLine(string.Join(separator, header));
-			foreach (var item in arr)
+			foreach (var item in components)
 			{
 				if (!item.Inspections.Any())
 				{
@@ -322,9 +321,9 @@ namespace Phx42.Services
 					{
 						//determine if a component or ispection needs to be exported
 						//and then translate mutliple items in a collection at a time
-						if (exportComptFuncDict.ContainsKey(column))
+						if (exportCompFuncDict.ContainsKey(column))
 						{
-							row.Add(exportComptFuncDict[column](item.Component));
+							row.Add(exportCompFuncDict[column](item.Component));
 						}
 						else
 						{
@@ -342,9 +341,9 @@ namespace Phx42.Services
 						{
 							//determine if a component or ispection needs to be exported
 							//and then translate mutliple items in a collection at a time
-							if (exportComptFuncDict.ContainsKey(column))
+							if (exportCompFuncDict.ContainsKey(column))
 							{
-								row.Add(exportComptFuncDict[column](item.Component));
+								row.Add(exportCompFuncDict[column](item.Component));
 							}
 							else if (exportInspectionFuncDict.ContainsKey(column))
 							{
@@ -376,11 +375,11 @@ namespace Phx42.Services
 			componentRepository.ChangeConnection(sqlitePath);
 			inspectionRepository.ChangeConnection(sqlitePath);
 
-			var arr = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
+			var components = componentRepository.GetAll().Select(c => new { Component = c, Inspections = inspectionRepository.GetInspectionsForComponent(c.Id.Value) }).ToArray();
 			var header = new[] { "ID", "Tag ID", "Equipment", "PPM", "AveragePPM", "Net", "Background", "InternalTemp", "Comments", "Analyzer", "Tech ID", "Type", "Size", "Location", "Area", "Leaking Part", "Responsible Party", "Date", "Time" };
 			var sb = new StringBuilder();
 			sb.AppendLine(string.Join(separator, header));
-			foreach (var item in arr)
+			foreach (var item in components)
 			{
 				if (!item.Inspections.Any())
 				{
@@ -389,9 +388,9 @@ namespace Phx42.Services
 					{
 						//determine if a component or ispection needs to be exported
 						//and then translate mutliple items in a collection at a time
-						if (exportComptFuncDict.ContainsKey(column))
+						if (exportCompFuncDict.ContainsKey(column))
 						{
-							row.Add(exportComptFuncDict[column](item.Component));
+							row.Add(exportCompFuncDict[column](item.Component));
 						}
 						else
 						{
@@ -409,9 +408,9 @@ namespace Phx42.Services
 						{
 							//determine if a component or ispection needs to be exported
 							//and then translate mutliple items in a collection at a time
-							if (exportComptFuncDict.ContainsKey(column))
+							if (exportCompFuncDict.ContainsKey(column))
 							{
-								row.Add(exportComptFuncDict[column](item.Component));
+								row.Add(exportCompFuncDict[column](item.Component));
 							}
 							else if (exportInspectionFuncDict.ContainsKey(column))
 							{
