@@ -67,9 +67,9 @@ namespace Phx42.Services
             var devices = new List<IPhxDeviceService>();
 
             // Yields serials phx42-0001 through phx42-0004; the upper bound is exclusive.
-            for (int ntd = 1; ntd < 5; ntd++)
+            for (int number = 1; number < 5; number++)
             {
-                var serial = $"phx42-{ntd:D4}";
+                var serial = $"phx42-{number:D4}";
                 devices.Add(new MockPhx42DeviceService(serial));
             }
 
@@ -78,8 +78,7 @@ namespace Phx42.Services
             devices.Add(new MockPhx21DeviceService("phx21-1000"));
             // A phx21 mock is deliberately given a phx42-style serial.
             devices.Add(new MockPhx21DeviceService("phx42-SIM10"));
-            var deviceArray = devices.ToArray();
-            this.Devices = deviceArray;
+            this.Devices = devices.ToArray();
         }
 
         public void StopFindingDevices()
