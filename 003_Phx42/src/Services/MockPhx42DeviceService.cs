@@ -582,16 +582,16 @@ namespace Phx42.Services
 			// StaticData.Container must already have IFileManager registered, otherwise Resolve
 			// throws before any field is set. For the name "A1" the log goes to
 			// DataDirectory/CyvoTro/A1_test.log.
-			var fm = StaticData.Container.Resolve<IFileManager>();
-			string logFilepath = System.IO.Path.Combine(fm.DataDirectory, "CyvoTro", name + "_test.log");
+			var fileManager = StaticData.Container.Resolve<IFileManager>();
+			string logFilepath = System.IO.Path.Combine(fileManager.DataDirectory, "CyvoTro", name + "_test.log");
 			LogFilepath = logFilepath;
-			DebugLogFilepath = System.IO.Path.Combine(fm.DataDirectory, "CyvoTro", name + "_debug_test.log");
+			DebugLogFilepath = System.IO.Path.Combine(fileManager.DataDirectory, "CyvoTro", name + "_debug_test.log");
 			// File creation failures are swallowed, so construction succeeds even when the log
 			// files cannot be created.
 			try
 			{
-				fm.CreateFile(logFilepath);
-				fm.CreateFile(DebugLogFilepath);
+				fileManager.CreateFile(logFilepath);
+				fileManager.CreateFile(DebugLogFilepath);
 			}
 			catch (Exception)
 			{
@@ -731,7 +731,7 @@ namespace Phx42.Services
 		/// </summary>
 		public void WriteMemoryWithLengthAsync(byte[] bytes, Action callback, Action<Exception> errorCallback)
 		{
-			var t = new Task(() =>
+			var task = new Task(() =>
 			{
 				try
 				{
@@ -743,7 +743,7 @@ namespace Phx42.Services
 					errorCallback(e);
 				}
 			});
-			t.Start();
+			task.Start();
 		}
 
 		public void ReadMemoryAsync(Action<byte[]> callback)
