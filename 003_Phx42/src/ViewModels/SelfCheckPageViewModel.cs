@@ -626,7 +626,8 @@ namespace Phx42.ViewModels
                                     {
                                         loggingService.Error(ex.Message);
                                         loggingService.Error(ex.StackTrace);
-                                        fileManager.WriteAllText(firmwareFileName, "Error retrieving logs");
+                                        // If GetLogs throws, this text goes up as the firmware log.
+                                        firmwareFileName = "Error retrieving logs";
                                     }
 
                                     try
